@@ -9,6 +9,7 @@ namespace ZenreNo.Agent;
 /// </summary>
 public sealed class ChargeConfig
 {
+    public const string MethodHa = "ha", MethodShortcuts = "shortcuts", ActionOn = "on", ActionOff = "off";
     public bool Enabled { get; set; }
     /// <summary>
     /// With the defaults, charging goes on at 50% or below and off at 80% or above. From 51 to 79

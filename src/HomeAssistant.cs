@@ -33,7 +33,7 @@ public sealed class HomeAssistant
 
     /// <summary>The Home Assistant widgets, over any screen.</summary>
     private static IEnumerable<WidgetConfig> Widgets(AgentConfig cfg) =>
-        cfg.Widgets(enabledOnly: true).Where(w => w.Type == "ha");
+        cfg.Widgets(enabledPagesOnly: true).Where(w => w.Type == "ha");
 
     /// <summary>Is this entity one a touch may switch, on at least one
     /// dashboard's widget? Only entities a dashboard is configured

@@ -335,8 +335,3 @@ public sealed class MqttConfig
 public sealed record MqttStatus(string State, long? LastMessageAt, string ErrorKind);
 
 public sealed record MqttTestResult(bool Ok, string ErrorKind);
-
-internal sealed class MqttFailure(string kind) : Exception(kind)
-{
-    public string Kind { get; } = kind;
-}

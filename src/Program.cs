@@ -825,7 +825,7 @@ public partial class Program
                 s => icons.Revision(s.Id) is { } r
                     ? ((long?)r, true)
                     : ((long?)ShortcutIcons.Revision(s), false),
-                    wallpaper.Revision(), onDevice: onDevice)
+                    wallpaper.Revision(), standbyForPhone: onDevice)
             });
         });
         app.MapGet("/api/wallpaper", (WallpaperStore wallpaper, HttpResponse res, string? v) =>

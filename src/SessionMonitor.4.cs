@@ -490,5 +490,5 @@ public sealed partial class SessionMonitor : BackgroundService
 
     private sealed record AgyCandidate(string TranscriptPath, string RootPath, string ConvId, bool IsCli);
 
-    private sealed partial record AgyHeader(bool IsUser, long? StartedAtMs);
+    private sealed partial record AgyHeader;
 }

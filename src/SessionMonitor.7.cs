@@ -4,12 +4,7 @@ namespace ZenreNo.Agent;
 
 public sealed partial class SessionMonitor : BackgroundService
 {
-    private sealed partial record PiDetails(
-        string Id, string Cwd, string Provider, string Model, string Effort,
-        bool HasUsage, bool TokensComplete, long Input, long Output, long CacheRead,
-        long CacheWrite, long Reasoning, long LastInputTokens, bool TurnOpen,
-        bool TurnClosed, string? Outcome, long? TurnStartedAt, long? LastActivityAt,
-        string? LastTool, string? Title, long ReadOffset);
+    private sealed partial record PiDetails;
 
     /// <summary>
     /// Header of one transcript entry; Role and Timestamp are null when the entry doesn't carry

@@ -3,7 +3,7 @@ using System.Collections.Concurrent; using System.Diagnostics;
 using System.Net; using System.Net.Http.Headers; using System.Security.Cryptography;
 using System.Runtime.InteropServices; using System.Text; using System.Text.Json;
 using System.Text.Json.Nodes;
-using Microsoft.Extensions.Hosting; using Microsoft.Extensions.Logging; using ZenreNo.Agent.Api;
+using Microsoft.Extensions.Hosting; using Microsoft.Extensions.Logging;
 
 namespace ZenreNo.Agent;
 

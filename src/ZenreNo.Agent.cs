@@ -2,7 +2,6 @@ global using System.Collections.Concurrent;
 global using System.Diagnostics;
 global using System.Globalization;
 global using System.IO.Pipes;
-global using System.Management;
 global using System.Net;
 global using System.Net.NetworkInformation;
 global using System.Net.Security;
@@ -17,7 +16,6 @@ global using System.Text;
 global using System.Text.Json;
 global using System.Text.Json.Serialization;
 global using System.Text.RegularExpressions;
-global using System.ServiceProcess;
 global using System.Threading.Channels;
 global using System.Xml;
 global using System.Xml.Linq;
@@ -26,9 +24,6 @@ global using Microsoft.AspNetCore.StaticFiles;
 global using Microsoft.Extensions.Logging;
 global using MQTTnet;
 global using ZenreNo.Agent;
-using ZenreNo.Agent.Cad;
-using ZenreNo.Agent.Credentials;
-using ZenreNo.Agent.Primitives;
 namespace ZenreNo.Agent
 {
     /// <summary>Steam library view state (enabled, found, error, running game and installed games).</summary>

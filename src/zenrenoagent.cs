@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.IO.Ports;
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -14,19 +13,12 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Win32;
 using QRCoder;
-using WinRT.Interop;
-using Windows.Graphics.Printing;
-using Windows.Storage;
-using Windows.UI.Popups;
 using System.Text.RegularExpressions;
-using System.Text.RegularExpressions.Generated;
 using System.Threading.Channels;
 using MQTTnet;
 using MQTTnet.Protocol;
-using FPVClient;
 using System.IO.Compression;
 using Microsoft.AspNetCore.Http.HttpResults;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 using Microsoft.AspNetCore.Connections.Features;
 
 [JsonSerializable(typeof(string[]))]

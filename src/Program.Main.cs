@@ -1,0 +1,4 @@
+public partial class Program
+{
+    public static void Main(string[] args) => Run(args);
+}
