@@ -213,6 +213,168 @@ public sealed partial class AdbReverse : BackgroundService
         }
     }
 
+    /// One round: list the phones, keep this agent's reverse rule, the phone's key and standby in
+    /// place on every phone in use, and open the panel on one that just arrived.
+    private async Task Ensure(CancellationToken ct)
+    {
+        var cfg = _config.Get();
+        var adb = FindAdb(cfg.AdbPath);
+        if (adb is null)
+        {
+            _all = Array.Empty<string>();
+            SetDevices(Array.Empty<string>());
+            Report("adb not found: USB is off");
+            return;
+        }
+        string listing;
+        try
+        {
+            listing = await Adb(adb, ["devices"], ct);
+            _watchdog.Answered();
+        }
+        catch (Exception ex) when (ex is IOException or TimeoutException or Win32Exception)
+        {
+            Report("adb does not answer: " + ex.Message);
+            if (RestartDue(Clock())) await RestartAdbServerAsync(adb, ct);
+            return;
+        }
+        if (_restarted)
+        {
+            _restarted = false;
+            _log.LogInformation("adb server answers again");
+        }
+        // "serial<TAB>state" after the header line; only "device" is usable.
+        var rows = listing.Split('\n').Skip(1)
+            .Select(l => l.Split(new[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+            .Where(p => p.Length >= 2).ToList();
+        _all = rows.Select(p => p[0]).ToArray();
+        var attached = rows.Where(p => p[1] == "device" && cfg.UsesUsbDevice(p[0])).Select(p => p[0]).ToArray();
+
+        // Phones that were already there before a restart are not woken again.
+        if (_quiet.Count > 0)
+        {
+            if (Environment.TickCount64 < _quietUntil) foreach (var q in _quiet.Intersect(attached)) _seen.Add(q);
+            else _quiet.Clear();
+        }
+        // A new transport id is a phone plugged in again: the reverse went with the old one.
+        var transports = await Transports(adb, ct);
+        foreach (var d in attached)
+        {
+            if (transports.TryGetValue(d, out var id) && _transport.TryGetValue(d, out var was) && was != id)
+            {
+                ForgetRule(d);
+                _seen.Remove(d);
+            }
+            if (transports.TryGetValue(d, out id)) _transport[d] = id;
+        }
+        foreach (var gone in _seen.Except(attached).ToList())
+        {
+            _seen.Remove(gone);
+            _keyTriedAt.Remove(gone);
+            _usb?.Forget(gone);
+        }
+
+        if (cfg.Display.Standby != "off" && string.IsNullOrEmpty(cfg.DeviceSerial) && !_standbyNoSerialLogged)
+        {
+            _standbyNoSerialLogged = true;
+            _log.LogInformation("standby is on, but no phone is chosen under Phone to use: it applies to none");
+        }
+
+        var missing = new List<string>();
+        foreach (var d in attached)
+        {
+            try
+            {
+                await EnsurePhone(adb, d, cfg, missing, ct);
+            }
+            catch (Exception ex) when (ex is IOException or TimeoutException or Win32Exception)
+            {
+                Report($"{d}: {ex.Message}");
+            }
+        }
+        _missingApp = missing.ToArray();
+        SetDevices(attached);
+
+        // A phone this agent set a rule on that is no longer in use gets its rule back.
+        foreach (var d in _setHere.Keys.Intersect(_all).Where(d => !cfg.UsesUsbDevice(d)).ToList())
+            if (await RemoveOwnedRuleAsync(adb, d, RememberedRule(d), ct)) ForgetRule(d);
+        foreach (var d in attached.Where(OwesRestore).ToList()) await RestoreStayOn(adb, d, ct);
+
+        if (cfg.Display.FollowComputerLock && OperatingSystem.IsMacOS() && attached.Length > 0)
+            await SyncSessionAsync(ct);
+
+        var problem = UsbProblem;
+        if (problem != _lastProblem && problem is not null) _log.LogWarning("{Problem}", problem);
+        _lastProblem = problem;
+        Report(attached.Length == 0 ? "no phone over USB" : "adb reverse in place for " + string.Join(", ", attached));
+    }
+
+    private async Task EnsurePhone(string adb, string d, AgentConfig cfg, List<string> missing, CancellationToken ct)
+    {
+        if (!_sdk.ContainsKey(d)
+            && int.TryParse((await Adb(adb, ["-s", d, "shell", "getprop", "ro.build.version.sdk"], ct, true)).Trim(), out var api))
+            _sdk[d] = api;
+        var has = RememberedRule(d) ?? HasOwnRule(await Adb(adb, ["-s", d, "reverse", "--list"], ct, true));
+        if (!has)
+        {
+            _pending.Add(d);
+            try
+            {
+                await Adb(adb, ["-s", d, "reverse", Rule, TargetRule], ct);
+                _setHere[d] = _sdk.GetValueOrDefault(d, -1);
+                _log.LogInformation("{Device}: adb reverse {Rule} -> {Target}", d, Rule, TargetRule);
+            }
+            finally
+            {
+                _pending.Remove(d);
+            }
+        }
+        _reverseSet.Add(d);
+
+        // The app is looked for on the key's schedule, not every round.
+        if (!KeyAskedRecently(d, _oldApp.Contains(d) || _missingApp.Contains(d) ? KeyRetryMs : KeyRefreshMs))
+        {
+            var path = await Adb(adb, ["-s", d, "shell", "pm", "path", "net.zennotec.zenreno.deskpanel"], ct, true);
+            if (!path.Contains("package:", StringComparison.Ordinal))
+            {
+                _keyTriedAt[d] = Environment.TickCount64;
+                missing.Add(d);
+                return;
+            }
+            await ReadKeyAsync(adb, d, ct);
+        }
+        else if (_missingApp.Contains(d)) missing.Add(d);
+
+        if (cfg.Display.HomeScreen && _homeSet.Add(d))
+            await Adb(adb, ["-s", d, "shell", "cmd", "package", "set-home-activity", HomeAlias], ct, true);
+
+        // Standby keeps the screen on while plugged in (AC, USB and wireless: 7); the phone's own
+        // value is noted first so it can be given back.
+        if (StandbyOn(d) && !_awakeSet.Contains(d + ":7") && await RememberStayOn(adb, d, ct))
+        {
+            await Adb(adb, ["-s", d, "shell", "settings", "put", "global", "stay_on_while_plugged_in", "7"], ct);
+            _awakeSet.Add(d + ":7");
+        }
+
+        await LightIfNew(d, adb, "phone connected", ct);
+    }
+
+    /// At stop: notes the phones for the next start, then takes this agent's rule off each of
+    /// them within StopBudget, so the phone's port does not point at a closed one.
+    private async Task RemoveOwnRulesAsync(CancellationToken ct)
+    {
+        var adb = FindAdb(_config.Get().AdbPath);
+        if (adb is null) return;
+        WriteHandoff(_devices);
+        using var budget = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        budget.CancelAfter(StopBudget);
+        foreach (var d in _devices.Union(_setHere.Keys).ToList())
+        {
+            if (budget.IsCancellationRequested) return;
+            if (await RemoveOwnedRuleAsync(adb, d, RememberedRule(d), budget.Token)) ForgetRule(d);
+        }
+    }
+
     /// What is remembered about this agent's rule on a phone; none past API 23.
     private bool? RememberedRule(string device)
     {

@@ -137,6 +137,9 @@ public sealed class ApprovalStore(PushStore events, ILogger<ApprovalStore> log)
             // Runs on every way out, decided, timed out, aborted or withdrawn, so the card leaves
             // the list and the phone is told it's done.
             Drop();
+            _notes.TryRemove(a.Id, out var note);
+            Remember(new RecentApproval(a, pending.Decision.Task.IsCompletedSuccessfully ? pending.Decision.Task.Result ?? "unanswered" : "unanswered",
+                note, _clock.GetUtcNow().ToUnixTimeMilliseconds()));
             events.Emit("approval-done", JsonSerializer.SerializeToElement(new { id = a.Id }));
         }
     }
@@ -215,6 +218,49 @@ public sealed class ApprovalStore(PushStore events, ILogger<ApprovalStore> log)
             if (p.Decision.TrySetResult(null)) { n++; log.LogInformation("approval {Id}: answered on the computer, removed from the phone", a.Id); }
         }
         return n;
+    }
+
+    /// One card of the inbox: the request, how it ended (`pending` while it waits; the answer,
+    /// or `unanswered` when it timed out or went back to the computer), the note a deny carried,
+    /// and when that was.
+    public sealed record RecentApproval(Approval Approval, string Status, string? Note, long At);
+
+    /// How many settled cards the inbox keeps, newest first, and for how long.
+    internal const int MaxRecent = 50;
+    internal const long RecentMs = 24 * 3600 * 1000L;
+
+    private readonly ConcurrentQueue<RecentApproval> _recent = new();
+    private readonly ConcurrentDictionary<string, string> _notes = new();
+
+    private void Remember(RecentApproval item)
+    {
+        _recent.Enqueue(item);
+        while (_recent.Count > MaxRecent && _recent.TryDequeue(out _)) { }
+    }
+
+    /// The inbox for a phone that was away: the cards still waiting, then the settled ones of the
+    /// last day, newest first.
+    public IReadOnlyList<RecentApproval> Recent()
+    {
+        var now = _clock.GetUtcNow().ToUnixTimeMilliseconds();
+        return [.. Snapshot().Select(a => new RecentApproval(a, "pending", null, a.CreatedAt)),
+            .. _recent.Where(r => now - r.At < RecentMs).Reverse()];
+    }
+
+    /// The inbox's answer to a permission card: no note allows, a note denies and goes with the
+    /// card into the inbox. False when no card waits under the id or it takes no such answer.
+    public bool Resolve(string id, string? note, bool voice = false)
+    {
+        var text = note?.Trim() is { Length: > 0 } t ? (t.Length <= 500 ? t : t[..500]) : null;
+        // The note is set before the decision settles the card, so AskAsync's cleanup finds it.
+        if (text is not null) _notes[id] = text;
+        if (Decide(id, text is null ? "allow" : "deny"))
+        {
+            if (text is not null) log.LogInformation("approval {Id}: denied with a {Kind} note", id, voice ? "spoken" : "typed");
+            return true;
+        }
+        _notes.TryRemove(id, out _);
+        return false;
     }
 
     /// <summary>

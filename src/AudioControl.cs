@@ -72,6 +72,14 @@ public sealed partial class AudioControl
         _outputId = outputId;
     }
 
+    // The system's own output: on macOS an output that can't be controlled is re-read slowly,
+    // and a change of the selected output resets the cache.
+    public AudioControl()
+        : this(Read, slowReadsForUncontrollable: OperatingSystem.IsMacOS(),
+            outputId: OperatingSystem.IsMacOS() ? () => MacAudioProbe.SelectedOutput()?.Id : null)
+    {
+    }
+
     // Exponential failure backoff: SlowReadMaxAgeMs doubling per consecutive failure,
     // capped at FailedReadCapMs.
     internal static long FailedReadMaxAgeMs(int failures) =>

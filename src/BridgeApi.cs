@@ -194,7 +194,7 @@ internal static class BridgeApi
         return bridge.Receive(notification, deviceId) switch
         {
             NotifyResult.Off => Results.Json(new { error = "off" }, statusCode: 403),
-            NotifyResult.Ok or NotifyResult.Duplicate => Results.Ok(new { ok = true }),
+            NotifyResult.Queued or NotifyResult.Duplicate => Results.Ok(new { ok = true }),
             _ => Results.Json(new { error = "could not show the notification" }, statusCode: 500),
         };
     }

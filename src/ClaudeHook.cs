@@ -465,6 +465,13 @@ public static class ClaudeHook
 
     private static bool IsPathChar(char c) => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_' or '~' or '%' or '/';
 
+    /// <summary>What the settings page shows: installed anywhere, the main path, and every copy.</summary>
+    public static object Check(ClaudeConfig c)
+    {
+        var targets = AllTargets(c);
+        return new { installed = targets.Any(t => t.Installed), path = SettingsPath, paths = targets };
+    }
+
     /// <summary>The copies of settings.json whose directory exists.</summary>
     internal static List<string> SettingsPaths(IEnumerable<ClaudeCredentialDir> extra, string? defaultPath = null)
         => Targets(extra, defaultPath).Where(t => t.Exists).Select(t => t.Path).ToList();

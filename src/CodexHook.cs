@@ -28,10 +28,13 @@ public static class CodexHook {
     /// envelope differs.
     public static Task<object> HandleAsync(JsonElement input, ConfigStore cfg,
         ApprovalStore approvals, SessionMonitor sessions, CancellationToken aborted)
-        => ClaudeHook.HandlePermissionAsync(input, cfg, approvals, sessions, aborted, agentTag: "Codex");
+        => ClaudeHook.HandlePermissionAsync(input, cfg, approvals, sessions, aborted, "Codex", "codex:", false);
 
     /// ~/.codex/hooks.json carries our URL-hook entry.
     public static bool Installed() => ClaudeHook.Installed(HooksPath, Endpoint);
+
+    /// What the settings page shows: whether the hook is in place, and where.
+    public static object Check() => new { installed = Installed(), path = HooksPath };
 
     /// The Codex "input needed" banner toggle: writes/removes the hook entry
     /// in ~/.codex/hooks.json.

@@ -145,6 +145,26 @@ public sealed partial class ControlDeck:BackgroundService
  internal static void MapState(IEndpointRouteBuilder app)=>app.MapGet("/api/controls/state",async(string? levels,ControlDeck deck,CancellationToken ct)=>Results.Json(await deck.Snapshot(ct,WantsLevels(levels)))
   );
  internal static void MapLevels(IEndpointRouteBuilder app)=>app.MapGet("/api/controls/levels",(ControlDeck deck)=>Results.Json(deck.Levels()));
+ /// <summary>
+ /// Everything the phone's controls show: the audio, media players, configured controls,
+ /// shortcuts, profiles, screens, power plans, MIDI ports, and the duck, sleep and reopen states.
+ /// </summary>
+ public sealed record DeckState(DeckAudio Audio,IReadOnlyList<DeckMedia> Media,IReadOnlyList<DeckItem> Actions,IReadOnlyList<DeckItem> Shortcuts,IReadOnlyList<DeckItem> Profiles,IReadOnlyList<DeckMonitor> Monitors,IReadOnlyList<DeckItem> PowerPlans,IReadOnlyList<DeckItem> Midi,int? Duck,IReadOnlyDictionary<string,long> Sleep,int MicsToReopen,bool Power,bool Listening);
+ public async Task<DeckState> Snapshot(CancellationToken ct,bool wantLevels=false)
+ {
+  RefreshHardware();
+  var config=_config.Get();
+  // Levels are started only where the setting and a meter widget allow them.
+  var audio=AudioForPhone(wantLevels&&LevelsAllowed());
+  IReadOnlyList<DeckMedia> media;
+  try{media=await _native.Media(ct);}
+  catch(OperationCanceledException)when(ct.IsCancellationRequested){throw;}
+  catch(Exception ex){_log.LogDebug(ex,"Control Deck media read failed");media=[];}
+  int? duck;Dictionary<string,long> sleep;IReadOnlyList<DeckMonitor> monitors;IReadOnlyList<DeckItem> plans;
+  using(_state.EnterScope()){duck=_duckPercent;sleep=_sleep.ToDictionary(p=>p.Key,p=>Math.Max(0L,p.Value-_now()));monitors=_monitors;plans=_plans;}
+  return new(audio,media,config.Controls.Actions.Where(a=>a.Enabled).Select(Describe).ToArray(),config.Shortcuts.Select(DescribeShortcut).ToArray(),
+   config.Controls.Profiles.Select(p=>new DeckItem(p.Id,p.Label,"profile",null,true,null)).ToArray(),monitors,plans,_midi,duck,sleep,MicsToUnmute(),config.Controls.AllowPower,ListeningAllowed(config));
+ }
  public sealed record MeterLevel(string Id,double Peak);
  public sealed record MeterLevels(IReadOnlyList<MeterLevel> Devices,IReadOnlyList<MeterLevel> Sessions);
  public MeterLevels Levels()

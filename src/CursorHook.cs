@@ -20,12 +20,12 @@ public static class CursorHook
   {
     // null leaves the decision to Cursor's own prompt.
     if (!cfg.Get().Cursor.PhoneApprovals || ToPermissionRequest(input) is not JsonElement request) return null;
-    string decision = await ClaudeHook.DecideAsync(request, cfg, approvals, sessions, aborted, "Cursor", "cursor:");
+    string? decision = await ClaudeHook.DecideAsync(request, cfg, approvals, sessions, aborted, "Cursor", "cursor:", false);
     return Output(decision);
   }
 
   /// <summary>Returns Cursor's documented answer; null outside the phone's window.</summary>
-  internal static object? Output(string decision) => decision switch
+  internal static object? Output(string? decision) => decision switch
   {
     "allow" or "always" => new { permission = "allow" },
     "deny" => new { permission = "deny", user_message = "Denied from the ZenreNo panel.", agent_message = "The user denied this from the ZenreNo panel on their phone." },
@@ -136,6 +136,8 @@ public static class CursorHook
   }
 
   internal static bool Installed(string path) => Count(path) == Events.Length;
+  /// <summary>Both events of the host's hooks.json hold our entry.</summary>
+  public static bool InstalledAll() => Installed(HooksPath);
   internal static bool HasAny(string path) => Count(path) > 0;
 
   private static int Count(string path)

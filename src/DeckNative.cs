@@ -33,7 +33,7 @@ interface IDeckNative : IDisposable
 	/// Null volume or muted leaves that setting unchanged only if the implementation treats it so.
 	/// </summary>
 	bool Device(string id, int? volume, bool? muted, int? channel = null);
-	bool Session(string id, int? volume, bool? muted);
+	bool Session(string id, int? volume, bool? muted = null);
 	bool DefaultDevice(string id, int? role = null);
 	/// Whether this platform can route one application's sound to a device of its choice.
 	bool CanRouteApplications => false;

@@ -34,7 +34,7 @@ public sealed class Dictation
     /// </summary>
     internal Func<List<string>, bool> SendCombo { get; set; }
     /// <summary>The app in front right now.</summary>
-    internal Func<FocusedApp> Focused { get; set; }
+    internal Func<FocusedApp?> Focused { get; set; }
     /// <summary>Whether to ask if the app in front runs as administrator, true on Windows.</summary>
     internal bool CheckElevation { get; set; }
     /// <summary>Whether the agent runs as administrator.</summary>

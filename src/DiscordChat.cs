@@ -20,3 +20,9 @@ public sealed record DiscordChatMessage(string Id, string Author, string AuthorI
 /// One chat room: a DM conversation or a server's channel.
 /// </summary>
 public sealed record DiscordChatChannel(string Id, string Name, bool Unread);
+
+/// <summary>
+/// One server in the chat's picker, with whether any of its channels has unread messages.
+/// </summary>
+/// <param name="Icon">Discord's icon hash for the server, null when it has none.</param>
+public sealed record DiscordChatServer(string Id, string Name, string? Icon, bool Unread);

@@ -33,3 +33,9 @@ public sealed record DiscordChannel(string Id, string Name, string Guild, string
 public sealed record DiscordShareApp(int Pid, string Name);
 
 public sealed record DiscordNotification(long Ts, string Title, string Body);
+
+/// <summary>
+/// Why a screen share action was refused or failed: a short code the widget switches on, and the
+/// text it shows.
+/// </summary>
+public sealed record DiscordShareError(string Code, string Error);

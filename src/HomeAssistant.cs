@@ -4,6 +4,17 @@ using System.Text.Json;
 namespace ZenreNo.Agent;
 
 /// <summary>
+/// One entity's state as a widget shows it. LastChanged is Unix milliseconds, 0 when unknown.
+/// </summary>
+public sealed record HaEntity(string Id, string State, string Name, string? Unit,
+    string? DeviceClass, string? Icon, long LastChanged);
+
+/// <summary>
+/// One entity in the settings' picker: its id, friendly name and whether a touch can switch it.
+/// </summary>
+public sealed record HaListing(string Id, string Name, bool Switchable);
+
+/// <summary>
 /// Talks to Home Assistant's REST API on behalf of the widgets.
 /// Everything is server‑side — the phone never sees the token or
 /// has to reach the HA server itself.

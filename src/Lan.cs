@@ -250,7 +250,7 @@ public static class Lan
     /// </summary>
     internal static LanAccess AuthorizeRequest(LanConfig lan, string method,
         Microsoft.AspNetCore.Http.PathString path, string origin,
-        string? authorization, string? queryToken)
+        string? authorization, string? queryToken = null)
     {
         // A request with any origin is refused, as is any route not listed for the LAN.
         if (!lan.Enabled || origin != "" || !AllowedOverLan(path))

@@ -332,6 +332,6 @@ public sealed class MqttConfig
     }
 }
 
-public sealed record MqttStatus(string State, long? LastMessageAt, string ErrorKind);
+public sealed record MqttStatus(string State, long? LastMessageAt = null, string? ErrorKind = null);
 
-public sealed record MqttTestResult(bool Ok, string ErrorKind);
+public sealed record MqttTestResult(bool Ok, string? ErrorKind = null);

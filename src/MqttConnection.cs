@@ -119,7 +119,7 @@ public sealed class MqttConnection(
             catch (Exception e)
             {
                 var kind = e is MqttFailure mf ? mf.Kind : "other";
-                _status = new MqttStatus(Error, Kind: kind);
+                _status = new MqttStatus(Error, ErrorKind: kind);
                 // A failure of the same kind as the last one is not logged again.
                 if (kind != lastKind) log.LogInformation("mqtt: connection failed ({Kind})", kind);
                 lastKind = kind;
@@ -313,7 +313,7 @@ public sealed class MqttConnection(
         try
         {
             var result = await session.Client.PublishAsync(message, timeout.Token);
-            return result.IsSuccess ? MqttPublishResult.Accepted : MqttPublishResult.Refused;
+            return result.IsSuccess ? MqttPublishResult.Sent : MqttPublishResult.Refused;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception e) when (e is ObjectDisposedException or MQTTnet.Exceptions.MqttClientNotConnectedException)

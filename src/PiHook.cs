@@ -70,6 +70,9 @@ public static class PiHook
     /// </summary>
     internal static readonly string[] DangerousTools = ["bash", "write", "edit"];
 
+    /// <summary>ZenreNo's extension sits in at least one agent folder.</summary>
+    public static bool Installed() => Targets().Any(t => t.Installed);
+
     /// <summary>
     /// True when the file at the path is the file ZenreNo wrote: the marker and the endpoint
     /// together. A file a person wrote by hand carries neither, so install refuses to overwrite it

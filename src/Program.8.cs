@@ -120,7 +120,7 @@ public sealed partial class PushStore : IDisposable
 
     public PushItem? Get(string key) => Snapshot().GetValueOrDefault(key);
 
-    public string? Set(string key, JsonElement data, int? ttlSec)
+    public string? Set(string key, JsonElement data, int? ttlSec = null)
     {
         if (!ValidKey(key))
             return "key must be 1-64 characters: letters, digits, '.', '_' or '-'";

@@ -130,7 +130,7 @@ public partial class Program
                     sp.GetRequiredService<ILoggerFactory>().CreateLogger("ZenreNo.Agent.MacAppNotifier")),
                 new OsaScriptNotifier()));
             builder.Services.AddSingleton<NotificationBridge>();
-            builder.Services.AddHostedService(sp => sp.GetRequiredService<NotificationBridge>());
+            builder.Services.AddHostedService(ConsoleEndpoints.ResolveNotificationBridge);
         }
         if (OperatingSystem.IsLinux())
             builder.Services.AddHostedService<SessionEnvironment>();
@@ -140,43 +140,42 @@ public partial class Program
         builder.Services.AddSingleton<AppConsole>();
         builder.Services.AddSingleton<Dictation>();
         builder.Services.AddSingleton<SpectrumAnalyzer>();
-        AddMonitored<SystemMonitor>(builder.Services);
-        AddMonitored<MediaMonitor>(builder.Services);
-        AddMonitored<QuotaMonitor>(builder.Services);
-        AddMonitored<LlamaSwapMonitor>(builder.Services);
-        AddMonitored<ProcessMonitor>(builder.Services);
-        AddMonitored<SessionMonitor>(builder.Services);
-        AddMonitored<OpenCodeApprovals>(builder.Services);
-        AddMonitored<FeedMonitor>(builder.Services);
+        AddPoller<SystemMonitor>(builder.Services);
+        AddPoller<MediaMonitor>(builder.Services);
+        AddPoller<QuotaMonitor>(builder.Services);
+        AddPoller<LlamaSwapMonitor>(builder.Services);
+        AddPoller<ProcessMonitor>(builder.Services);
+        AddPoller<SessionMonitor>(builder.Services);
+        AddPoller<OpenCodeApprovals>(builder.Services);
+        AddPoller<FeedMonitor>(builder.Services);
         builder.Services.AddSingleton<PhotoFrame>();
         builder.Services.AddSingleton<CameraFeeds>();
-        AddMonitored<GitHubMonitor>(builder.Services);
-        AddMonitored<PingMonitor>(builder.Services);
-        AddMonitored<AdbReverse>(builder.Services);
-        AddMonitored<SessionLockMonitor>(builder.Services);
-        AddMonitored<UpdateService>(builder.Services);
-        AddMonitored<PrivacyMonitor>(builder.Services);
-        AddMonitored<CalendarMonitor>(builder.Services);
-        AddMonitored<DockerMonitor>(builder.Services);
-        AddMonitored<ObsMonitor>(builder.Services);
-        AddMonitored<DiscordMonitor>(builder.Services);
-        AddMonitored<SteamMonitor>(builder.Services);
-        AddMonitored<SlackMonitor>(builder.Services);
-        AddMonitored<MqttConnection>(builder.Services);
+        AddPoller<GitHubMonitor>(builder.Services);
+        AddPoller<PingMonitor>(builder.Services);
+        AddPoller<AdbReverse>(builder.Services);
+        AddPoller<SessionLockMonitor>(builder.Services);
+        AddPoller<UpdateService>(builder.Services);
+        AddPoller<PrivacyMonitor>(builder.Services);
+        AddPoller<CalendarMonitor>(builder.Services);
+        AddPoller<DockerMonitor>(builder.Services);
+        AddPoller<ObsMonitor>(builder.Services);
+        AddPoller<DiscordMonitor>(builder.Services);
+        AddPoller<SteamMonitor>(builder.Services);
+        AddPoller<SlackMonitor>(builder.Services);
+        AddPoller<MqttConnection>(builder.Services);
         builder.Services.AddSingleton<SteamLibrary>();
-        builder.Services.AddSingleton<GameCovers>(sp => new GameCovers(AppPaths.LocalCache));
+        builder.Services.AddSingleton(ConsoleEndpoints.CreateGameCovers);
         builder.Services.AddSingleton<OtherGames>();
-        builder.Services.AddSingleton(sp => new LyricsService(Path.Combine(AppPaths.ConfigDir, "lyrics")));
-        AddMonitored<BatteryMonitor>(builder.Services);
-        AddMonitored<RuleEngine>(builder.Services);
-        AddMonitored<ChargeGuard>(builder.Services);
-        AddMonitored<PhoneMic>(builder.Services);
+        builder.Services.AddSingleton(ConsoleEndpoints.CreateLyricsService);
+        AddPoller<BatteryMonitor>(builder.Services);
+        AddPoller<RuleEngine>(builder.Services);
+        AddPoller<ChargeGuard>(builder.Services);
+        AddPoller<PhoneMic>(builder.Services);
         builder.Services.AddHostedService<Tray>();
         // HostFailure is both a singleton and a hosted service, so the failures it records are
         // read back after Run ends.
-        builder.Services.AddSingleton(sp => new HostFailure(
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<HostFailure>>()));
-        builder.Services.AddHostedService(sp => sp.GetRequiredService<HostFailure>());
+        builder.Services.AddSingleton(ConsoleEndpoints.CreateHostFailure);
+        builder.Services.AddHostedService(ConsoleEndpoints.ResolveHostFailure);
 
         var app = builder.Build();
 
@@ -216,31 +215,31 @@ public partial class Program
         ControlDeck.MapState(app);
         ControlDeck.MapLevels(app);
         app.MapPost("/api/controls/command/{kind}", (string kind, string value, string? name, int? id, bool? active, string? token, ControlDeck deck, CancellationToken connection)
-            => ConsoleEndpoints.Command(deck, kind, value, name, id, active, token, connection));
-        app.MapGet("/api/controls/listen", (HttpRequest req, HttpResponse res, string k, ControlDeck deck, CancellationToken connection) => ConsoleEndpoints.Listen(req, res, k, deck, connection));
-        app.MapPost("/api/controls/capture", (ControlDeck deck) => ControlDeck.Capture(deck.Tuned));
-        app.MapGet("/api/controls/task-output/{id}", (string id, ControlDeck deck) => ConsoleEndpoints.TaskOutput(deck, id));
+            => ConsoleEndpoints.CallAsync(kind, value, name, id, active, token, deck, connection));
+        app.MapGet("/api/controls/listen", (HttpRequest req, HttpResponse res, string k, ControlDeck deck, CancellationToken connection) => ConsoleEndpoints.ListenAsync(req, res, k, deck, connection));
+        app.MapPost("/api/controls/capture", (ControlDeck deck) => ConsoleEndpoints.Profile(deck));
+        app.MapGet("/api/controls/task-output/{id}", (string id, ControlDeck deck) => ConsoleEndpoints.TaskOutput(id, deck));
         app.MapGet("/api/controls/radio-logo", (string url, ControlDeck deck, HttpContext ctx, CancellationToken connection)
-            => ConsoleEndpoints.RadioLogo(deck, ctx, url, connection));
+            => ConsoleEndpoints.RadioLogoAsync(url, deck, ctx, connection));
         // Spotify controls: playback state and /action/{play|pause|next|previous}.
-        app.MapGet("/api/controls/spotify/state", (SpotifyControl spotify, CancellationToken connection) => ConsoleEndpoints.SpotifyState(spotify, connection));
+        app.MapGet("/api/controls/spotify/state", (SpotifyControl spotify, CancellationToken connection) => ConsoleEndpoints.SpotifySnapshotAsync(spotify, connection));
         app.MapPost("/api/controls/spotify/action/{action}", (string action, string? uri, SpotifyControl spotify, ControlDeck deck, CancellationToken connection)
-            => ConsoleEndpoints.SpotifyAction(spotify, deck, action, uri, connection));
-        app.MapGet("/api/controls/plex/state", (PlexControl plex, CancellationToken connection) => ConsoleEndpoints.PlexState(plex, connection));
+            => ConsoleEndpoints.SpotifyActAsync(action, uri, spotify, deck, connection));
+        app.MapGet("/api/controls/plex/state", (PlexControl plex, CancellationToken connection) => ConsoleEndpoints.PlexSnapshotAsync(plex, connection));
         app.MapPost("/api/controls/plex/action/{action}", (string action, string? medium, PlexControl plex, ControlDeck deck, CancellationToken connection)
-            => ConsoleEndpoints.PlexAction(plex, deck, action, medium, connection));
-        app.MapGet("/api/controls/plex/check", (PlexControl plex, CancellationToken connection) => ConsoleEndpoints.PlexCheck(plex, connection));
-        app.MapGet("/api/controls/plex/playlists", (PlexControl plex, CancellationToken connection) => ConsoleEndpoints.PlexPlaylists(plex, connection));
-        app.MapGet("/api/controls/spotify/connect", (SpotifyControl spotify) => ConsoleEndpoints.SpotifyConnect(spotify));
-        app.MapPost("/api/controls/spotify/disconnect", (SpotifyControl spotify, CancellationToken connection) => ConsoleEndpoints.SpotifyDisconnect(spotify, connection));
+            => ConsoleEndpoints.PlexActAsync(action, medium, plex, deck, connection));
+        app.MapGet("/api/controls/plex/check", (PlexControl plex, CancellationToken connection) => ConsoleEndpoints.PlexCheckAsync(plex, connection));
+        app.MapGet("/api/controls/plex/playlists", (PlexControl plex, CancellationToken connection) => ConsoleEndpoints.PlexPlaylistsAsync(plex, connection));
+        app.MapGet("/api/controls/spotify/connect", (SpotifyControl spotify) => ConsoleEndpoints.SpotifyOauthStart(spotify));
+        app.MapPost("/api/controls/spotify/disconnect", (SpotifyControl spotify, CancellationToken connection) => ConsoleEndpoints.SpotifyDisconnectAsync(spotify, connection));
         app.MapGet("/api/controls/spotify/callback", (string? code, string? state, SpotifyControl spotify, CancellationToken connection)
-            => ConsoleEndpoints.SpotifyCallback(spotify, code, state, connection));
-        app.MapGet("/api/controls/obs", (ObsMonitor obs, CancellationToken connection) => ConsoleEndpoints.ObsState(obs, connection));
+            => ConsoleEndpoints.SpotifyCallbackAsync(state, code, spotify, connection));
+        app.MapGet("/api/controls/obs", (ObsMonitor obs, CancellationToken connection) => ConsoleEndpoints.ObsSnapshotAsync(obs, connection));
         app.MapPost("/api/controls/obs/{action}", (string action, string? scene, int? index, bool? virtualCam, ObsMonitor obs, CancellationToken connection)
-            => ConsoleEndpoints.ObsAction(obs, action, scene, index, virtualCam, connection));
-        app.MapGet("/api/controls/radio-directory/countries", (CancellationToken connection) => ConsoleEndpoints.RadioCountries(connection));
-        app.MapGet("/api/controls/radio-directory/stations", (string? query, int? limit, CancellationToken connection) => ConsoleEndpoints.RadioDirectory(query, limit, connection));
-        app.MapPost("/api/controls/radio-directory/check", (HttpRequest req, CancellationToken connection) => ConsoleEndpoints.RadioCheck(req, connection));
+            => ConsoleEndpoints.ObsActAsync(action, scene, index, virtualCam, obs, connection));
+        app.MapGet("/api/controls/radio-directory/countries", (CancellationToken connection) => ConsoleEndpoints.RadioCountriesAsync(connection));
+        app.MapGet("/api/controls/radio-directory/stations", (string? query, int? limit, CancellationToken connection) => ConsoleEndpoints.RadioStationsAsync(query, limit, connection));
+        app.MapPost("/api/controls/radio-directory/check", (HttpRequest req, CancellationToken connection) => ConsoleEndpoints.RadioCheckAsync(req, connection));
 
         // The local port also serves the API under /agent/api.
         app.Use((ctx, next) =>
@@ -325,7 +324,7 @@ public partial class Program
                 macs = WakeOnLan.LocalMacs()
             });
         });
-        app.MapGet("/api/wake/macs", () => ConsoleEndpoints.WakeMacs());
+        app.MapGet("/api/wake/macs", () => ConsoleEndpoints.LocalMacs());
         app.MapPost("/api/pair/start", (ConfigStore cfg, PairingCodes codes) =>
         {
             // lanCert is null when Wi-Fi was not opened at startup. "configured" tells the panel
@@ -355,8 +354,8 @@ public partial class Program
                 appQr = PairingCodes.Svg(appUrl)
             });
         });
-        app.MapPost("/api/pair/cancel", (long attempt, PairingCodes codes) => ConsoleEndpoints.CancelPairing(codes, attempt));
-        app.MapGet("/api/pair/status", (PairingCodes codes) => ConsoleEndpoints.PairingStatus(codes));
+        app.MapPost("/api/pair/cancel", (long attempt, PairingCodes codes) => ConsoleEndpoints.CancelPairing(attempt, codes));
+        app.MapGet("/api/pair/status", (PairingCodes codes) => ConsoleEndpoints.PairingClaims(codes));
         // Claims are checked against the certificate and port opened at startup, not the current
         // config.
         app.MapPost("/api/pair/claim", (HttpRequest req, ConfigStore cfg, PairingCodes codes)
@@ -382,12 +381,12 @@ public partial class Program
                 fingerprint = lanCert == null ? null : Lan.Fingerprint(lanCert)
             });
         });
-        app.MapGet("/api/update", (UpdateService updates, ConfigStore cfg, HttpRequest req) => ConsoleEndpoints.UpdateStatus(updates, cfg, req));
-        app.MapPost("/api/phone/install", (UpdateService updates) => ConsoleEndpoints.InstallPhoneApp(updates));
-        app.MapPost("/api/update/check", (UpdateService updates) => ConsoleEndpoints.CheckForUpdate(updates));
+        app.MapGet("/api/update", (UpdateService updates, ConfigStore cfg, HttpRequest req) => ConsoleEndpoints.GetUpdateStatus(updates, cfg, req));
+        app.MapPost("/api/phone/install", (UpdateService updates) => ConsoleEndpoints.InstallAppAsync(updates));
+        app.MapPost("/api/update/check", (UpdateService updates) => ConsoleEndpoints.CheckUpdateAsync(updates));
         app.MapPost("/api/update/apply", (UpdateService updates) => ConsoleEndpoints.ApplyUpdate(updates));
         app.MapPost("/api/restart", (IHostApplicationLifetime life) => ConsoleEndpoints.Restart(life));
-        app.MapGet("/", () => ConsoleEndpoints.Panel());
+        app.MapGet("/", () => ConsoleEndpoints.SettingsPage());
         app.MapGet("/panel/{*file}", (string file, HttpRequest req) => ConsoleEndpoints.PanelFile(file, req));
         app.MapGet("/favicon.ico", () => ConsoleEndpoints.Favicon());
         // Settings as stored; secrets are redacted, the Steam key only for the panel's own page.
@@ -496,13 +495,13 @@ public partial class Program
             log.LogInformation("settings saved");
             return Results.Ok(new { version = revision.ToString(System.Globalization.CultureInfo.InvariantCulture) });
         });
-        app.MapPost("/api/widget/{pageId}/{widgetId}/note", (string pageId, string widgetId, string note, string? title, ConfigStore cfg)
-            => ConsoleEndpoints.UpdateWidgetNote(cfg, pageId, widgetId, note, title));
-        app.MapPost("/api/widget/{pageId}/{widgetId}/discord-favorite", (string pageId, string widgetId, string user, string? name, bool? remove, string? guild, ConfigStore cfg, DiscordMonitor discord)
-            => ConsoleEndpoints.DiscordFavorite(cfg, discord, pageId, widgetId, user, name, remove, guild));
+        app.MapPost("/api/widget/{pageId}/{widgetId}/note", (string pageId, string widgetId, string text, string? version, ConfigStore cfg)
+            => ConsoleEndpoints.EditNote(pageId, widgetId, text, version, cfg));
+        app.MapPost("/api/widget/{pageId}/{widgetId}/discord-favorite", (string pageId, string widgetId, string kind, string id, bool? on, string? version, ConfigStore cfg, DiscordMonitor discord)
+            => ConsoleEndpoints.ToggleDiscordFavorite(pageId, widgetId, kind, id, on, version, cfg, discord));
         app.MapPost("/api/shortcuts/test", (HttpRequest req, ConfigStore cfg, PushStore push,
                 AudioControl audio, ILogger<Program> log)
-            => ConsoleEndpoints.PhoneTestShortcut(req, cfg, push, audio, log));
+            => ConsoleEndpoints.RunShortcutAsync(req, cfg, push, audio, log));
         // Diagnostics: paths, versions and the phone connection, never secrets.
         app.MapGet("/api/info", (AdbReverse adb, ConfigStore cfg, SystemMonitor monitor) => Results.Json(new
         {
@@ -520,84 +519,84 @@ public partial class Program
             webviewProblem = WebViewDoctor.DiagnoseRecent(PhoneRegistry.All(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
             bridgeRefused = app.Services.GetService<ClipboardBridge>()?.Refused ?? false
         }));
-        app.MapGet("/api/stocks", (StockService stocks, ConfigStore cfg) => ConsoleEndpoints.Stocks(stocks, cfg));
-        app.MapGet("/api/stocks/minutes", (StockService stocks, ConfigStore cfg, string symbol) => ConsoleEndpoints.StockMinutes(stocks, cfg, symbol));
-        app.MapGet("/api/guba", (ConfigStore cfg, string symbol, int? page) => ConsoleEndpoints.Guba(cfg, symbol, page));
-        app.MapGet("/api/phone-mic", (PhoneMic mic) => ConsoleEndpoints.PhoneMicState(mic));
-        app.MapPost("/api/phone-mic/mute", (bool? muted, PhoneMic mic) => ConsoleEndpoints.PhoneMicMute(mic, muted));
-        app.MapPost("/api/phone-mic/setup", (ConfigStore cfg, CancellationToken ct) => ConsoleEndpoints.PhoneMicSetup(cfg, ct));
-        app.MapPost("/api/phone/open", (AdbReverse adb) => ConsoleEndpoints.OpenPhoneApp(adb));
-        app.MapGet("/api/catalog", () => ConsoleEndpoints.Catalog());
-        app.MapGet("/api/push", (PushStore push) => ConsoleEndpoints.PushList(push));
-        app.MapGet("/api/push/{key}", (string key, PushStore push) => ConsoleEndpoints.PushGet(push, key));
-        app.MapMethods("/api/push/{key}", new[] { "POST", "PUT" }, (string key, int? ttl, HttpRequest req, PushStore push) => ConsoleEndpoints.PushSet(push, key, ttl, req));
-        app.MapDelete("/api/push/{key}", (string key, PushStore push) => ConsoleEndpoints.PushDelete(push, key));
-        app.MapDelete("/api/push", (PushStore push) => ConsoleEndpoints.PushClear(push));
-        app.MapPost("/api/notify", (HttpRequest req, PushStore push) => ConsoleEndpoints.Notify(req, push));
-        app.MapPost("/api/goto/{page}", (string page, int? screen, PushStore push) => ConsoleEndpoints.Goto(push, page, screen));
-        app.MapPost("/api/goto/next", (PushStore push) => ConsoleEndpoints.GotoNext(push));
-        app.MapPost("/api/goto/prev", (PushStore push) => ConsoleEndpoints.GotoPrevious(push));
-        app.MapPost("/api/refresh", (bool? once, PushStore push) => ConsoleEndpoints.Refresh(push, once));
-        app.MapGet("/api/calendar", (CalendarMonitor calendar) => ConsoleEndpoints.Calendar(calendar));
-        app.MapGet("/api/feeds", (FeedMonitor feeds) => ConsoleEndpoints.Feeds(feeds));
-        app.MapGet("/api/photos", (PhotoFrame photos) => ConsoleEndpoints.Photos(photos));
-        app.MapGet("/api/photos/{id}", (string id, PhotoFrame photos, HttpResponse res, CancellationToken ct) => ConsoleEndpoints.Photo(photos, id, res, ct));
-        app.MapGet("/api/camera", (string id, string? mode, HttpRequest req, HttpResponse res, CameraFeeds cameras) => ConsoleEndpoints.Camera(cameras, id, mode, req, res));
-        app.MapPost("/api/feeds/open", (string path, FeedMonitor feeds) => ConsoleEndpoints.OpenFeedItem(feeds, path));
-        app.MapGet("/api/docker", (DockerMonitor docker, CancellationToken ct) => ConsoleEndpoints.Docker(docker, ct));
-        app.MapPost("/api/docker/{id}/{action}", (string id, string action, DockerMonitor docker) => ConsoleEndpoints.DockerAction(docker, id, action));
-        app.MapGet("/api/ha/states", (string? prefix, HomeAssistant ha) => ConsoleEndpoints.HomeAssistantStates(ha, prefix));
-        app.MapPost("/api/ha/toggle/{id}", (string id, HomeAssistant ha) => ConsoleEndpoints.HomeAssistantToggle(ha, id));
-        app.MapGet("/api/network/adapters", (ConfigStore cfg) => ConsoleEndpoints.NetworkAdapters(cfg));
-        app.MapGet("/api/ha/entities", (HomeAssistant ha) => ConsoleEndpoints.HomeAssistantEntities(ha));
-        app.MapGet("/api/ha/dashboards", (HomeAssistant ha) => ConsoleEndpoints.HomeAssistantDashboards(ha));
-        app.MapPost("/api/ha/test", (HomeAssistantConfig settings) => ConsoleEndpoints.HomeAssistantTest(settings));
-        app.MapGet("/api/mqtt/status", (MqttConnection mqtt) => ConsoleEndpoints.MqttStatus(mqtt));
-        app.MapPost("/api/mqtt/action/{id}", (string id, string? payload, string? topic, HttpRequest req, ConfigStore cfg, PushStore push, MqttConnection mqtt, CancellationToken ct)
-            => ConsoleEndpoints.MqttAction(mqtt, cfg, push, req, id, payload, topic, ct));
-        app.MapPost("/api/mqtt/test", (MqttConfig settings, ConfigStore cfg, CancellationToken ct) => ConsoleEndpoints.MqttTest(settings, cfg, ct));
-        app.MapPost("/api/immich/albums", (ImmichAlbumsRequest request, PhotoFrame photos, CancellationToken ct) => ConsoleEndpoints.ImmichAlbums(photos, request, ct));
-        app.MapPost("/api/dictate", (string? language, string? prompt, HttpRequest req, Dictation dictation, CancellationToken ct) => ConsoleEndpoints.Dictate(dictation, req, language, prompt, ct));
-        app.MapGet("/api/console", (string? profile, HttpRequest req, AppConsole console) => ConsoleEndpoints.ConsoleState(console, profile, req));
-        app.MapPost("/api/console/{profile}/{slot}", (string profile, string slot, string? text, int? key, HttpRequest req, AppConsole console, CancellationToken ct)
-            => ConsoleEndpoints.ConsoleSlot(console, profile, slot, text, key, req, ct));
-        app.MapGet("/api/obs", (ObsMonitor obs, ConfigStore cfg) => ConsoleEndpoints.Obs(obs, cfg));
-        app.MapPost("/api/obs/{action}", (string action, string? scene, ObsMonitor obs) => ConsoleEndpoints.ObsCommand(obs, action, scene));
-        app.MapPost("/api/obs-test", (ObsConfig settings) => ConsoleEndpoints.ObsTest(settings));
-        app.MapGet("/api/discord", (DiscordMonitor discord, ConfigStore cfg) => ConsoleEndpoints.Discord(discord, cfg));
-        app.MapGet("/api/discord/share", (bool? preview, DiscordMonitor discord) => ConsoleEndpoints.DiscordShare(discord, preview));
-        app.MapPost("/api/discord/share/{action}", (string action, int? value, DiscordMonitor discord) => ConsoleEndpoints.DiscordShareAction(discord, action, value));
-        app.MapGet("/api/discord/chat", (string? channel, bool? older, DiscordMonitor discord, CancellationToken ct) => ConsoleEndpoints.DiscordChat(discord, channel, older, ct));
-        app.MapPost("/api/discord/chat/choose", (string channel, DiscordMonitor discord) => ConsoleEndpoints.DiscordChooseChat(discord, channel));
-        app.MapPost("/api/discord/chat/open", (DiscordMonitor discord) => ConsoleEndpoints.DiscordOpenChat(discord));
-        app.MapGet("/api/discord/img", (string? url, string? id, string? kind, DiscordMonitor discord, CancellationToken ct) => ConsoleEndpoints.DiscordImage(discord, url, id, kind, ct));
-        app.MapPost("/api/discord/{action}", (string action, string? id, DiscordMonitor discord) => ConsoleEndpoints.DiscordAction(discord, action, id));
-        app.MapGet("/api/steam", (SteamMonitor steam, ConfigStore cfg) => ConsoleEndpoints.Steam(steam, cfg));
-        app.MapGet("/api/steam/avatar", (string url, SteamMonitor steam, CancellationToken ct) => ConsoleEndpoints.SteamAvatar(steam, url, ct));
-        app.MapGet("/api/slack", (SlackMonitor slack, ConfigStore cfg, HttpResponse res) => ConsoleEndpoints.Slack(slack, cfg, res));
-        app.MapGet("/api/slack/scopes", (SlackMonitor slack, HttpResponse res) => ConsoleEndpoints.SlackScopes(slack, res));
-        app.MapGet("/api/steam/library", (SteamLibrary library, OtherGames others) => ConsoleEndpoints.SteamLibrary(library, others));
-        app.MapGet("/api/steam/games", (SteamLibrary library, OtherGames others) => ConsoleEndpoints.SteamGames(library, others));
-        app.MapGet("/api/steam/cover", (string id, SteamLibrary library, OtherGames others, HttpResponse res) => ConsoleEndpoints.SteamCover(library, others, id, res));
-        app.MapPost("/api/steam/launch", (string id, string? source, HttpRequest req, SteamLibrary library, OtherGames others) => ConsoleEndpoints.SteamLaunch(library, others, id, source, req));
-        app.MapGet("/api/lyrics", (string? track, HttpRequest req, MediaMonitor media, ControlDeck deck, LyricsService lyrics, CancellationToken ct)
-            => ConsoleEndpoints.Lyrics(lyrics, media, deck, track, req, ct));
-        app.MapGet("/api/batteries", (BatteryMonitor batteries) => ConsoleEndpoints.Batteries(batteries));
-        app.MapPost("/api/rules/test", (RuleConfig rule, RuleEngine rules) => ConsoleEndpoints.TestRule(rules, rule));
+        app.MapGet("/api/stocks", (StockService stocks, ConfigStore cfg) => ConsoleEndpoints.StockQuotes(stocks, cfg));
+        app.MapGet("/api/stocks/minutes", (StockService stocks, ConfigStore cfg, string symbol) => ConsoleEndpoints.StockMinutesAsync(stocks, cfg, symbol));
+        app.MapGet("/api/guba", (ConfigStore cfg, string symbol, int? page) => ConsoleEndpoints.ForumPostsAsync(cfg, symbol, page));
+        app.MapGet("/api/phone-mic", (PhoneMic mic) => ConsoleEndpoints.MicStatus(mic));
+        app.MapPost("/api/phone-mic/mute", (bool? muted, PhoneMic mic) => MicMute(muted, mic));
+        app.MapPost("/api/phone-mic/setup", (ConfigStore cfg, CancellationToken ct) => MicSetup(cfg, ct));
+        app.MapPost("/api/phone/open", (AdbReverse adb) => OpenPhonePanel(adb));
+        app.MapGet("/api/catalog", () => LayoutJson());
+        app.MapGet("/api/push", (PushStore push) => PushList(push));
+        app.MapGet("/api/push/{key}", (string key, PushStore push) => PushGet(key, push));
+        app.MapMethods("/api/push/{key}", new[] { "POST", "PUT" }, (string key, int? ttl, HttpRequest req, PushStore push) => PushSet(key, ttl, req, push));
+        app.MapDelete("/api/push/{key}", (string key, PushStore push) => PushRemove(key, push));
+        app.MapDelete("/api/push", (PushStore push) => PushClear(push));
+        app.MapPost("/api/notify", (HttpRequest req, PushStore push) => Notify(req, push));
+        app.MapPost("/api/goto/{page}", (string page, int? screen, PushStore push) => GotoPage(page, screen, push));
+        app.MapPost("/api/goto/next", (PushStore push) => GotoNext(push));
+        app.MapPost("/api/goto/prev", (PushStore push) => GotoPrev(push));
+        app.MapPost("/api/refresh", (bool? once, PushStore push) => Refresh(once, push));
+        app.MapGet("/api/calendar", (CalendarMonitor calendar) => CalendarGet(calendar));
+        app.MapGet("/api/feeds", (FeedMonitor feeds) => FeedsGet(feeds));
+        app.MapGet("/api/photos", (PhotoFrame photos) => PhotosList(photos));
+        app.MapGet("/api/photos/{id}", (string id, PhotoFrame photos, HttpResponse res, CancellationToken ct) => PhotoGet(id, photos, res, ct));
+        app.MapGet("/api/camera", (string id, string? mode, HttpRequest req, HttpResponse res, CameraFeeds cameras) => CameraFrame(id, mode, req, res, cameras));
+        app.MapPost("/api/feeds/open", (string path, FeedMonitor feeds) => FeedOpen(path, feeds));
+        app.MapGet("/api/docker", (DockerMonitor docker, CancellationToken ct) => DockerGet(docker, ct));
+        app.MapPost("/api/docker/{id}/{action}", (string id, string action, DockerMonitor docker) => DockerAct(id, action, docker));
+        app.MapGet("/api/ha/states", (string? prefix, HomeAssistant ha) => HaStates(prefix, ha));
+        app.MapPost("/api/ha/toggle/{id}", (string id, HomeAssistant ha) => HaToggle(id, ha));
+        app.MapGet("/api/network/adapters", (ConfigStore cfg) => NetAdapters(cfg));
+        app.MapGet("/api/ha/entities", (HomeAssistant ha) => HaEntities(ha));
+        app.MapGet("/api/ha/dashboards", (HomeAssistant ha) => HaDashboards(ha));
+        app.MapPost("/api/ha/test", (HomeAssistantConfig settings) => HaTest(settings));
+        app.MapGet("/api/mqtt/status", (MqttConnection mqtt) => MqttStatusGet(mqtt));
+        app.MapPost("/api/mqtt/action/{id}", (string id, string? widget, string? value, HttpRequest req, ConfigStore cfg, PushStore push, MqttConnection mqtt, CancellationToken ct)
+            => MqttAct(id, widget, value, req, cfg, push, mqtt, ct));
+        app.MapPost("/api/mqtt/test", (MqttConfig settings, ConfigStore cfg, CancellationToken ct) => MqttTest(settings, cfg, ct));
+        app.MapPost("/api/immich/albums", (ImmichAlbumsRequest request, PhotoFrame photos, CancellationToken ct) => ImmichAlbums(request, photos, ct));
+        app.MapPost("/api/dictate", (string? widget, string? text, HttpRequest req, Dictation dictation, CancellationToken ct) => Dictate(widget, text, req, dictation, ct));
+        app.MapGet("/api/console", (string? widget, HttpRequest req, AppConsole console) => ConsoleState(widget, req, console));
+        app.MapPost("/api/console/{profile}/{slot}", (string profile, string slot, string? widget, int? times, HttpRequest req, AppConsole console, CancellationToken ct)
+            => ConsoleAct(profile, slot, widget, times, req, console, ct));
+        app.MapGet("/api/obs", (ObsMonitor obs, ConfigStore cfg) => ObsGet(obs, cfg));
+        app.MapPost("/api/obs/{action}", (string action, string? scene, ObsMonitor obs) => ObsAct(action, scene, obs));
+        app.MapPost("/api/obs-test", (ObsConfig settings) => ObsTest(settings));
+        app.MapGet("/api/discord", (DiscordMonitor discord, ConfigStore cfg) => DiscordGet(discord, cfg));
+        app.MapGet("/api/discord/share", (bool? apps, DiscordMonitor discord) => DiscordShare(apps, discord));
+        app.MapPost("/api/discord/share/{action}", (string action, int? pid, DiscordMonitor discord) => DiscordShareAct(action, pid, discord));
+        app.MapGet("/api/discord/chat", (string? guild, bool? picker, DiscordMonitor discord, CancellationToken ct) => DiscordChat(guild, picker, discord, ct));
+        app.MapPost("/api/discord/chat/choose", (string channel, DiscordMonitor discord) => DiscordChatChoose(channel, discord));
+        app.MapPost("/api/discord/chat/open", (DiscordMonitor discord) => DiscordChatOpen(discord));
+        app.MapGet("/api/discord/img", (string? kind, string? id, string? hash, DiscordMonitor discord, CancellationToken ct) => DiscordImage(kind, id, hash, discord, ct));
+        app.MapPost("/api/discord/{action}", (string action, string? channel, DiscordMonitor discord) => DiscordAct(action, channel, discord));
+        app.MapGet("/api/steam", (SteamMonitor steam, ConfigStore cfg) => SteamNowPlaying(steam, cfg));
+        app.MapGet("/api/steam/avatar", (string id, SteamMonitor steam, CancellationToken ct) => SteamAvatar(id, steam, ct));
+        app.MapGet("/api/slack", (SlackMonitor slack, ConfigStore cfg, HttpResponse res) => SlackStatus(slack, cfg, res));
+        app.MapGet("/api/slack/scopes", (SlackMonitor slack, HttpResponse res) => SlackScopes(slack, res));
+        app.MapGet("/api/steam/library", (SteamLibrary library, OtherGames others) => SteamLibraryView(library, others));
+        app.MapGet("/api/steam/games", (SteamLibrary library, OtherGames others) => SteamLaunchPickables(library, others));
+        app.MapGet("/api/steam/cover", (string id, SteamLibrary library, OtherGames others, HttpResponse res) => SteamCover(id, library, others, res));
+        app.MapPost("/api/steam/launch", (string id, string? widget, HttpRequest req, SteamLibrary library, OtherGames others) => SteamLaunch(id, widget, req, library, others));
+        app.MapGet("/api/lyrics", (string? widget, HttpRequest req, MediaMonitor media, ControlDeck deck, LyricsService lyrics, CancellationToken ct)
+            => LyricsFor(widget, req, media, deck, lyrics, ct));
+        app.MapGet("/api/batteries", (BatteryMonitor batteries) => BatteriesGet(batteries));
+        app.MapPost("/api/rules/test", (RuleConfig rule, RuleEngine rules) => TestRule(rule, rules));
         // The agent↔app bridge endpoints (BridgeApi).
         BridgeApi.Map(app, gate);
-        app.MapPost("/api/phone/battery", (HttpRequest req, int percent, bool charging, double? timeToFull, string? device, string? name, int? temperature, int? voltage)
-            => ConsoleEndpoints.PhoneBattery(req, percent, charging, timeToFull, device, name, temperature, voltage));
-        app.MapGet("/api/charge", (ChargeGuard guard) => ConsoleEndpoints.Charge(guard));
-        app.MapPost("/api/charge/test", (string? state, ChargeGuard guard, ConfigStore cfg) => ConsoleEndpoints.TestCharge(guard, cfg, state));
+        app.MapPost("/api/phone/battery", (HttpRequest req, int level, bool plugged, double? temp, string? source, string? usb, int? viewWidth, int? viewHeight)
+            => PhoneBattery(req, level, plugged, temp, source, usb, viewWidth, viewHeight));
+        app.MapGet("/api/charge", (ChargeGuard guard) => ChargeStatus(guard));
+        app.MapPost("/api/charge/test", (string? state, ChargeGuard guard, ConfigStore cfg) => TestCharge(state ?? "", guard, cfg));
         // POST /api/rules/pause?minutes=60: silence battery alerts for the period, 0 resumes.
-        app.MapPost("/api/rules/pause", (int? minutes, RuleEngine rules) => ConsoleEndpoints.PauseRules(rules, minutes));
-        app.MapGet("/api/state", (long? since, HttpContext c) => ConsoleEndpoints.State(since, c));
+        app.MapPost("/api/rules/pause", (int? minutes, RuleEngine rules) => PauseRules(minutes, rules));
+        app.MapGet("/api/state", (long? since, HttpContext c) => State(since, c));
         // One state snapshot per push sequence and config version, shared by every stream client.
-        var stateFrames = new StateFrameCache(() => BuildState(app.Services, null, true), new JsonSerializerOptions(JsonSerializerDefaults.Web), 100);
+        var stateFrames = new StateFrameCache(() => Status(app.Services, null, true), new JsonSerializerOptions(JsonSerializerDefaults.Web), 100);
         // Frames are built only when a stream asks for a sequence and version pair that is not
         // cached.
-        var iosStateFrames = new StateFrameCache(() => BuildState(app.Services, null, false), new JsonSerializerOptions(JsonSerializerDefaults.Web), 100);
+        var iosStateFrames = new StateFrameCache(() => Status(app.Services, null, false), new JsonSerializerOptions(JsonSerializerDefaults.Web), 100);
         // Each client's live stream: push events, the state snapshot, the work feed and spectrum
         // frames over Server-Sent Events.
         app.MapGet("/api/stream", async (HttpContext ctx, PushStore push, SessionMonitor sessions, GitHubMonitor gh, SpectrumAnalyzer spectrum, IHostApplicationLifetime life, ILogger<Program> log) =>
@@ -723,11 +722,11 @@ public partial class Program
         });
         // Claude Code hook endpoints: permission request, stop and continued.
         app.MapPost("/api/hooks/claude/permission",
-            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => ConsoleEndpoints.ClaudePermission(req, cfg, approvals, sessions));
+            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => ClaudePermission(req, cfg, approvals, sessions));
         app.MapPost("/api/hooks/claude/stop",
-            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => ConsoleEndpoints.ClaudeStop(req, cfg, approvals, sessions));
+            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => ClaudeStop(req, cfg, approvals, sessions));
         app.MapPost("/api/hooks/claude/continued",
-            (HttpRequest req, ApprovalStore approvals) => ConsoleEndpoints.ClaudeContinued(req, approvals));
+            (HttpRequest req, ApprovalStore approvals) => ClaudeContinued(req, approvals));
         app.MapGet("/api/claude/hook", (ConfigStore cfg) => Results.Json(ClaudeHook.Check(cfg.Get().Claude)));
         app.MapPost("/api/claude/hook", (ConfigStore cfg) =>
         {
@@ -743,7 +742,7 @@ public partial class Program
         app.MapGet("/api/work/conversation", (string? id, ConfigStore cfg, SessionMonitor sessions) => SessionTranscript.Lookup(id, sessions, cfg));
         // Codex CLI hooks: the same held-approval loop for Codex's PermissionRequest contract.
         app.MapPost("/api/hooks/codex/permission",
-            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => ConsoleEndpoints.CodexPermission(req, cfg, approvals, sessions));
+            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => CodexPermission(req, cfg, approvals, sessions));
         app.MapGet("/api/codex/hook", () => Results.Json(CodexHook.Check()));
         app.MapPost("/api/codex/hook", (ConfigStore cfg) =>
         {
@@ -756,7 +755,7 @@ public partial class Program
             return err is null ? Results.Ok() : Results.BadRequest(new { error = err });
         });
         app.MapPost("/api/hooks/cursor/permission",
-            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => ConsoleEndpoints.CursorPermission(req, cfg, approvals, sessions));
+            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => CursorPermission(req, cfg, approvals, sessions));
         app.MapGet("/api/cursor/hook", (ConfigStore cfg) => Results.Json(new { installed = CursorHook.InstalledAll(), watchWsl = cfg.Get().Cursor.WatchWsl }));
         app.MapPost("/api/cursor/hook", (ConfigStore cfg) =>
         {
@@ -769,7 +768,7 @@ public partial class Program
             return err is null ? Results.Ok() : Results.BadRequest(new { error = err });
         });
         app.MapPost("/api/hooks/workbuddy/permission",
-            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => ConsoleEndpoints.WorkBuddyPermission(req, cfg, approvals, sessions));
+            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => WorkBuddyPermission(req, cfg, approvals, sessions));
         app.MapGet("/api/workbuddy/hook", () => Results.Json(new { installed = WorkBuddyHook.Installed() }));
         app.MapPost("/api/workbuddy/hook", (ConfigStore cfg) =>
         {
@@ -782,7 +781,7 @@ public partial class Program
             return err is null ? Results.Ok() : Results.BadRequest(new { error = err });
         });
         app.MapPost("/api/hooks/pi/permission",
-            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => ConsoleEndpoints.PiPermission(req, cfg, approvals, sessions));
+            (HttpRequest req, ConfigStore cfg, ApprovalStore approvals, SessionMonitor sessions) => PiPermission(req, cfg, approvals, sessions));
         app.MapGet("/api/pi/hook", () => Results.Json(new { installed = PiHook.Installed() }));
         app.MapPost("/api/pi/hook", (ConfigStore cfg) =>
         {
@@ -806,7 +805,7 @@ public partial class Program
             var frame = spectrum.Frame();
             return frame == null ? Results.NoContent() : Results.Json(new { bars = frame });
         });
-        app.MapGet("/api/widget/{page}/{widget}", (string page, string widget, bool? renameOnly, CommandRunner runner) => ConsoleEndpoints.WidgetSettings(runner, page, widget, renameOnly));
+        app.MapGet("/api/widget/{page}/{widget}", (string page, string widget, bool? force, CommandRunner runner) => CommandOutput(page, widget, force, runner));
         app.MapGet("/api/config", (ConfigStore cfg, HttpRequest req, ShortcutIconUploads icons, WallpaperStore wallpaper) =>
         {
             // onDevice needs both the USB port and credentials matching the configured device
@@ -836,50 +835,50 @@ public partial class Program
             // The ETag follows the wallpaper revision and no-cache makes clients revalidate. A
             // replaced wallpaper is fetched again, and an unchanged one costs only a 304.
             res.Headers.ETag = $"\"{rev}\"";
-            return Results.File(wallpaper.FilePath!, "image/jpeg", enableRangeProcessing: true);
+            return Results.File(wallpaper.FilePath!, "image/jpeg", entityTag: new Microsoft.Net.Http.Headers.EntityTagHeaderValue($"\"{rev}\""), enableRangeProcessing: true);
         });
         app.MapPost("/api/settings/wallpaper", async (HttpRequest req, ConfigStore cfg, WallpaperStore wallpaper) =>
         {
             // Without a readable header the current revision is used, so the wallpaper change is
             // checked against the config as it is now.
             long expected = req.Headers["X-Config-Version"] is { } header && long.TryParse(header, out var n)
-                ? n : cfg.Get().Revision;
+                ? n : cfg.Version;
             var (code, error, revision) = await wallpaper.SetFromRequestAsync(req, cfg, expected);
             return code == System.Net.HttpStatusCode.OK
                 ? Results.Ok(new { revision = revision.ToString(System.Globalization.CultureInfo.InvariantCulture) })
                 : Results.Json(new { error }, statusCode: (int)code);
         });
         app.MapDelete("/api/settings/wallpaper", (HttpRequest req, ConfigStore cfg, WallpaperStore wallpaper)
-            => SecureDelete(req, cfg, () => wallpaper.Clear()));
+            => WallpaperDelete(req, cfg, wallpaper));
         app.MapGet("/api/phones", (ConfigStore cfg) =>
-            Results.Json(new { revision = cfg.Get().Revision.ToString(System.Globalization.CultureInfo.InvariantCulture), cfg.Get().Phones }));
+            Results.Json(new { revision = cfg.Version.ToString(System.Globalization.CultureInfo.InvariantCulture), cfg.Get().Phones }));
         app.MapGet("/api/art", (MediaMonitor monitor) =>
             (monitor.Art() is not { } art)
                 ? Results.NotFound()
                 : Results.Bytes(art.Bytes, art.Mime, enableRangeProcessing: true));
         app.MapGet("/api/media", (MediaMonitor monitor, ControlDeck deck) =>
-            Results.Json(monitor.State(isTuned: (platform, id) => deck.IsTuned(PushStore.TaskOf(platform, id)))));
-        app.MapPost("/api/media/{action}", (string action, long? ms, MediaMonitor media, ControlDeck deck, CancellationToken ct) => ConsoleEndpoints.MediaAction(media, deck, action, ms, ct));
-        app.MapPost("/api/volume", (int? level, string? action, AudioControl audio) => ConsoleEndpoints.Volume(audio, level, action));
+            Results.Json(monitor.State()));
+        app.MapPost("/api/media/{action}", (string action, long? ms, MediaMonitor media, ControlDeck deck, CancellationToken ct) => MediaCommand(action, ms, media, deck, ct));
+        app.MapPost("/api/volume", (int? level, string? op, AudioControl audio) => AudioCommand(level, op, audio));
         app.MapGet("/api/quotas", (QuotaMonitor monitor) => Results.Json(new { quotas = monitor.Sample() }));
-        app.MapGet("/api/llamaswap", (LlamaSwapMonitor monitor) => ConsoleEndpoints.LlamaSwap(monitor));
+        app.MapGet("/api/llamaswap", (LlamaSwapMonitor monitor) => LlamaSwapNow(monitor));
         app.MapGet("/api/work", (SessionMonitor sessions, GitHubMonitor github, ConfigStore cfg)
             => Results.Json(WorkFeed.Build(sessions, github, cfg.Get().WorkBuddy, WorkBuddyHook.InstalledCached())));
-        app.MapGet("/api/proxy", (string url, CancellationToken ct) => ConsoleEndpoints.Proxy(url, ct));
-        app.MapGet("/api/procs", (ProcessMonitor monitor, int? top) => ConsoleEndpoints.Processes(monitor, top));
-        app.MapGet("/api/procs/icon", (string name, ProcessMonitor monitor) => ConsoleEndpoints.ProcessIcon(monitor, name));
-        app.MapGet("/api/procs/detail", (string pid, ProcessMonitor monitor) => ConsoleEndpoints.ProcessDetail(monitor, pid));
-        app.MapGet("/api/apps", (AppCatalog catalog) => ConsoleEndpoints.Apps(catalog));
-        app.MapGet("/api/apps/icon", (string id, AppCatalog catalog, HttpResponse res, CancellationToken ct) => ConsoleEndpoints.AppIcon(catalog, id, res, ct));
-        app.MapPost("/api/apps/open", (string id, AppCatalog catalog, CancellationToken ct) => ConsoleEndpoints.OpenApp(catalog, id, ct));
-        app.MapPost("/api/procs/kill", (string? names, int? pid, ProcessMonitor monitor, ConfigStore cfg)
-            => ConsoleEndpoints.KillProcess(monitor, cfg, names, pid));
-        app.MapPost("/api/run/{id}", (string id, bool? repeat, string? prompt, ConfigStore cfg, PushStore push, AudioControl audio, ILogger<Program> log)
-            => ConsoleEndpoints.RunShortcut(id, repeat, prompt, cfg, push, audio, log));
-        app.MapGet("/api/shortcuts/icon", (string id, bool? png, ConfigStore cfg, ShortcutIconUploads icons, HttpResponse res) =>
-            ConsoleEndpoints.ShortcutIcon(id, png, cfg, icons, res));
-        app.MapPost("/api/settings/shortcut-icon", (string id, HttpRequest req, ConfigStore cfg, ShortcutIconUploads icons) => ConsoleEndpoints.UploadShortcutIcon(id, req, cfg, icons, SecureUpload));
-        app.MapDelete("/api/settings/shortcut-icon", (string id, HttpRequest req, ConfigStore cfg, ShortcutIconUploads icons) => ConsoleEndpoints.ClearShortcutIcon(id, req, cfg, icons, SecureDelete));
+        app.MapGet("/api/proxy", (string url, CancellationToken ct) => WidgetFeedProxy.FetchAsync(url, ct));
+        app.MapGet("/api/procs", (ProcessMonitor monitor, int? top) => ProcessList(monitor, top));
+        app.MapGet("/api/procs/icon", (string name, ProcessMonitor monitor) => ProcessIcon(name, monitor));
+        app.MapGet("/api/procs/detail", (string name, ProcessMonitor monitor) => ProcessDetail(name, monitor));
+        app.MapGet("/api/apps", (AppCatalog catalog) => AppList(catalog));
+        app.MapGet("/api/apps/icon", (string id, AppCatalog catalog, HttpResponse res, CancellationToken ct) => AppIcon(id, catalog, res, ct));
+        app.MapPost("/api/apps/open", (string id, AppCatalog catalog, CancellationToken ct) => OpenApp(id, catalog, ct));
+        app.MapPost("/api/procs/kill", (string? name, int? pid, ProcessMonitor monitor, ConfigStore cfg)
+            => KillProcess(name, pid, monitor, cfg));
+        app.MapPost("/api/run/{id}", (string id, bool? hold, string? value, ConfigStore cfg, PushStore push, AudioControl audio, ILogger<Program> log)
+            => RunShortcutForPhone(cfg.Get(), id, log, push, audio, hold ?? false, value));
+        app.MapGet("/api/shortcuts/icon", (string id, bool? upload, ConfigStore cfg, ShortcutIconUploads icons, HttpResponse res) =>
+            ShortcutPicture(id, upload, cfg, icons, res));
+        app.MapPost("/api/settings/shortcut-icon", (string id, HttpRequest req, ConfigStore cfg, ShortcutIconUploads icons) => UploadShortcutIconAsync(id, req.Headers["X-Config-Version"].ToString(), req.Body, req.ContentType ?? "", cfg, icons));
+        app.MapDelete("/api/settings/shortcut-icon", (string id, HttpRequest req, ConfigStore cfg, ShortcutIconUploads icons) => ClearShortcutPicture(id, req, cfg, icons));
         app.Lifetime.ApplicationStarted.Register(() =>
         {
             app.Logger.LogInformation("ZenreNo agent {Version} ready on http://127.0.0.1:{Port}, phone USB port {UsbPort} (config: {Path})",

@@ -99,6 +99,55 @@ public sealed partial class RuleEngine : BackgroundService
    return ordered.Count is 0 or 7?null:string.Join(',',ordered);
   }
 
+ /// <summary>
+ /// One pass over the enabled rules. A rule fires once its condition (inside its schedule) has
+ /// held for SustainSec and its cooldown since the last firing has passed; it is released once the
+ /// condition has been false for ReleaseSec, and a held rule is then undone. Event rules fire
+ /// again for each new subject while they stay active. A pause releases every rule at once.
+ /// </summary>
+ void Evaluate()
+  {
+   var now=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+   var rules=PausedUntil() is null?csd.Get().Rules.Where(r=>r.Enabled&&!string.IsNullOrWhiteSpace(r.Id)).DistinctBy(r=>r.Id).ToList():new List<RuleConfig>();
+   // Rules removed, disabled, edited or paused are released under their old settings.
+   foreach(var (id,st) in _states.ToList())
+    {
+     var cur=rules.FirstOrDefault(r=>r.Id==id);
+     if(cur is not null&&(ReferenceEquals(cur,st.Rule)||JsonSerializer.Serialize(cur)==JsonSerializer.Serialize(st.Rule)))continue;
+     if(st.Active&&st.Rule.WhileActive)Undo(st.Rule);
+     _states.Remove(id);
+    }
+   var local=DateTime.Now;
+   foreach(var r in rules)
+    {
+     if(!_states.TryGetValue(r.Id,out var st))_states[r.Id]=st=new RuleState(r);
+     IReadOnlyList<(string Key,string Title)>? subjects=null;
+     var (matched,detail)=Allowed(r,local)?Check(r,out subjects):(false,"");
+     if(!matched)
+      {
+       st.TrueSince=0;
+       if(st.FalseSince==0)st.FalseSince=now;
+       if(st.Active&&now-st.FalseSince>=ReleaseSec*1000)
+        {st.Active=false;st.Subjects.Clear();if(r.WhileActive)Undo(r);}
+       continue;
+      }
+     st.FalseSince=0;
+     if(st.TrueSince==0)st.TrueSince=now;
+     if(!st.Active)
+      {
+       if(now-st.TrueSince<SustainSec(r)*1000L)continue;
+       if(r.CooldownMin>0&&_fired.TryGetValue(r.Id,out var last)&&now-last<r.CooldownMin*60000L)continue;
+       st.Active=true;_fired[r.Id]=now;
+       if(subjects is not null)foreach(var s in subjects)st.Subjects.Add(s.Key);
+       Do(r,detail);
+      }
+     else if(subjects is not null)
+      // An event that joins while the rule is active fires on its own.
+      foreach(var s in subjects)if(st.Subjects.Add(s.Key))Do(r,s.Title);
+    }
+   _active=_states.Values.Where(s=>s.Active).Select(s=>s.Rule.Id).ToArray();
+  }
+
  /// Fire immediately, ignoring conditions (the assistant's test button).
  public void Test(RuleConfig rule)=>Do(rule,"test");
 

@@ -125,7 +125,7 @@ public sealed partial class SessionMonitor
                     LastInputTokens: details.LastInputTokens,
                     ContextWindow: details.ContextWindow,
                     TurnStartedAt: details.TurnStartedAt,
-                    TranscriptEvent: transcriptEvent,
+                    Outcome: transcriptEvent,
                     LastTool: details.LastTool);
             }
             catch { }

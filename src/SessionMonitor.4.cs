@@ -378,7 +378,7 @@ public sealed partial class SessionMonitor : BackgroundService
     private static readonly ConcurrentDictionary<string, (long Fetched, Dictionary<string, Dictionary<string, long>> Windows)> _piContextWindows = new();
 
     // Skips whitespace and `#` line comments starting at `idx`.
-    internal static void SkipWhitespaceAndComments(string s, ref int idx)
+    internal static void SkipWs(string s, ref int idx)
     {
         while (idx < s.Length)
         {
@@ -394,7 +394,7 @@ public sealed partial class SessionMonitor : BackgroundService
     // Reads the quoted token whose opening quote is at `idx`, leaving `idx` after it. With
     // `decode` the C-style escapes are resolved into UTF-8 text; otherwise the token is only
     // skipped and null is returned.
-    internal static string? ReadQuotedString(string s, ref int idx, bool decode)
+    internal static string? SkipStringLiteral(string s, ref int idx, bool decode)
     {
         // Precondition: `idx` is at the opening quote. Either quote char works, and only the same
         // char closes the token.

@@ -12,7 +12,8 @@ public sealed class SteamMonitor : BackgroundService {
   /// Each snapshot is stored with the ID and key it was fetched for.
   /// </summary>
   private sealed record PublishedSnapshot(SteamSnapshot Value, string? SteamId, string? ApiKey);
-  private static readonly HttpClient Http = CreateApiHttp();
+  /// <summary>Test seam: the Web API client.</summary>
+  internal static HttpClient Http = CreateApiHttp();
   private static readonly HttpClient AvatarHttp = CreateAvatarHttp();
   private static readonly TimeSpan PollEvery = TimeSpan.FromMinutes(1);
   private static readonly TimeSpan FriendsEvery = TimeSpan.FromMinutes(15);

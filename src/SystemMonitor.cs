@@ -757,7 +757,10 @@ public sealed partial class SystemMonitor(ILogger<SystemMonitor> log, ConfigStor
         => OperatingSystem.IsWindows() ? name.TrimEnd('\\')
             : name == "/" ? "/" : Path.GetFileName(name.TrimEnd('/'));
 
-    static string ReadCpuName() => UnixSystem.CpuName();
+    static string ReadCpuName()
+        => !OperatingSystem.IsWindows() ? UnixSystem.CpuName()
+            : Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0",
+                "ProcessorNameString", null) is string { Length: > 0 } name ? name.Trim() : "CPU";
 
     static async Task<string> RunAsync(string file, string args, CancellationToken ct)
     {
@@ -774,9 +777,32 @@ public sealed partial class SystemMonitor(ILogger<SystemMonitor> log, ConfigStor
         return output;
     }
 
-    static (long Idle, long Total) CpuTimes() => UnixSystem.CpuTimes();
+    static (long Idle, long Total) CpuTimes()
+    {
+        if (!OperatingSystem.IsWindows()) return UnixSystem.CpuTimes();
+        // Kernel time already contains the idle time, so kernel plus user is the total.
+        return GetSystemTimes(out var idle, out var kernel, out var user) ? (idle, kernel + user) : (0, 0);
+    }
 
-    static (double Used, double Total) Memory() => UnixSystem.Memory();
+    static (double Used, double Total) Memory()
+    {
+        if (!OperatingSystem.IsWindows()) return UnixSystem.Memory();
+        var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
+        return GlobalMemoryStatusEx(ref status) ? (status.TotalPhys - status.AvailPhys, status.TotalPhys) : (0, 0);
+    }
+
+    [DllImport("kernel32.dll")]
+    static extern bool GetSystemTimes(out long idle, out long kernel, out long user);
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct MemoryStatusEx
+    {
+        public uint Length, MemoryLoad;
+        public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
+    }
+
+    [DllImport("kernel32.dll")]
+    static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
 
     bool NvidiaSmi() => config?.Get().NvidiaSmi ?? true;
 

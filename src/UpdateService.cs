@@ -77,6 +77,8 @@ public sealed partial class UpdateService(ConfigStore cfg, AdbReverse adb, IHost
     private static readonly string Downloads = Path.Combine(AppPaths.LocalDir, "updates");
 
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(5) };
+    /// <summary>The HTTP seam: GitHub's API and downloads go through this handler (tests).</summary>
+    internal HttpMessageHandler Handler { init => _http = new HttpClient(value) { Timeout = TimeSpan.FromMinutes(5) }; }
     private readonly SemaphoreSlim _gate = new(1, 1);
     private Release? _latest;
     private long? _lastCheck;
@@ -874,6 +876,11 @@ public sealed partial class UpdateService(ConfigStore cfg, AdbReverse adb, IHost
             && Version.TryParse(m.Groups[1].Value.Split('-')[0], out var have)
             && have >= want;
     }
+
+    /// <summary>The phones this round updates: every bridged one, or, when the app is already
+    /// current, only the bridged ones still owed a retry.</summary>
+    internal static string[] PhoneTargets(string[] bridged, bool appCurrent, string[] retry) =>
+        appCurrent ? bridged.Intersect(retry).ToArray() : bridged;
 
     /// <summary>The phones still to retry: earlier entries not attempted now, plus those that
     /// failed.</summary>

@@ -7,7 +7,7 @@ using NAudio.Wave;
 namespace ZenreNo.Agent;
 
 // Render into a WASAPI playback endpoint.
-internal sealed class WasapiPcmOutput : IPcmOutput
+internal sealed class WasapiPcmOutput : IPcmOutput, IWaveProvider
 {
     private readonly WasapiOut _out;
     private readonly MMDevice _device;

@@ -218,7 +218,63 @@ public sealed class AppConsole
         return null;
     }
 
-    private static nint ForegroundNow() => 0;
+    private static nint ForegroundNow()
+    {
+        if (OperatingSystem.IsWindows()) return GetForegroundWindow();
+        // X11 window ids; macOS has none to compare, so 0 skips the check.
+        if (OperatingSystem.IsMacOS()) return 0;
+        // Without a window manager there is no active window, only the input focus.
+        var id = Sh.Run("xdotool", "getactivewindow") ?? Sh.Run("xdotool", "getwindowfocus");
+        return long.TryParse(id?.Trim(), out var window) ? (nint)window : 0;
+    }
 
-    internal static FocusedApp? FocusedNow() => null;
+    /// The process that owns the window in front, with whether it runs elevated (Windows only).
+    internal static FocusedApp? FocusedNow()
+    {
+        if (OperatingSystem.IsMacOS())
+        {
+            var name = Sh.Run("osascript", "-e",
+                "tell application \"System Events\" to get name of first process whose frontmost is true")?.Trim();
+            return string.IsNullOrEmpty(name) ? null : new FocusedApp(name, false);
+        }
+        var window = ForegroundNow();
+        if (window == 0) return null;
+        if (OperatingSystem.IsWindows())
+        {
+            GetWindowThreadProcessId(window, out var pid);
+            if (pid == 0) return null;
+            try
+            {
+                using var process = System.Diagnostics.Process.GetProcessById((int)pid);
+                return new FocusedApp(process.ProcessName, Elevated(process), window);
+            }
+            catch (ArgumentException) { return null; } // exited meanwhile
+        }
+        var owner = Sh.Run("xdotool", "getwindowpid", ((long)window).ToString())?.Trim();
+        var comm = owner is { Length: > 0 } ? Sh.ReadFile($"/proc/{owner}/comm")?.Trim() : null;
+        return string.IsNullOrEmpty(comm) ? null : new FocusedApp(comm, false, window);
+    }
+
+    // A process the agent may not even query (a protected or elevated one) counts as elevated.
+    private static bool Elevated(System.Diagnostics.Process process)
+    {
+        nint token = 0;
+        try
+        {
+            if (!OpenProcessToken(process.Handle, TokenQuery, out token)) return true;
+            return GetTokenInformation(token, TokenElevation, out var elevated, sizeof(int), out _) ? elevated != 0 : true;
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException) { return true; }
+        finally { if (token != 0) CloseHandle(token); }
+    }
+
+    private const uint TokenQuery = 0x0008;
+    private const int TokenElevation = 20;
+
+    [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
+    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint window, out uint processId);
+    [DllImport("advapi32.dll", SetLastError = true)] private static extern bool OpenProcessToken(nint process, uint access, out nint token);
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool GetTokenInformation(nint token, int infoClass, out int info, int length, out int returned);
+    [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);
 }
