@@ -30,15 +30,19 @@ public sealed class DockerMonitor : BackgroundService
     {
         _log = log;
         _config = config;
-        var host = Environment.GetEnvironmentVariable("DOCKER_HOST") is { Length: > 0 } h ? h
-            : OperatingSystem.IsWindows() ? "npipe:////./pipe/docker_engine" : "unix:///var/run/docker.sock";
-        _http = Client(host);
+        var local = OperatingSystem.IsWindows() ? "npipe:////./pipe/docker_engine" : "unix:///var/run/docker.sock";
+        var host = Environment.GetEnvironmentVariable("DOCKER_HOST") is { Length: > 0 } h ? h : local;
+        if (!Uri.TryCreate(host, UriKind.Absolute, out var uri))
+        {
+            log.LogWarning("DOCKER_HOST {Host} is not an address; Docker is looked for at {Local}", host, local);
+            uri = new Uri(local);
+        }
+        _http = Client(uri);
     }
 
     /// <summary>An HttpClient whose connections go to the engine's socket or pipe; tcp hosts are plain HTTP.</summary>
-    static HttpClient Client(string host)
+    static HttpClient Client(Uri uri)
     {
-        var uri = new Uri(host);
         var handler = new SocketsHttpHandler();
         if (uri.Scheme == "unix")
             handler.ConnectCallback = async (_, ct) =>
@@ -81,8 +85,9 @@ public sealed class DockerMonitor : BackgroundService
             snap = new DockerSnapshot(true, null, doc.RootElement.EnumerateArray().Select(Container)
                 .OrderBy(c => c.State != "running").ThenBy(c => c.Name, StringComparer.OrdinalIgnoreCase).ToList());
         }
+        // InvalidOperationException: an answer that is JSON but not a list.
         catch (Exception ex) when (ex is HttpRequestException or IOException or TimeoutException or JsonException
-                                       or TaskCanceledException && !ct.IsCancellationRequested)
+                                       or InvalidOperationException or TaskCanceledException && !ct.IsCancellationRequested)
         {
             snap = new DockerSnapshot(false, "Docker is not reachable: " + ex.Message, []);
         }

@@ -387,7 +387,7 @@ public partial class Program
         app.MapPost("/api/update/apply", (UpdateService updates) => ConsoleEndpoints.ApplyUpdate(updates));
         app.MapPost("/api/restart", (IHostApplicationLifetime life) => ConsoleEndpoints.Restart(life));
         app.MapGet("/", () => ConsoleEndpoints.SettingsPage());
-        app.MapGet("/panel/{*file}", (string file, HttpRequest req) => ConsoleEndpoints.PanelFile(file, req));
+        app.MapGet("/panel/{*file}", (string? file, HttpRequest req) => ConsoleEndpoints.PanelFile(file, req));
         app.MapGet("/favicon.ico", () => ConsoleEndpoints.Favicon());
         // Settings as stored; secrets are redacted, the Steam key only for the panel's own page.
         app.MapGet("/api/settings", (HttpRequest req, ConfigStore cfg, HttpResponse res) =>
