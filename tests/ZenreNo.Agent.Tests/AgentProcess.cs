@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 
 namespace ZenreNo.Agent.Tests;
 
@@ -20,7 +21,7 @@ public sealed class AgentProcess : IDisposable
     {
         Home = Directory.CreateTempSubdirectory("zenreno-agent-").FullName;
         ConfigPath = Path.Combine(Home, "config.json");
-        if (configJson != null) File.WriteAllText(ConfigPath, configJson);
+        File.WriteAllText(ConfigPath, configJson ?? "{}");
         Port = FreePort();
         _process = Start(Home, ["--config", ConfigPath, "--port", Port.ToString(), .. extraArgs ?? []], env, _log);
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromSeconds(30) };
@@ -37,7 +38,10 @@ public sealed class AgentProcess : IDisposable
 
     public string Log { get { lock (_log) return _log.ToString(); } }
 
-    /// <summary>Starts the agent's own program with these arguments and a home folder.</summary>
+    /// <summary>Starts the agent's own program with these arguments and a home folder. The ping
+    /// widget's host is set to this machine in the config it is given; without one (a first run)
+    /// the agent runs in a network namespace of its own, so the default public host is never
+    /// reached.</summary>
     public static Process Start(string home, string[] args, IDictionary<string, string>? env = null, StringBuilder? log = null)
     {
         var psi = new ProcessStartInfo("dotnet")
@@ -45,6 +49,13 @@ public sealed class AgentProcess : IDisposable
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             WorkingDirectory = home,
         };
+        var config = Array.IndexOf(args, "--config");
+        if (config >= 0 && config + 1 < args.Length && File.Exists(args[config + 1])) PingHere(args[config + 1]);
+        else if (config < 0)
+        {
+            psi.FileName = "unshare";
+            foreach (var a in new[] { "-n", "sh", "-c", "ip link set lo up && exec \"$@\"", "sh", "dotnet" }) psi.ArgumentList.Add(a);
+        }
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZenreNo.Agent.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = home;
@@ -58,6 +69,14 @@ public sealed class AgentProcess : IDisposable
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         return p;
+    }
+
+    private static void PingHere(string configPath)
+    {
+        var config = JsonNode.Parse(File.ReadAllText(configPath))!.AsObject();
+        if (config["ping"] is not JsonObject ping) config["ping"] = ping = new JsonObject();
+        ping["host"] ??= "127.0.0.1";
+        File.WriteAllText(configPath, config.ToJsonString());
     }
 
     public static int FreePort()

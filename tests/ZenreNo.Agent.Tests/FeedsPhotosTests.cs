@@ -97,6 +97,7 @@ public sealed class FeedsPhotosWorld : IDisposable
 
     public string Config(string photos) => $$"""
         {
+          "ping": { "host": "127.0.0.1" },
           "pages": [{ "id": "p", "widgets": [{ "id": "f", "type": "feeds", "options": { "allowOpen": true } }] }],
           "feeds": [
             { "name": "Rss", "url": "{{FilesUrl}}rss.xml", "category": "news" },

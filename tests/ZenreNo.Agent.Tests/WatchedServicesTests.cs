@@ -102,6 +102,7 @@ public sealed class WatchedServicesWorld : IDisposable
 
     private string Config(bool discord) => $$"""
         {
+          "ping": { "host": "127.0.0.1" },
           "homeAssistant": { "url": "{{HaUrl}}", "token": "good" },
           "llamaSwap": { "url": "{{LlamaUrl}}" },
           "discord": { "enabled": {{(discord ? "true" : "false")}}, "clientId": "123", "clientSecret": "s", "chat": true },
