@@ -79,6 +79,13 @@ public sealed class AgentProcess : IDisposable
         File.WriteAllText(configPath, config.ToJsonString());
     }
 
+    /// <summary>The work tree, found from this source file, so build output kept elsewhere
+    /// (--artifacts-path) still finds stubs/.</summary>
+    public static readonly string Repo = RepoOf();
+
+    private static string RepoOf([System.Runtime.CompilerServices.CallerFilePath] string file = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
+
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

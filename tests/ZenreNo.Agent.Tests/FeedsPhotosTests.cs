@@ -119,16 +119,12 @@ public sealed class FeedsPhotosWorld : IDisposable
     private static (Process, string) Stub(string script, params string[] args)
     {
         var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-        psi.ArgumentList.Add(Path.Combine(Repo(), "stubs", script));
+        psi.ArgumentList.Add(Path.Combine(AgentProcess.Repo, "stubs", script));
         foreach (var a in args) psi.ArgumentList.Add(a);
         var p = Process.Start(psi)!;
         var line = p.StandardOutput.ReadLine()!;
         return (p, line[line.IndexOf("http://", StringComparison.Ordinal)..]);
     }
-
-    // The test's own source path: the build output may be anywhere (--artifacts-path).
-    private static string Repo([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
 
     public void Dispose()
     {

@@ -132,10 +132,6 @@ public sealed class MediaTests : IDisposable
         }
     }
 
-    // tests/ZenreNo.Agent.Tests/ holds this file.
-    private static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", ".."));
-
     [Fact]
     public async Task Lyrics_of_the_playing_track_come_from_the_lyrics_server()
     {
@@ -147,7 +143,7 @@ public sealed class MediaTests : IDisposable
             """);
         var stub = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { Path.Combine(RepoRoot(), "stubs", "lyrics", "lrclib.py"), Path.Combine(_dir, "lyrics.json") },
+            ArgumentList = { Path.Combine(AgentProcess.Repo, "stubs", "lyrics", "lrclib.py"), Path.Combine(_dir, "lyrics.json") },
             RedirectStandardOutput = true,
         })!;
         _started.Add(stub);

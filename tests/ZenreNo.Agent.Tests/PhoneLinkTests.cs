@@ -28,7 +28,7 @@ public sealed class PhoneLinkWorld : IDisposable
 
     public PhoneLinkWorld()
     {
-        Repo = RepoRoot();
+        Repo = AgentProcess.Repo;
         AdbState = Path.Combine(Folder, "adb.json");
         var wakePort = ((IPEndPoint)Wake.Client.LocalEndPoint!).Port;
         Agent = new AgentProcess($$"""
@@ -43,14 +43,6 @@ public sealed class PhoneLinkWorld : IDisposable
             ["STUB_ADB_KEY"] = PhoneKey,
             ["STUB_ADB_APP_VERSION"] = "1.0.0",
         });
-    }
-
-    /// <summary>The work tree, found from this source file, so build output kept elsewhere still finds stubs/.</summary>
-    public static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string file = "")
-    {
-        var dir = Path.GetDirectoryName(file)!;
-        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
-        return dir;
     }
 
     /// <summary>The phone as the adb stand-in keeps it.</summary>
@@ -304,7 +296,7 @@ public sealed class PhoneUpdateTests : IDisposable
     /// <summary>The adb stand-in behind a wrapper that gives it its own phone.</summary>
     private string Adb(string appVersion)
     {
-        var repo = PhoneLinkWorld.RepoRoot();
+        var repo = AgentProcess.Repo;
         var wrapper = Path.Combine(_folder, "adb");
         File.WriteAllText(wrapper, $"#!/bin/sh\nSTUB_ADB_STATE='{_folder}/adb.json' STUB_ADB_APP_VERSION='{appVersion}' exec '{repo}/stubs/adb/adb' \"$@\"\n");
         File.SetUnixFileMode(wrapper, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
@@ -367,7 +359,7 @@ public sealed class IosUsbBridgeTests : IDisposable
     [Fact]
     public async Task Bridge_carries_the_iphone_apps_connection_to_the_wifi_port()
     {
-        var repo = PhoneLinkWorld.RepoRoot();
+        var repo = AgentProcess.Repo;
         // The app on the phone, and the agent's Wi-Fi port.
         var app = new TcpListener(IPAddress.Loopback, 0);
         var wifi = new TcpListener(IPAddress.Loopback, 0);

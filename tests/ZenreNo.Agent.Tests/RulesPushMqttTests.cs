@@ -286,15 +286,13 @@ public sealed class RulesPushMqttTests(RulesAgent fixture) : IClassFixture<Rules
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         var home = Directory.CreateTempSubdirectory("zenreno-port-").FullName;
         var notified = Path.Combine(home, "notified.txt");
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent!;
         var log = new StringBuilder();
         try
         {
             using var p = AgentProcess.Start(home, ["--config", Path.Combine(home, "config.json"), "--port", port.ToString()],
                 new Dictionary<string, string>
                 {
-                    ["PATH"] = Path.Combine(root.FullName, "stubs", "notify-send") + ":" + Environment.GetEnvironmentVariable("PATH"),
+                    ["PATH"] = Path.Combine(AgentProcess.Repo, "stubs", "notify-send") + ":" + Environment.GetEnvironmentVariable("PATH"),
                     ["NOTIFY_SEND_LOG"] = notified,
                 }, log);
             Assert.True(p.WaitForExit(60_000), "the agent did not give up on the taken port");

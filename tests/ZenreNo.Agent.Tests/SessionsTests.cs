@@ -273,7 +273,7 @@ public sealed class SessionsTests : IDisposable
     {
         var stub = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { Path.Combine(RepoRoot(), "stubs", "opencode", "opencode_stub.py"), "--state-dir", _dir, "--password", "pw" },
+            ArgumentList = { Path.Combine(AgentProcess.Repo, "stubs", "opencode", "opencode_stub.py"), "--state-dir", _dir, "--password", "pw" },
             RedirectStandardOutput = true,
         })!;
         try
@@ -316,12 +316,5 @@ public sealed class SessionsTests : IDisposable
             Assert.Empty(approvals.Snapshot());
         }
         finally { stub.Kill(); stub.WaitForExit(); }
-    }
-
-    static string RepoRoot()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (d is not null && !Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent;
-        return d?.FullName ?? throw new DirectoryNotFoundException("stubs/ not found above the test output");
     }
 }

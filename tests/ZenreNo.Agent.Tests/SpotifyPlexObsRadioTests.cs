@@ -34,18 +34,10 @@ public class SpotifyPlexObsRadioTests : IDisposable
         }),
     };
 
-    /// <summary>The work tree, found from this source file, so build output kept elsewhere still finds stubs/.</summary>
-    private static string Repo([System.Runtime.CompilerServices.CallerFilePath] string file = "")
-    {
-        var dir = Path.GetDirectoryName(file)!;
-        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
-        return dir;
-    }
-
     /// <summary>Starts a stand-in from stubs/ and gives the ports it printed.</summary>
     private int[] Stub(string script, params string[] args)
     {
-        var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, ArgumentList = { Path.Combine(Repo(), "stubs", script) } };
+        var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, ArgumentList = { Path.Combine(AgentProcess.Repo, "stubs", script) } };
         foreach (var a in args) psi.ArgumentList.Add(a);
         var p = Process.Start(psi)!;
         _stubs.Add(p);

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZenreNo.Agent;
@@ -15,18 +14,15 @@ public sealed class DockerStub : IDisposable
     public string Dir { get; } = Directory.CreateTempSubdirectory("zenreno-docker-").FullName;
     public string Host => "unix://" + Path.Combine(Dir, "docker.sock");
 
-    public DockerStub([CallerFilePath] string source = "")
+    public DockerStub()
     {
         var containers = Path.Combine(Dir, "containers.json");
         File.WriteAllText(containers, """
             [{"Id":"aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa","Names":["/web"],"Image":"nginx","State":"running"},
              {"Id":"bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb","Names":["/db"],"Image":"postgres","State":"exited"}]
             """);
-        // The build output can sit anywhere (--artifacts-path); this source file sits in the repository.
-        var root = new DirectoryInfo(Path.GetDirectoryName(source)!);
-        while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent!;
         var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var a in new[] { Path.Combine(root.FullName, "stubs", "docker", "docker_engine.py"),
+        foreach (var a in new[] { Path.Combine(AgentProcess.Repo, "stubs", "docker", "docker_engine.py"),
                      "--socket", Path.Combine(Dir, "docker.sock"), "--containers", containers })
             psi.ArgumentList.Add(a);
         _process = Process.Start(psi)!;

@@ -21,7 +21,7 @@ public sealed class WatchedServicesWorld : IDisposable
 
     public WatchedServicesWorld()
     {
-        Repo = RepoRoot();
+        Repo = AgentProcess.Repo;
 
         File.WriteAllText(Path.Combine(Dir, "ha.json"), """
             { "token": "good",
@@ -115,14 +115,6 @@ public sealed class WatchedServicesWorld : IDisposable
           ] }]
         }
         """;
-
-    /// <summary>The repository this test file is in (the test output may be built elsewhere).</summary>
-    private static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string here = "")
-    {
-        var dir = Path.GetDirectoryName(here)!;
-        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
-        return dir;
-    }
 
     private static void Copy(string from, string to)
     {
