@@ -247,16 +247,18 @@ public sealed class ApprovalStore(PushStore events, ILogger<ApprovalStore> log)
             .. _recent.Where(r => now - r.At < RecentMs).Reverse()];
     }
 
-    /// The inbox's answer to a permission card: no note allows, a note denies and goes with the
-    /// card into the inbox. False when no card waits under the id or it takes no such answer.
+    /// The inbox's answer to a card: on a permission card no note allows, a note denies; on a
+    /// question card a note is the answer (as `Decide` takes it) and no note skips. The note goes
+    /// with the card into the inbox. False when no card waits under the id or it takes no such answer.
     public bool Resolve(string id, string? note, bool voice = false)
     {
         var text = note?.Trim() is { Length: > 0 } t ? (t.Length <= 500 ? t : t[..500]) : null;
+        var question = _pending.TryGetValue(id, out var p) && p.Approval.Kind == "question";
         // The note is set before the decision settles the card, so AskAsync's cleanup finds it.
         if (text is not null) _notes[id] = text;
-        if (Decide(id, text is null ? "allow" : "deny"))
+        if (Decide(id, question ? (text is null ? "skip" : "answer") : (text is null ? "allow" : "deny"), text))
         {
-            if (text is not null) log.LogInformation("approval {Id}: denied with a {Kind} note", id, voice ? "spoken" : "typed");
+            if (text is not null) log.LogInformation("approval {Id}: {How} with a {Kind} note", id, question ? "answered" : "denied", voice ? "spoken" : "typed");
             return true;
         }
         _notes.TryRemove(id, out _);

@@ -124,15 +124,35 @@ public sealed class SessionsTests : IDisposable
     }
 
     [Fact]
-    public async Task Stop_hook_sends_the_typed_reply_back_as_the_reason_to_continue()
+    public async Task Inbox_note_answers_the_stop_reply_and_a_question_card_through_the_agent()
     {
-        var approvals = Approvals();
-        var stop = ClaudeHook.HandleStopAsync(Json("""{"session_id":"s1","cwd":"/w/app","last_assistant_message":"Done."}"""),
-            Config("""{"claude":{"replyOnStop":true,"shareConversation":true}}"""), approvals, null, CancellationToken.None);
-        var card = await CardOn(approvals);
-        Assert.Equal(("question", true, "Done."), (card.Kind, card.Reply, card.Detail));
-        Assert.True(approvals.Decide(card.Id, "answer", "now run the tests"));
-        Assert.Equal("""{"decision":"block","reason":"now run the tests"}""", Out(await stop));
+        using var agent = new AgentProcess("""{"claude":{"replyOnStop":true,"answerQuestions":true}}""");
+        using var phone = new HttpClient { BaseAddress = agent.Http.BaseAddress };
+        phone.DefaultRequestHeaders.Add("X-ZenreNo-App", "1");
+        // The phone's poll marks it seen; the waiting card is the inbox's first pending item.
+        async Task<string> Waiting()
+        {
+            for (var i = 0; i < 200; i++, await Task.Delay(25))
+                foreach (var item in JsonDocument.Parse(await phone.GetStringAsync("api/approvals")).RootElement.GetProperty("items").EnumerateArray())
+                    if (item.GetProperty("status").GetString() == "pending") return item.GetProperty("approval").GetProperty("id").GetString()!;
+            throw new TimeoutException("no card reached the inbox");
+        }
+        Task<HttpResponseMessage> Note(string id, string note) => phone.PostAsync($"api/approvals/{id}?note={Uri.EscapeDataString(note)}", null);
+        await phone.GetAsync("api/approvals");
+
+        var stop = agent.Http.PostAsync("api/hooks/claude/stop", new StringContent("""{"session_id":"s1","cwd":"/w/app"}"""));
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await Note(await Waiting(), "All tests pass")).StatusCode);
+        Assert.Equal("""{"decision":"block","reason":"All tests pass"}""", await (await stop).Content.ReadAsStringAsync());
+
+        var ask = agent.Http.PostAsync("api/hooks/claude/permission", new StringContent("""
+            {"session_id":"s1","cwd":"/w/app","tool_name":"AskUserQuestion",
+             "tool_input":{"questions":[{"question":"Ship it?","options":[{"label":"Yes"},{"label":"No"}]}]}}
+            """));
+        var card = await Waiting();
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await Note(card, "Maybe")).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await Note(card, "Yes")).StatusCode);
+        var output = JsonDocument.Parse(await (await ask).Content.ReadAsStringAsync()).RootElement.GetProperty("hookSpecificOutput").GetProperty("decision");
+        Assert.Equal("Yes", output.GetProperty("updatedInput").GetProperty("answers").GetProperty("Ship it?").GetString());
     }
 
     [Fact]
