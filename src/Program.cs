@@ -802,7 +802,7 @@ public partial class Program
         });
         app.MapGet("/api/spectrum", (SpectrumAnalyzer spectrum) =>
         {
-            var frame = spectrum.Frame();
+            var frame = spectrum.Want() ? spectrum.Frame() : null;
             return frame == null ? Results.NoContent() : Results.Json(new { bars = frame });
         });
         app.MapGet("/api/widget/{page}/{widget}", (string page, string widget, bool? force, CommandRunner runner) => CommandOutput(page, widget, force, runner));

@@ -183,10 +183,12 @@ public sealed partial class PulseDeckAudio : IDisposable
         // Meters of devices and streams that went away stop.
         if (measure) _meters?.Retain(keys);
         var defaults = new Dictionary<string, string>(StringComparer.Ordinal);
+        // A default source that is a sink's monitor is no listed input, so no input default.
+        var defaultInput = devices.Any(d => d.Direction == "input" && d.Id == defaultSource) ? defaultSource : null;
         for (var role = 0; role <= 2; role++)
         {
             if (defaultSink is not null) defaults["output:" + role] = defaultSink;
-            if (defaultSource is not null) defaults["input:" + role] = defaultSource;
+            if (defaultInput is not null) defaults["input:" + role] = defaultInput;
         }
         return new DeckAudio(true, null, devices, sessions, defaults);
     }

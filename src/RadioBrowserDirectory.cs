@@ -50,14 +50,14 @@ public static class RadioBrowserDirectory
         return http;
     }
 
-    private static async Task<JsonArray> Ask(string pathAndQuery, HttpContent? form, CancellationToken ct)
+    private static async Task<JsonArray> Ask(string pathAndQuery, Func<HttpContent>? form, CancellationToken ct)
     {
         Exception? last = null;
         foreach (var host in Hosts)
         {
             try
             {
-                using var request = new HttpRequestMessage(form is null ? HttpMethod.Get : HttpMethod.Post, host + pathAndQuery) { Content = form };
+                using var request = new HttpRequestMessage(form is null ? HttpMethod.Get : HttpMethod.Post, host + pathAndQuery) { Content = form?.Invoke() };
                 using var response = await Http.SendAsync(request, ct);
                 if (!response.IsSuccessStatusCode) { last = new HttpRequestException($"HTTP {(int)response.StatusCode}"); continue; }
                 return await response.Content.ReadFromJsonAsync<JsonNode>(ct) as JsonArray
@@ -141,8 +141,8 @@ public static class RadioBrowserDirectory
         {
             try
             {
-                using var form = new FormUrlEncodedContent([new("uuids", string.Join(',', ids))]);
-                foreach (var node in await Ask("/json/stations/byuuid", form, ct))
+                // A form of its own for each mirror asked: the request disposes the one it sends.
+                foreach (var node in await Ask("/json/stations/byuuid", () => new FormUrlEncodedContent([new("uuids", string.Join(',', ids))]), ct))
                     if (Text(node?["stationuuid"]) is { } id) found[id] = node;
             }
             catch (RadioDirectoryUnavailableException) { asked = false; }

@@ -38,6 +38,18 @@ public sealed class AgentProcess : IDisposable
 
     public string Log { get { lock (_log) return _log.ToString(); } }
 
+    /// <summary>Saves the settings as the settings page does: read them with their version,
+    /// change them, put them back against that version.</summary>
+    public async Task<HttpResponseMessage> SaveSettings(Action<JsonObject> change)
+    {
+        var get = await Http.GetAsync("api/settings");
+        var settings = JsonNode.Parse(await get.Content.ReadAsStringAsync())!.AsObject();
+        change(settings);
+        var put = new HttpRequestMessage(HttpMethod.Put, "api/settings") { Content = new StringContent(settings.ToJsonString(), Encoding.UTF8, "application/json") };
+        put.Headers.Add("X-Config-Version", get.Headers.GetValues("X-Config-Version").Single());
+        return await Http.SendAsync(put);
+    }
+
     /// <summary>Starts the agent's own program with these arguments and a home folder. The ping
     /// widget's host is set to this machine in the config it is given; without one (a first run)
     /// the agent runs in a network namespace of its own, so the default public host is never

@@ -197,7 +197,7 @@ public sealed class ControlDeckTests : IDisposable
     }
 
     [Fact]
-    public async Task Capture_answers_the_audio_as_it_is_now_as_a_profile()
+    public async Task A_captured_profile_is_saved_and_applied()
     {
         using var agent = Agent("");
         var response = await agent.Http.PostAsync("api/controls/capture", null);
@@ -205,6 +205,9 @@ public sealed class ControlDeckTests : IDisposable
         Assert.StartsWith("profile-", (string?)profile["id"]);
         Assert.Equal(Pactl("get-default-sink").Trim(), (string?)profile["defaults"]!["output:1"]);
         Assert.Contains(profile["levels"]!.AsArray(), l => (string?)l!["id"] == _sink && (string?)l["kind"] == "device");
+
+        (await agent.SaveSettings(s => s["controls"]!["profiles"] = new JsonArray(profile.DeepClone()))).EnsureSuccessStatusCode();
+        Assert.True((bool)(await Command(agent, "profile", "value=" + (string?)profile["id"]))["ok"]!);
     }
 
     [Fact]
@@ -305,32 +308,37 @@ public sealed class ControlDeckTests : IDisposable
     }
 
     [Fact]
-    public async Task Spectrum_gives_bars_while_sound_plays_on_the_default_output()
+    public async Task Spectrum_gives_bars_while_its_widget_is_shown_and_sound_plays_on_the_default_output()
     {
-        var dir = Directory.CreateTempSubdirectory("zenreno-spectrum-").FullName;
+        // The analyser reads PipeWire only; this server is PulseAudio, so a pactl first on PATH
+        // names PipeWire and this test's output as the default. Everything else is the real server.
+        var bin = Directory.CreateTempSubdirectory("zenreno-pipewire-").FullName;
         try
         {
-            var path = Path.Combine(dir, "config.json");
-            File.WriteAllText(path, """{"pages":[{"id":"p","enabled":true,"widgets":[{"id":"s","type":"spectrum"}]}],"controls":{"linuxLevels":true}}""");
-            // The analyser reads PipeWire only; this server is PulseAudio, so its info answer names
-            // PipeWire and this test's output as the default. Everything else is the real server.
-            using var spectrum = new SpectrumAnalyzer(new ConfigStore(path), NullLogger<SpectrumAnalyzer>.Instance)
-            {
-                Pactl = args => args[0] == "info"
-                    ? string.Join('\n', Pactl("info").Split('\n').Select(l =>
-                        l.StartsWith("Server Name:") ? "Server Name: PulseAudio (on PipeWire 1.0.0)" : l.StartsWith("Default Sink:") ? "Default Sink: " + _sink : l))
-                    : Pactl([.. args]),
-            };
-            Assert.Null(spectrum.Frame());
+            var pactl = Path.Combine(bin, "pactl");
+            File.WriteAllText(pactl, $"""
+                #!/bin/sh
+                [ "$1" = info ] || exec /usr/bin/pactl "$@"
+                /usr/bin/pactl info | sed -e 's/^Server Name: .*/Server Name: PulseAudio (on PipeWire 1.0.0)/' -e 's/^Default Sink: .*/Default Sink: {_sink}/'
+
+                """);
+            File.SetUnixFileMode(pactl, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var env = PulseEnv();
+            env["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
+            using var agent = new AgentProcess("""{"pages":[{"id":"p","enabled":true,"widgets":[{"id":"s","type":"spectrum"}]}],"controls":{"linuxLevels":true}}""", env: env);
             PlayTone();
-            var bars = await Until(() => Task.FromResult(spectrum.Want() && spectrum.Frame() is { } f && f.Max() > 50 ? f : null),
+            var bars = await Until(async () => await agent.Http.GetAsync("api/spectrum") is { StatusCode: HttpStatusCode.OK } r
+                && JsonNode.Parse(await r.Content.ReadAsStringAsync())!["bars"]!.AsArray().Select(b => (int)b!).ToArray() is { } f && f.Max() > 50 ? f : null,
                 "no bars rose while the tone played");
             Assert.Equal(SpectrumAnalyzer.Bands, bars.Length);
             // 440 Hz lands in the lower middle of the row; the top end stays low.
             Assert.Equal(Array.IndexOf(bars, bars.Max()), Array.IndexOf(bars, bars[..30].Max()));
             Assert.True(bars[^1] < bars.Max());
+
+            (await agent.SaveSettings(s => s["pages"]![0]!["widgets"] = new JsonArray())).EnsureSuccessStatusCode();
+            Assert.Equal(HttpStatusCode.NoContent, (await agent.Http.GetAsync("api/spectrum")).StatusCode);
         }
-        finally { Directory.Delete(dir, true); }
+        finally { Directory.Delete(bin, true); }
     }
 
     [Fact]

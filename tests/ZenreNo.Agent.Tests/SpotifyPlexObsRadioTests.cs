@@ -320,13 +320,16 @@ public class SpotifyPlexObsRadioTests : IDisposable
     private const string Uuid1 = "96062a7b-0601-11e8-ae97-52543be04c81", Uuid2 = "9608b51c-0601-11e8-ae97-52543be04c81";
 
     [Fact]
-    public async Task Radio_countries_stations_and_check()
+    public async Task Radio_countries_stations_and_check_with_a_failing_mirror()
     {
         var fake = new FakeDirectory(r => r.RequestUri!.AbsolutePath switch
         {
             "/json/countries" => """[{"name":"Germany","iso_3166_1":"DE","stationcount":9},{"name":"Austria","iso_3166_1":"AT","stationcount":3},{"name":"Nowhere","iso_3166_1":"","stationcount":1},{"name":"Empty","iso_3166_1":"EE","stationcount":0}]""",
             "/json/stations/search" => $$"""[{"stationuuid":"{{Uuid1}}","name":"One FM","url_resolved":"https://one.example/stream","codec":"MP3","bitrate":128},{"stationuuid":"{{Uuid2}}","name":"Bad","url_resolved":"javascript:alert(1)","url":"file:///etc/passwd"}]""",
-            "/json/stations/byuuid" => $$"""[{"stationuuid":"{{Uuid1}}","url_resolved":"https://one.example/new","lastcheckok":1}]""",
+            // The first mirror fails the check; the next one is asked with the same form.
+            "/json/stations/byuuid" when r.RequestUri.Host.StartsWith("de1") => null,
+            "/json/stations/byuuid" => r.Content!.ReadAsStringAsync().Result.Contains(Uuid1)
+                ? $$"""[{"stationuuid":"{{Uuid1}}","url_resolved":"https://one.example/new","lastcheckok":1}]""" : "[]",
             _ => null,
         });
         RadioBrowserDirectory.Http = new HttpClient(fake);
