@@ -25,6 +25,9 @@ public static class Catalog
         new("steam-library", "Game library", 6, 4), new("plex-playlists", "Plex playlists", 4, 3),
         new("plex-queue", "Plex queue", 4, 3), new("llamaswap", "llama-swap", 4, 3), new("docker", "Docker", 4, 3),
         new("controls", "Controls", 6, 3), new("pc-listen", "Listen to the computer", 3, 2),
+        new("brightness", "Brightness", 3, 2), new("audio-mixer", "Audio mixer", 6, 3), new("app-volume", "App volume", 3, 2),
+        new("device-volume", "Device volume", 3, 2), new("audio-balance", "Audio balance", 3, 2), new("audio-meter", "Audio meter", 3, 2),
+        new("onair", "On air", 3, 2), new("meeting-status", "Meeting status", 3, 2),
         new("dictate", "Dictate", 4, 2), new("app-console", "App console", 6, 3), new("trackpad", "Trackpad", 6, 4),
         new("stack", "Stack", 4, 3),
     ];

@@ -75,6 +75,7 @@ public sealed class ConfigStore
             try { next = JsonSerializer.Deserialize<AgentConfig>(json, ReadOpts); }
             catch (JsonException ex) { return "The settings are not valid: " + ex.Message; }
             if (next == null) return "The settings are not valid: expected an object";
+            Normalized(next);
             try { Write(next); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -117,6 +118,20 @@ public sealed class ConfigStore
         AppPaths.RestrictConfig(Path);
     }
 
+    /// <summary>Repairs, in place, what reaches the rest of the agent only cleaned: the MQTT
+    /// settings and the display's, each page's and each widget's appearance.</summary>
+    private static AgentConfig Normalized(AgentConfig config)
+    {
+        config.Mqtt = MqttConfig.Normalized(config.Mqtt);
+        config.Display.Appearance?.Normalize();
+        foreach (var page in config.Pages)
+        {
+            page.Appearance?.Normalize();
+            foreach (var widget in page.Widgets ?? []) widget.Appearance?.Normalize(widget: true);
+        }
+        return config;
+    }
+
     private static AgentConfig Load(string path, out bool generated)
     {
         AgentConfig? config = null;
@@ -126,7 +141,7 @@ public sealed class ConfigStore
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { }
             if (config != null) break;
         }
-        config ??= new AgentConfig();
+        config = Normalized(config ?? new AgentConfig());
         // The phone's Wi-Fi key is made on first load and kept from then on.
         generated = string.IsNullOrEmpty(config.Lan.Token);
         if (generated) config.Lan.Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();

@@ -55,6 +55,35 @@ public sealed class RoutesTests : IClassFixture<RoutesTests.Agent>
     }
 
     [Fact]
+    public async Task Saved_settings_are_normalised_and_a_stack_keeps_its_known_children()
+    {
+        var saved = await _agent.SaveSettings(s =>
+        {
+            s["mqtt"] = JsonNode.Parse("""
+                {"transport":"WebSocket","subscriptions":[{"topic":"home/t","key":"temp"},{"topic":" ","key":"blank"},{"topic":"home/u","key":"temp"}]}
+                """);
+            s["display"]!["appearance"] = JsonNode.Parse("""{"fontScale":400}""");
+            s["pages"]!.AsArray().Add(JsonNode.Parse("""
+                {"id":"look","title":"Look","appearance":{"gap":40},"widgets":[{"id":"st","type":"stack",
+                 "appearance":{"fontScale":400,"gap":10},"options":{"widgets":[{"id":"b","type":"brightness"},{"id":"n","type":"no-such-widget"}]}}]}
+                """));
+        });
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+
+        var settings = JsonNode.Parse(await Http.GetStringAsync("api/settings"))!;
+        Assert.Equal("websocket", (string?)settings["mqtt"]!["transport"]);
+        Assert.Equal("home/t", (string?)Assert.Single(settings["mqtt"]!["subscriptions"]!.AsArray())!["topic"]);
+        Assert.Equal(200, (int)settings["display"]!["appearance"]!["fontScale"]!);
+        var page = settings["pages"]!.AsArray().Single(p => (string?)p!["id"] == "look")!;
+        Assert.Equal(24, (int)page["appearance"]!["gap"]!);
+        var widget = page["widgets"]![0]!["appearance"]!;
+        Assert.Equal((200, null), ((int)widget["fontScale"]!, widget["gap"]));
+
+        var config = JsonNode.Parse(await Http.GetStringAsync("api/config"))!["config"]!["pages"]!.AsArray().Single(p => (string?)p!["id"] == "look")!;
+        Assert.Equal(["brightness"], config["widgets"]![0]!["options"]!["widgets"]!.AsArray().Select(c => (string?)c!["type"]));
+    }
+
+    [Fact]
     public async Task The_gate_refuses_a_foreign_page_and_another_host_name()
     {
         var foreign = new HttpRequestMessage(HttpMethod.Get, "api/settings");
