@@ -72,16 +72,22 @@ public static class AppRestart
         }
     }
 
-    /// <summary>The same arguments again, plus --restart so the new instance waits for the mutex.</summary>
+    /// <summary>The same arguments again, the config as a full path since the new instance starts in
+    /// a neutral folder, plus --restart so the new instance waits for the mutex.</summary>
     public static ProcessStartInfo StartInfo(string exe, string[] args)
     {
         var psi = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = AppPaths.NeutralCwd };
-        // Run through the dotnet host (dotnet ZenreNo.Agent.dll), the program is the host's first
+        // Run through the dotnet host (dotnet ZenreNoAgent.dll), the program is the host's first
         // argument, which Main's args leave out.
         if (Path.GetFileNameWithoutExtension(exe) == "dotnet" && Environment.GetCommandLineArgs() is [var entry, ..]
             && entry.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
             psi.ArgumentList.Add(entry);
-        foreach (var a in args.Where(a => a != "--restart")) psi.ArgumentList.Add(a);
+        string? previous = null;
+        foreach (var a in args.Where(a => a != "--restart"))
+        {
+            psi.ArgumentList.Add(previous == "--config" ? Path.GetFullPath(a) : a);
+            previous = a;
+        }
         psi.ArgumentList.Add("--restart");
         return psi;
     }

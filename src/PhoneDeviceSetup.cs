@@ -106,8 +106,8 @@ public static class PhoneDeviceSetup
             "Phone mic is on. Connect the phone through adb (USB or Android's wireless debugging); apps pick the cable's other end (for VB-CABLE: CABLE Output) as their microphone.");
     }
 
-    // Lists no playback devices on this build.
-    public static IReadOnlyList<string> PlaybackDevices() => [];
+    // The active playback endpoints' names; the phone mic plays into one only on Windows.
+    public static IReadOnlyList<string> PlaybackDevices() => OperatingSystem.IsWindows() ? WasapiPcmOutput.PlaybackDeviceNames() : [];
     /// <summary>
     /// Lowercase hex, the same form as the pinned hash.
     /// </summary>

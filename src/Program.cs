@@ -123,13 +123,16 @@ public partial class Program
         {
             builder.Services.AddSingleton<ITextPasteboard>(sp => new NativePasteboard(
                 sp.GetRequiredService<ILoggerFactory>().CreateLogger<NativePasteboard>()));
-            builder.Services.AddSingleton<ClipboardBridge>();
+            builder.Services.AddSingleton(sp => new ClipboardBridge(sp.GetRequiredService<ITextPasteboard>(),
+                sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<BridgeStream>(), sp.GetRequiredService<ILogger<ClipboardBridge>>()));
             builder.Services.AddHostedService(sp => sp.GetRequiredService<ClipboardBridge>());
             builder.Services.AddSingleton<IMacNotifier>(sp => new FallbackNotifier(
                 MacAppNotifier.Create(Path.Combine(configDir, "notifier"),
                     sp.GetRequiredService<ILoggerFactory>().CreateLogger("ZenreNo.Agent.MacAppNotifier")),
                 new OsaScriptNotifier()));
-            builder.Services.AddSingleton<NotificationBridge>();
+            builder.Services.AddSingleton(sp => new NotificationBridge(sp.GetRequiredService<IMacNotifier>(),
+                sp.GetRequiredService<ConfigStore>(), sp.GetService<ClipboardBridge>(),
+                () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), sp.GetRequiredService<ILogger<NotificationBridge>>()));
             builder.Services.AddHostedService(ConsoleEndpoints.ResolveNotificationBridge);
         }
         if (OperatingSystem.IsLinux())

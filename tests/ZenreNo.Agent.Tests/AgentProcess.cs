@@ -50,10 +50,10 @@ public sealed class AgentProcess : IDisposable
         return await Http.SendAsync(put);
     }
 
-    /// <summary>Starts the agent's own program with these arguments and a home folder. The ping
-    /// widget's host is set to this machine in the config it is given; without one (a first run)
-    /// the agent runs in a network namespace of its own, so the default public host is never
-    /// reached.</summary>
+    /// <summary>Starts the agent's own program with these arguments and a home folder, its working
+    /// folder. The ping widget's host is set to this machine in the config it is given, written
+    /// when it is missing; without one (a first run) the agent runs in a network namespace of its
+    /// own, so the default public host is never reached.</summary>
     public static Process Start(string home, string[] args, IDictionary<string, string>? env = null, StringBuilder? log = null)
     {
         var psi = new ProcessStartInfo("dotnet")
@@ -62,13 +62,13 @@ public sealed class AgentProcess : IDisposable
             WorkingDirectory = home,
         };
         var config = Array.IndexOf(args, "--config");
-        if (config >= 0 && config + 1 < args.Length && File.Exists(args[config + 1])) PingHere(args[config + 1]);
+        if (config >= 0 && config + 1 < args.Length) PingHere(Path.Combine(home, args[config + 1]));
         else if (config < 0)
         {
             psi.FileName = "unshare";
             foreach (var a in new[] { "-n", "sh", "-c", "ip link set lo up && exec \"$@\"", "sh", "dotnet" }) psi.ArgumentList.Add(a);
         }
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZenreNo.Agent.dll"));
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZenreNoAgent.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = home;
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
@@ -85,7 +85,7 @@ public sealed class AgentProcess : IDisposable
 
     private static void PingHere(string configPath)
     {
-        var config = JsonNode.Parse(File.ReadAllText(configPath))!.AsObject();
+        var config = File.Exists(configPath) ? JsonNode.Parse(File.ReadAllText(configPath))!.AsObject() : new JsonObject();
         if (config["ping"] is not JsonObject ping) config["ping"] = ping = new JsonObject();
         ping["host"] ??= "127.0.0.1";
         File.WriteAllText(configPath, config.ToJsonString());

@@ -421,10 +421,12 @@ public sealed class AppRestartTests : IDisposable
     }
 
     [Fact]
-    public async Task Restart_hands_the_port_to_a_fresh_agent()
+    public async Task Restart_hands_the_port_and_the_config_to_a_fresh_agent()
     {
         var port = AgentProcess.FreePort();
-        using var first = AgentProcess.Start(_home, ["--config", Path.Combine(_home, "config.json"), "--port", port.ToString()]);
+        File.WriteAllText(Path.Combine(_home, "my.json"), """{"stocks":["AAPL"]}""");
+        // Started from its home folder with the config named relative to it.
+        using var first = AgentProcess.Start(_home, ["--config", "my.json", "--port", port.ToString()]);
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(5) };
         async Task<bool> Answers() { try { return (await http.GetAsync("api/latency")).IsSuccessStatusCode; } catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return false; } }
         try
@@ -433,6 +435,7 @@ public sealed class AppRestartTests : IDisposable
             Assert.True((await http.PostAsync("api/restart", null)).IsSuccessStatusCode);
             Assert.True(first.WaitForExit(30_000), "the agent did not stop");
             await PhoneLinkWorld.Until(() => Answers().Result ? "" : null, "no fresh agent took the port");
+            Assert.Contains("AAPL", await http.GetStringAsync("api/settings"));
         }
         finally
         {

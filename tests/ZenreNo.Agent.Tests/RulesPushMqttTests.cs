@@ -307,4 +307,12 @@ public sealed class RulesPushMqttTests(RulesAgent fixture) : IClassFixture<Rules
             Directory.Delete(home, true);
         }
     }
+
+    [Fact]
+    public void The_macOS_notifier_is_built_from_the_embedded_source_and_the_icons_png()
+    {
+        var inputs = MacAppNotifier.EmbeddedInputs();
+        Assert.NotNull(inputs);
+        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], inputs.Value.Icon[..4]);
+    }
 }
