@@ -6,8 +6,8 @@ and speaks Discord's IPC framing (little-endian int32 opcode and length, then JS
 (READY, or an ERROR for another client id), and the commands the agent sends: AUTHORIZE,
 AUTHENTICATE, GET_GUILDS, GET_GUILD, GET_CHANNELS, GET_CHANNEL, GET_VOICE_SETTINGS,
 SET_VOICE_SETTINGS, GET_SELECTED_VOICE_CHANNEL, SELECT_VOICE_CHANNEL, SELECT_TEXT_CHANNEL,
-SUBSCRIBE, UNSUBSCRIBE and TOGGLE_SCREENSHARE (which flips the share and sends
-SCREENSHARE_STATE_UPDATE to subscribers). Pings (op 3) get pongs. The account comes from a JSON file:
+SUBSCRIBE, UNSUBSCRIBE and TOGGLE_SCREENSHARE (which flips the share). A subscriber to
+SCREENSHARE_STATE_UPDATE gets the current share state on subscribing and after each toggle. Pings (op 3) get pongs. The account comes from a JSON file:
   {"client_id", "access_token", "code", "scopes": [...], "user": {"id", "username", "global_name"},
    "voice": {"mute", "deaf", "mode": {"type": "VOICE_ACTIVITY"}}, "selected": channel id | null,
    "guilds": [{"id", "name", "channels": [{"id", "name", "type", "voice_states": [...], "messages": [...]}]}]}
@@ -102,6 +102,11 @@ def answer(cmd, args, state):
     raise ValueError("Unknown command " + cmd)
 
 
+def share_state(conn):
+    send(conn, 1, {"cmd": "DISPATCH", "evt": "SCREENSHARE_STATE_UPDATE",
+                   "data": {"active": sharing["active"], "pid": sharing.get("pid")}})
+
+
 def serve(conn):
     f = conn.makefile("rb")
     state = {"subs": set()}
@@ -122,13 +127,14 @@ def serve(conn):
             if cmd in ("SUBSCRIBE", "UNSUBSCRIBE"):
                 (state["subs"].add if cmd == "SUBSCRIBE" else state["subs"].discard)(msg.get("evt"))
                 send(conn, 1, {"cmd": cmd, "nonce": nonce, "evt": None, "data": {"evt": msg.get("evt")}})
+                if cmd == "SUBSCRIBE" and msg.get("evt") == "SCREENSHARE_STATE_UPDATE":
+                    share_state(conn)
                 continue
             try:
                 reply = answer(cmd, args, state)
                 send(conn, 1, {"cmd": cmd, "nonce": nonce, "evt": None, "data": reply})
                 if cmd == "TOGGLE_SCREENSHARE" and "SCREENSHARE_STATE_UPDATE" in state["subs"]:
-                    send(conn, 1, {"cmd": "DISPATCH", "evt": "SCREENSHARE_STATE_UPDATE",
-                                   "data": {"active": sharing["active"], "pid": sharing.get("pid")}})
+                    share_state(conn)
             except ValueError as e:
                 send(conn, 1, {"cmd": cmd, "nonce": nonce, "evt": "ERROR", "data": {"code": 4000, "message": str(e)}})
     except (OSError, ValueError):

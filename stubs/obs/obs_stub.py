@@ -98,7 +98,8 @@ def read_exact(conn, n):
 
 
 def read_frame(conn):
-    """Reads one whole message (joining continuation frames); returns (opcode, payload)."""
+    """Reads one whole message (joining continuation frames; pings are answered and pongs skipped);
+    returns (opcode, payload)."""
     message, first = b"", None
     while True:
         b1, b2 = read_exact(conn, 2)
@@ -113,6 +114,7 @@ def read_frame(conn):
         if opcode >= 8:
             if opcode == 9:
                 send_frame(conn, 10, data)
+            if opcode != 8:
                 continue
             return opcode, data
         first = opcode if first is None else first

@@ -53,7 +53,7 @@ public sealed class WatchedServicesWorld : IDisposable
         var run = Directory.CreateDirectory(Path.Combine(Dir, "run")).FullName;
         File.WriteAllText(Path.Combine(Dir, "discord.json"), """
             { "client_id": "123", "access_token": "acc", "code": "c1",
-              "scopes": ["rpc", "rpc.voice.read", "rpc.voice.write", "rpc.notifications.read", "messages.read"],
+              "scopes": ["rpc", "rpc.voice.read", "rpc.voice.write", "rpc.notifications.read", "messages.read", "rpc.screenshare.read", "rpc.screenshare.write"],
               "user": { "id": "1", "username": "me", "global_name": "Me" },
               "voice": { "mute": false, "deaf": false, "mode": { "type": "VOICE_ACTIVITY" } },
               "selected": "20",
@@ -94,7 +94,7 @@ public sealed class WatchedServicesWorld : IDisposable
         File.WriteAllText(Path.Combine(Agent.Home, "discord-token.json"), new JsonObject
         {
             ["ClientId"] = "123", ["Access"] = "acc", ["Refresh"] = "r", ["Expires"] = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(),
-            ["Scope"] = "rpc rpc.voice.read rpc.voice.write rpc.notifications.read messages.read",
+            ["Scope"] = "rpc rpc.voice.read rpc.voice.write rpc.notifications.read messages.read rpc.screenshare.read rpc.screenshare.write",
         }.ToJsonString());
         var saved = Agent.Http.PutAsync("api/settings", new StringContent(Config(discord: true), Encoding.UTF8, "application/json")).Result;
         if (!saved.IsSuccessStatusCode) throw new InvalidOperationException("settings not saved: " + saved.Content.ReadAsStringAsync().Result);
@@ -105,7 +105,7 @@ public sealed class WatchedServicesWorld : IDisposable
           "ping": { "host": "127.0.0.1" },
           "homeAssistant": { "url": "{{HaUrl}}", "token": "good" },
           "llamaSwap": { "url": "{{LlamaUrl}}" },
-          "discord": { "enabled": {{(discord ? "true" : "false")}}, "clientId": "123", "clientSecret": "s", "chat": true },
+          "discord": { "enabled": {{(discord ? "true" : "false")}}, "clientId": "123", "clientSecret": "s", "chat": true, "screenShare": true },
           "pages": [{ "id": "p", "enabled": true, "widgets": [
             { "id": "ha", "type": "ha", "options": { "items": [ { "id": "light.desk", "control": true }, { "id": "lock.door", "control": true }, { "id": "sensor.temp" } ] } },
             { "id": "ls", "type": "llamaswap" },
@@ -261,10 +261,15 @@ public class WatchedServicesTests(WatchedServicesWorld world) : IClassFixture<Wa
         var chat = await Until(() => Get("api/discord/chat?guild=10&picker=true"), c => c["servers"] is JsonArray { Count: > 0 });
         Assert.Equal([("10", "Club", false)], chat["servers"]!.AsArray().Select(g => ((string)g!["id"]!, (string)g["name"]!, (bool)g["unread"]!)));
         Assert.Equal(["general"], chat["channels"]!.AsArray().Select(c => (string)c!["name"]!));
-        // Screen share is off in the settings: refused with its code, before Discord is asked.
-        var share = await Http.PostAsync("api/discord/share/pick", null);
-        Assert.Equal(HttpStatusCode.BadRequest, share.StatusCode);
-        Assert.Equal("off", (string?)JsonNode.Parse(await share.Content.ReadAsStringAsync())!["code"]);
+        // Screen share: Discord tells whether you share, then a pick starts one, a second is
+        // refused with its code, and stop ends it.
+        await Until(() => Get("api/discord/share"), s => s["active"]?.GetValue<bool>() == false);
+        Assert.Equal(HttpStatusCode.OK, (await Http.PostAsync("api/discord/share/pick", null)).StatusCode);
+        await Until(() => Get("api/discord/share"), s => s["active"]?.GetValue<bool>() == true);
+        var again = await Http.PostAsync("api/discord/share/pick", null);
+        Assert.Equal("sharing", (string?)JsonNode.Parse(await again.Content.ReadAsStringAsync())!["code"]);
+        Assert.Equal(HttpStatusCode.OK, (await Http.PostAsync("api/discord/share/stop", null)).StatusCode);
+        await Until(() => Get("api/discord/share"), s => s["active"]?.GetValue<bool>() == false);
     }
 
     [Fact]
