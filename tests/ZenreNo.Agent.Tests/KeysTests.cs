@@ -47,7 +47,7 @@ public sealed class KeysTests : IDisposable
 
     private static async Task<string> Read(string file)
     {
-        for (var i = 0; i < 50 && !File.Exists(file); i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && (File.Exists(file) ? File.ReadAllText(file) : "") == ""; i++) await Task.Delay(100);
         return File.ReadAllText(file);
     }
 

@@ -218,7 +218,7 @@ public class WatchedServicesTests(WatchedServicesWorld world) : IClassFixture<Wa
         using var launch = new HttpRequestMessage(HttpMethod.Post, "api/steam/launch?id=440&widget=p/sl");
         Assert.Equal(HttpStatusCode.OK, (await Http.SendAsync(launch)).StatusCode);
         // The opener runs on its own; its note lands shortly after the answer.
-        for (var i = 0; i < 50 && !File.Exists(world.SteamLog); i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && !(File.Exists(world.SteamLog) && File.ReadAllText(world.SteamLog).EndsWith('\n')); i++) await Task.Delay(100);
         Assert.Equal(["steam://rungameid/440"], File.ReadAllLines(world.SteamLog));
         using var missing = new HttpRequestMessage(HttpMethod.Post, "api/steam/launch?id=999&widget=p/sl");
         var refused = JsonNode.Parse(await (await Http.SendAsync(missing)).Content.ReadAsStringAsync())!;
