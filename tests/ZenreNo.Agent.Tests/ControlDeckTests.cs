@@ -8,6 +8,8 @@ namespace ZenreNo.Agent.Tests;
 
 // Needs a PulseAudio server with pactl and parec (PULSE_SERVER or the default socket), and mpv for
 // the radio; .ci/run starts the server. Each test plays a tone into a null output of its own.
+// One class at a time: they share the session bus's players and the default output.
+[Collection("Players and default output")]
 public sealed class ControlDeckTests : IDisposable
 {
     // A name of its own per test: the server restores a stream's volume by its application's name.

@@ -40,7 +40,7 @@ public sealed class KeysTests : IDisposable
     {
         var line = Path.Combine(_dir, "line");
         var term = Start("xterm", "-e", "sh", "-c", $"read l; printf %s \"$l\" > {line}.tmp; mv {line}.tmp {line}");
-        var window = X("search", "--sync", "--pid", term.Id.ToString()).Split('\n')[0];
+        var window = X("search", "--sync", "--onlyvisible", "--pid", term.Id.ToString()).Split('\n')[0];
         X("windowfocus", "--sync", window);
         return line;
     }
@@ -90,7 +90,7 @@ public sealed class KeysTests : IDisposable
     {
         var xev = Start("xev", "-event", "button", "-geometry", "400x400+0+0");
         // xev names no pid on its window, so it is found by its title.
-        X("search", "--sync", "--name", "^Event Tester$");
+        X("search", "--sync", "--onlyvisible", "--name", "^Event Tester$");
         var events = new StringBuilder();
         xev.OutputDataReceived += (_, e) => { lock (events) events.AppendLine(e.Data); };
         xev.BeginOutputReadLine();

@@ -6,6 +6,8 @@ namespace ZenreNo.Agent.Tests;
 
 // Needs a D-Bus session (DBUS_SESSION_BUS_ADDRESS) with mpv, mpv-mpris and playerctl installed, and
 // a PulseAudio server (PULSE_SERVER or its default socket); .ci/run starts both.
+// One class at a time: they share the session bus's players and the default output.
+[Collection("Players and default output")]
 public sealed class MediaTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("zenreno-media-").FullName;

@@ -85,7 +85,9 @@ public sealed class RulesAgent : IDisposable
     }
 }
 
+// One class at a time: they share the session bus's players and the default output.
 /// <summary>Shortcuts, the push store and its events, rules, MQTT, the phone bridge routes and the tray.</summary>
+[Collection("Players and default output")]
 public sealed class RulesPushMqttTests(RulesAgent fixture) : IClassFixture<RulesAgent>
 {
     HttpClient Http => fixture.Agent.Http;
