@@ -34,7 +34,7 @@ public sealed class PhoneLinkWorld : IDisposable
         Agent = new AgentProcess($$"""
             {"lan":{"enabled":true,"port":{{LanPort}},"token":"{{LanToken}}"},
              "adbPath":"{{Path.Combine(Repo, "stubs", "adb", "adb")}}",
-             "charge":{"method":"shortcuts","onShortcut":"wake","offShortcut":"wake"},
+             "charge":{"enabled":true,"method":"shortcuts","onShortcut":"wake","offShortcut":"wake"},
              "shortcuts":[{"id":"wake","label":"Wake","cmd":"builtin:wake","args":"aa:bb:cc:dd:ee:ff 127.0.0.1:{{wakePort}}"}]}
             """, env: new Dictionary<string, string>
         {
@@ -144,6 +144,7 @@ public class PhoneLinkTests(PhoneLinkWorld world) : IClassFixture<PhoneLinkWorld
         var packet = (await receive.WaitAsync(TimeSpan.FromSeconds(10))).Buffer;
         Assert.Equal(102, packet.Length);
         Assert.Equal(WakeOnLan.MagicPacket(Convert.FromHexString("aabbccddeeff")), packet);
+        // The guard is on in this world, so its rounds leave the switch alone at 57%; off, it would turn the power back on.
         Assert.Equal("off", (await Json(await Http.GetAsync("api/charge"))).GetProperty("lastSwitch").GetString());
     }
 
