@@ -77,9 +77,9 @@ public static class ScrcpyAudio
         var length = BinaryPrimitives.ReadUInt32BigEndian(header[8..]);
         // The cap is checked before the cast below, so Length can never come out negative.
         if (length > MaxPacket) throw new InvalidDataException($"packet of {length} bytes");
-        // Bit 62 marks a config packet; only the low 61 bits are kept as the timestamp, so flag
+        // Bit 63 marks a config packet; only the low 61 bits are kept as the timestamp, so flag
         // bits never reach Pts.
-        var config = (ptsAndFlags & (1L << 62)) != 0;
+        var config = (ptsAndFlags & long.MinValue) != 0;
         return new PacketHeader(ptsAndFlags & ((1L << 61) - 1), config, (int)length);
     }
 }
