@@ -197,9 +197,9 @@ public sealed class ShortcutIconUploads
             return;
         lock (_gate)
         {
-            // Live ids are fetched inside the lock and compared ordinally against the stored file
-            // names.
-            var live = new HashSet<string>(liveIds(), StringComparer.Ordinal);
+            // Live ids are fetched inside the lock, mapped to their stored names and compared
+            // ordinally against the stored file names.
+            var live = new HashSet<string>(liveIds().Select(SafeName), StringComparer.Ordinal);
             try
             {
                 foreach (string path in Directory.EnumerateFiles(_dir))
@@ -211,7 +211,8 @@ public sealed class ShortcutIconUploads
                     if (!live.Contains(id))
                     {
                         try { File.Delete(path); } catch { }
-                        _revisionCache.Remove(id);
+                        foreach (string key in _revisionCache.Keys.Where(k => SafeName(k) == id).ToList())
+                            _revisionCache.Remove(key);
                     }
                 }
             }

@@ -13,7 +13,8 @@ public sealed class RoutesTests : IClassFixture<RoutesTests.Agent>
     {
         public AgentProcess Process { get; } = new("""
             { "pages": [ { "id": "desk", "title": "Desk", "widgets": [ { "id": "memo", "type": "note", "options": { "text": "old" } } ] } ],
-              "phones": [ { "id": "phone-1", "name": "Pixel" } ] }
+              "phones": [ { "id": "phone-1", "name": "Pixel" } ],
+              "shortcuts": [ { "id": "desk.lamp", "label": "Lamp", "cmd": "touch" } ] }
             """);
         public void Dispose() => Process.Dispose();
     }
@@ -124,6 +125,20 @@ public sealed class RoutesTests : IClassFixture<RoutesTests.Agent>
         Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
         Assert.Contains("new text", await Http.GetStringAsync("api/settings"));
         Assert.Equal(HttpStatusCode.NotFound, (await Http.PostAsync("api/widget/desk/nothing/note?text=x", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_uploaded_shortcut_icon_is_served_and_kept_by_a_settings_save()
+    {
+        var svg = "<svg xmlns=\"http://www.w3.org/2000/svg\"/>";
+        var version = (await Http.GetAsync("api/settings")).Headers.GetValues("X-Config-Version").Single();
+        var upload = new HttpRequestMessage(HttpMethod.Post, "api/settings/shortcut-icon?id=desk.lamp")
+            { Content = new StringContent(svg, Encoding.UTF8, "image/svg+xml") };
+        upload.Headers.Add("X-Config-Version", version);
+        Assert.Equal(HttpStatusCode.OK, (await Http.SendAsync(upload)).StatusCode);
+        // The id's dot is stored as '_', and the save's cleanup still finds the live shortcut.
+        Assert.Equal(HttpStatusCode.OK, (await _agent.SaveSettings(_ => { })).StatusCode);
+        Assert.Equal(svg, await Http.GetStringAsync("api/shortcuts/icon?id=desk.lamp&upload=true"));
     }
 
     [Fact]
