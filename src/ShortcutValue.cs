@@ -122,9 +122,10 @@ public static partial class ShortcutValues
             !decimal.TryParse(raw, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
                               CultureInfo.InvariantCulture, out var n))
             return "The value must be a plain number, such as 37 or -2.5.";
-        var min = (decimal)v.Min;
-        var max = (decimal)v.Max;
-        var step = (decimal)v.Step;
+        var r = Range(v);
+        var min = (decimal)r.Min;
+        var max = (decimal)r.Max;
+        var step = (decimal)r.Step;
         // Unlike Clamp, Check refuses a number out of range or off the step rather than moving it.
         if (n < min || n > max)
             return $"The value must be from {Text(min)} to {Text(max)}.";

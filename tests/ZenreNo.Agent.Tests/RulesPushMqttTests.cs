@@ -69,7 +69,9 @@ public sealed class RulesAgent : IDisposable
                {"id":"one","label":"One","cmd":"touch","args":{{{F("one")}}}},
                {"id":"two","label":"Two","cmd":"touch","args":{{{F("two")}}}},
                {"id":"cyc","label":"Cycle","cmd":"builtin:cycle","cycle":["one","two"]},
-               {"id":"mute","label":"Mute","cmd":"builtin:mute"}],
+               {"id":"mute","label":"Mute","cmd":"builtin:mute"},
+               {"id":"level","label":"Level","cmd":"touch","args":"{value}","cwd":{{{JsonSerializer.Serialize(Files)}}},
+                "value":{"min":10,"max":0,"step":0}}],
              "rules":[{"id":"door","name":"Door","when":"push","match":"door","then":"push","key":"alarm","pushValue":"{detail}"}],
              "mqtt":{"enabled":true,"host":"127.0.0.1","port":{{{Broker.Port}}},"username":"zr","password":"secret",
                "subscriptions":[{"topic":"zr/temp","key":"temp"}],
@@ -144,6 +146,15 @@ public sealed class RulesPushMqttTests(RulesAgent fixture) : IClassFixture<Rules
         var missing = Http.PostAsync("api/run/nothing", null).Result;
         Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
         Assert.Contains("agent log", missing.Content.ReadAsStringAsync().Result);
+    }
+
+    [Fact]
+    public void Run_checks_a_value_against_the_shortcuts_range_with_its_bounds_in_order_and_a_step_of_one()
+    {
+        Assert.Equal(HttpStatusCode.OK, Http.PostAsync("api/run/level?value=5", null).Result.StatusCode);
+        Assert.True(WaitFor(() => File.Exists(Path.Combine(fixture.Files, "5"))));
+        Assert.Equal(HttpStatusCode.BadRequest, Http.PostAsync("api/run/level?value=5.5", null).Result.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, Http.PostAsync("api/run/level?value=11", null).Result.StatusCode);
     }
 
     [Fact]
