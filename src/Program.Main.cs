@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Http;
 
 public partial class Program
 {
-    /// <summary>The console's route handlers (Program.4.cs), one instance for every route.</summary>
+    /// <summary>The console's route handlers (Program.Handlers.cs), one instance for every route.</summary>
     private static readonly Handlers ConsoleEndpoints = new();
 
     private static readonly JsonSerializerOptions SseJson = new(JsonSerializerDefaults.Web);
