@@ -52,7 +52,7 @@ public static partial class ShortcutValues
         // A step under 1e-6 is raised to it, so rounding to six places in Bound never makes it
         // zero and Clamp never divides by zero. A step that is not finite or is zero or less falls
         // back to 1.
-        var step = double.IsFinite(v.Step) && v.Step > 0 ? Bound(Math.Max(v.Step, 1e-6)) : 1.0;
+        var step = double.IsFinite(v.Step) && v.Step > 0 ? Bound(Math.Max(v.Step, ShortcutValue.MinStep)) : 1.0;
         return new ShortcutValue { Min = lo, Max = hi, Step = step };
     }
 
@@ -88,7 +88,7 @@ public static partial class ShortcutValues
     /// <summary>Bounds rounded to six places before anything divides by the step.</summary>
     private static double Bound(double x) =>
         // Math.Clamp before the decimal cast keeps a finite-but-enormous value from overflowing it.
-        double.IsFinite(x) ? (double)Exact(Math.Round((decimal)Math.Clamp(x, -1e12, 1e12), 6)) : 0;
+        double.IsFinite(x) ? (double)Exact(Math.Round((decimal)Math.Clamp(x, -ShortcutValue.Limit, ShortcutValue.Limit), ShortcutValue.Decimals)) : 0;
 
     private static decimal Exact(decimal d) => (decimal)(double)d; // round-to-double only
 
