@@ -26,8 +26,7 @@ player = {"state": "stopped", "queue": None, "item": None}
 def queue_items(playlist):
     items = []
     for track in playlist["tracks"]:
-        item_id = str(1000 + len(items) + 100 * len(queues))
-        items.append({"playQueueItemID": int(item_id), "key": "/library/metadata/" + track["id"],
+        items.append({"playQueueItemID": 1000 + len(items) + 100 * len(queues), "key": "/library/metadata/" + track["id"],
                       "ratingKey": track["id"], "title": track["title"], "grandparentTitle": track.get("artist", "")})
     return items
 
@@ -127,9 +126,9 @@ def main():
     with open(a.data) as f:
         library.update(json.load(f))
     server = ThreadingHTTPServer(("127.0.0.1", a.server_port), Server)
-    played = ThreadingHTTPServer(("127.0.0.1", a.player_port), Player)
-    threading.Thread(target=played.serve_forever, daemon=True).start()
-    print("listening %d %d" % (server.server_address[1], played.server_address[1]), flush=True)
+    player_server = ThreadingHTTPServer(("127.0.0.1", a.player_port), Player)
+    threading.Thread(target=player_server.serve_forever, daemon=True).start()
+    print("listening %d %d" % (server.server_address[1], player_server.server_address[1]), flush=True)
     server.serve_forever()
 
 

@@ -61,9 +61,9 @@ public sealed class AgentProcess : IDisposable
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             WorkingDirectory = home,
         };
-        var config = Array.IndexOf(args, "--config");
-        if (config >= 0 && config + 1 < args.Length) PingHere(Path.Combine(home, args[config + 1]));
-        else if (config < 0)
+        var configAt = Array.IndexOf(args, "--config");
+        if (configAt >= 0 && configAt + 1 < args.Length) PingHere(Path.Combine(home, args[configAt + 1]));
+        else if (configAt < 0)
         {
             psi.FileName = "unshare";
             foreach (var a in new[] { "-n", "sh", "-c", "ip link set lo up && exec \"$@\"", "sh", "dotnet" }) psi.ArgumentList.Add(a);
