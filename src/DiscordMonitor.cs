@@ -646,7 +646,7 @@ public sealed partial class DiscordMonitor(ConfigStore config, ILogger<DiscordMo
 				// Read before the voice settings are fetched, so PublishPoll can tell whether a
 				// mute, deafen or mode change landed during this round.
 				var voiceRev = Volatile.Read(ref _voiceRev);
-				var inputMode = await Request("GET_VOICE_SETTINGS", null, null, ct);
+				var voiceSettings = await Request("GET_VOICE_SETTINGS", null, null, ct);
 				var selected = await Request("GET_SELECTED_VOICE_CHANNEL", null, null, ct);
 				var connectedId = selected?["id"]?.GetValue<string>();
 				// Followed again when the connected channel changes, or 30 s after a failed
@@ -667,8 +667,8 @@ public sealed partial class DiscordMonitor(ConfigStore config, ILogger<DiscordMo
 					13 => "stage",      // stage
 					_ => selected is null ? null : "voice",
 				};
-				var (mode, pttKey) = InputModeOf(inputMode);
-				PublishPoll(voiceRev, inputMode?["mute"]?.GetValue<bool>() == true, inputMode?["deaf"]?.GetValue<bool>() == true,
+				var (mode, pttKey) = InputModeOf(voiceSettings);
+				PublishPoll(voiceRev, voiceSettings?["mute"]?.GetValue<bool>() == true, voiceSettings?["deaf"]?.GetValue<bool>() == true,
 					new DiscordSnapshot(true, null, user, false, false, selected?["id"]?.GetValue<string>(),
 						selected is null ? null : selected["name"]?.GetValue<string>() ?? (sub == "call" ? "Direct call" : "Call"),
 						sub, members, channels, Array.Empty<DiscordNotification>(), mode, pttKey));
@@ -1438,7 +1438,7 @@ public sealed partial class DiscordMonitor(ConfigStore config, ILogger<DiscordMo
 
 	// The applications that can be offered for sharing, by name. This process, session
 	// zero processes, shell parts and windows without a title are skipped.
-	internal static List<DiscordShareApp> RunningApps(int max = 30)
+	internal static List<DiscordShareApp> RunningApps(int max = ShareAppsMax)
 	{
 		if (!OperatingSystem.IsWindows()) return new();
 		var own = Environment.ProcessId;

@@ -335,8 +335,7 @@ public sealed class GameCovers : IDisposable
         // Checked before every request, including each name and each art candidate, so turning
         // covers off stops the pass at the next request.
         if (!_wanted()) throw new CoversOffException();
-        var res = await _http.GetAsync(url);
-        return res;
+        return await _http.GetAsync(url);
     }
 
     /// Steam's own search, tried with each name in turn; the app id whose art
@@ -371,8 +370,7 @@ public sealed class GameCovers : IDisposable
             foreach (var (id, _) in found.OrderByDescending(h => h.Match))
             {
                 // The first candidate whose art downloads wins.
-                var ok = await SaveArt(id);
-                if (ok) return id;
+                if (await SaveArt(id)) return id;
             }
             if (_pauseMs > 0) await Task.Delay(_pauseMs);
         }
@@ -446,15 +444,15 @@ public sealed class GameCovers : IDisposable
         // Sets ignore word order and repeats, and edition words are dropped: "Star Quest 2"
         // against "Star Quest II Deluxe Edition" gives 2.
         HashSet<string> Core(string n) => Words(n).Where(w => !EditionWords.Contains(w)).ToHashSet();
-        var theirs = Core(name);
+        var ours = Core(name);
         // A name made only of edition words matches nothing.
-        if (theirs.Count == 0) return 0;
-        if (theirs.SetEquals(Core(result))) return 2;
+        if (ours.Count == 0) return 0;
+        if (ours.SetEquals(Core(result))) return 2;
         // Only a colon, en dash or em dash cuts the title; a plain hyphen cuts only as " - ", so
         // "Half-Life" stays whole. "Star Quest 2" against "Star Quest II: The Return" gives 1.
         var cut = result.IndexOfAny([':', '–', '—']);
         var head = cut > 0 ? cut : result.IndexOf(" - ", StringComparison.Ordinal);
-        return head > 0 && theirs.SetEquals(Core(result[..head])) ? 1 : 0;
+        return head > 0 && ours.SetEquals(Core(result[..head])) ? 1 : 0;
     }
 
     /// The names the fetch tries, in order: the game's own product name where
@@ -463,11 +461,7 @@ public sealed class GameCovers : IDisposable
     internal static string[] NamesOf(string folderName, string productName)
     {
         var names = new List<string>();
-        if (productName is { } raw)
-        {
-            var p = raw;
-            if (UsefulProduct(p)) names.Add(p.Trim());
-        }
+        if (productName is { } p && UsefulProduct(p)) names.Add(p.Trim());
         // The folder name is added unless it has the same words, in the same order, as a name
         // already listed.
         if (!names.Any(n => Words(n).SequenceEqual(Words(folderName)))) names.Add(folderName);

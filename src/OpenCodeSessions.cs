@@ -174,15 +174,15 @@ static class OpenCodeSessions
             // Entries without an id or an integral updated time are dropped.
             if (id is null || updated == null
                 || updated < cutoff) continue;
-            var timeO = Obj(e, "time") is { } to ? to : (JsonElement?)null;
+            var time = Obj(e, "time");
             // Created time, else fall back to updated — never blank.
             var since = Obj(e, "time") is { } tc && Long(tc, "created") is { } c
                 ? c : updated.Value;
             // A turn is open when the latest busy or compacting mark is newer
             // than the last idle mark (or there is no idle mark at all).
-            var busy = timeO is { } tm ? Long(tm, "busy") : (long?)null;
-            var idle = timeO is { } tm2 ? Long(tm2, "idle") : (long?)null;
-            var compacting = timeO is { } tm3 ? Long(tm3, "compacting") : (long?)null;
+            var busy = time is { } tm ? Long(tm, "busy") : (long?)null;
+            var idle = time is { } tm2 ? Long(tm2, "idle") : (long?)null;
+            var compacting = time is { } tm3 ? Long(tm3, "compacting") : (long?)null;
             // A compacting mark counts only when it is newer than the busy mark. For example, busy
             // 100, compacting 150 and idle 120 give 150, which is newer than idle, so the turn is
             // open.

@@ -107,12 +107,12 @@ public static class UnixProc
             try
             {
                 // Header: "Mach Virtual Memory Statistics: (page size of 4096 bytes)"; 4096 until it is read.
-                var out_ = Sh.Run("vm_stat", []) ?? "";
+                var vmStat = Sh.Run("vm_stat", []) ?? "";
                 // vm_stat prints the header before the page counts, so the page size is known by
                 // the time "Pages wired down" is read. For example, 100000 pages at 16384 bytes
                 // each gives 1638400000.
                 long pageSize = 4096;
-                foreach (var l in out_.Split('\n'))
+                foreach (var l in vmStat.Split('\n'))
                 {
                     var at = l.IndexOf("page size of ", StringComparison.Ordinal);
                     if (at >= 0)
@@ -227,7 +227,7 @@ public static class UnixProc
     public static string Title(string name, string? path)
     {
         // macOS: Foo.app/Contents/MacOS/Foo → Foo is the app's name
-        if (path is not null && path.Contains(".app/") is var anyApp && anyApp)
+        if (path is not null && path.Contains(".app/"))
         {
             // The first ".app/" wins, so a helper nested inside another bundle takes the outer
             // bundle's name. This check runs on every OS, not only macOS.
@@ -493,11 +493,9 @@ public static class UnixProc
         catch { }
         // Fallback themes: breeze (KDE default), Yaru (Ubuntu), Adwaita (GNOME), hicolor (shared fallback).
         themes.AddRange(["breeze", "Yaru", "Adwaita", "hicolor"]);
-        var list = new List<string>();
         // Distinct keeps the first copy, so the user's theme stays ahead of the same name in the
         // fallback list.
-        list.AddRange(themes.Distinct(StringComparer.Ordinal));
-        return list;
+        return themes.Distinct(StringComparer.Ordinal).ToList();
     }
 
     /// <summary>The first existing icon file for an icon name or absolute path, in FindIcons order.</summary>
@@ -645,7 +643,7 @@ public static class UnixProc
                     if (ReadIconFile(candidate) is { } bytes) return bytes;
                 return null;
             }
-            if (OperatingSystem.IsMacOS() && path != null && path.Contains(".app/") is var anyApp2 && anyApp2)
+            if (OperatingSystem.IsMacOS() && path != null && path.Contains(".app/"))
             {
                 // The +4 keeps ".app" in the bundle path.
                 var bundle = path[..(path.IndexOf(".app/") + 4)];
