@@ -281,7 +281,7 @@ public partial class Program
                     timings.Add(route, ms);
                     // Only non-GET requests are logged as slow, at 300 ms or more. GETs are still
                     // counted in the timings.
-                    if (ms >= 300 && ctx.Request.Method != "GET")
+                    if (ms >= RequestTimings.SlowMs && ctx.Request.Method != "GET")
                         app.Logger.LogInformation("slow request: {Route} took {Ms} ms", route, ms);
                 }
             }

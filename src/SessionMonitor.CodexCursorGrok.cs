@@ -152,9 +152,9 @@ public sealed partial class SessionMonitor
         {
             if (length == buffer.Length)
             {
-                if (buffer.Length >= 1 << 22) return "";
+                if (buffer.Length >= MaxCodexMetaBytes) return "";
                 Array.Resize(ref buffer,
-                    Math.Min(buffer.Length * 2, 1 << 22));
+                    Math.Min(buffer.Length * 2, MaxCodexMetaBytes));
             }
             var read = s.Read(
                 buffer, length, buffer.Length - length);
@@ -210,7 +210,7 @@ public sealed partial class SessionMonitor
         // A UTF-8 BOM before the first `{` would otherwise fail the
         // root parse and drop that line's lifecycle/model/tool fields.
         // The per-line contains probes stay on the raw line.
-        long consumed = ForEachLine(stream, 4194304, line =>
+        long consumed = ForEachLine(stream, MaxCodexLineBytes, line =>
         {
             var raw = line.Span;
             // Cheap byte probes: a line with none of these markers is never JSON-parsed.
@@ -536,11 +536,9 @@ public sealed partial class SessionMonitor
         if (length == 0) return null;
         // Grow the window until a record boundary and a role are found,
         // the file start is reached or the 1 MiB cap is hit.
-        const int floor = 1 << 13;
-        const int cap = 1 << 20;
         // The window starts at 8 KiB, or the whole file if that is smaller, and doubles up to 1
         // MiB.
-        var tail = (int)Math.Min(length, floor);
+        var tail = (int)Math.Min(length, CursorRoleInitialBytes);
         while (true)
         {
             stream.Seek(length - tail, SeekOrigin.Begin);
@@ -558,9 +556,9 @@ public sealed partial class SessionMonitor
                 {
                     // A window with no newline grows, unless the file start or the cap has been
                     // reached.
-                    if (tail >= length || tail >= cap) return null;
+                    if (tail >= length || tail >= CursorRoleMaxBytes) return null;
                     tail = (int)Math.Min(
-                        length, Math.Min(cap, tail * 2L));
+                        length, Math.Min(CursorRoleMaxBytes, tail * 2L));
                     continue;
                 }
                 start = first + 1;
@@ -595,8 +593,8 @@ public sealed partial class SessionMonitor
                 lineStart = end + 1;
             }
             if (role is not null) return role;
-            if (tail >= length || tail >= cap) return null;
-            tail = (int)Math.Min(length, Math.Min(cap, tail * 2L));
+            if (tail >= length || tail >= CursorRoleMaxBytes) return null;
+            tail = (int)Math.Min(length, Math.Min(CursorRoleMaxBytes, tail * 2L));
         }
     }
 
@@ -657,7 +655,6 @@ public sealed partial class SessionMonitor
         // Age gate, then a hard cap on how many sessions are read per
         // poll: the newest-first slice bounds parse and disk work to the
         // shown set.
-        const int maxSessions = 50;
         var cutoff = now - GrokWindow;
         // Session directories sit two levels down, under sessions/<project>/<session>. They are
         // listed again only when the home changes or every 30 s.
@@ -685,7 +682,7 @@ public sealed partial class SessionMonitor
             }
             _grokSessionDirs = discovered.ToArray();
             _grokDiscoveryHome = home;
-            _nextGrokDiscovery = Environment.TickCount64 + 30000;
+            _nextGrokDiscovery = Environment.TickCount64 + GrokDiscoveryIntervalMs;
         }
         var live = ReadGrokActive(
             Path.Combine(home, "active_sessions.json"));
@@ -707,7 +704,7 @@ public sealed partial class SessionMonitor
         }
         var shown = sessions
             .OrderByDescending(r => r.newest)
-            .Take(maxSessions)
+            .Take(GrokMaxSessions)
             .ToList();
         // A session aging out of the shown slice, or the window, leaves
         // no stale cache entry behind for a later same-mtime-and-length

@@ -81,7 +81,7 @@ public sealed partial class SessionMonitor : BackgroundService
         try
         {
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            long offset = Math.Max(0, fs.Length - 256 * 1024);
+            long offset = Math.Max(0, fs.Length - GrokTailBytes);
             truncated = offset > 0;
             fs.Seek(offset, SeekOrigin.Begin);
             // Example: a 300 KB file (307200 bytes) gives offset 45056 and reads 262144 bytes. If
@@ -380,7 +380,7 @@ public sealed partial class SessionMonitor : BackgroundService
     internal static Dictionary<string, Dictionary<string, long>> ContextWindows(string storePath)
     {
         // TickCount64 is monotonic, so wall-clock changes do not affect the one-minute cache.
-        if (_piContextWindows.TryGetValue(storePath, out var cached) && Environment.TickCount64 - cached.Item1 < 60_000) return cached.Item2;
+        if (_piContextWindows.TryGetValue(storePath, out var cached) && Environment.TickCount64 - cached.Item1 < PiContextWindowRefreshMs) return cached.Item2;
         var result = new Dictionary<string, Dictionary<string, long>>(StringComparer.OrdinalIgnoreCase);
         try
         {

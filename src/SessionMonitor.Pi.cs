@@ -63,8 +63,8 @@ public sealed partial class SessionMonitor : BackgroundService
         // any fixed cap, and a clamped read that resumed mid-line would corrupt every
         // later line boundary. When the unread suffix exceeds the cap, fast-forward to
         // the last 2 MiB and skip the partial first line.
-        var skipped = fileLength - offset > 2 * 1024 * 1024;
-        if (skipped) offset = Math.Max(0, fileLength - 2 * 1024 * 1024);
+        var skipped = fileLength - offset > PiMaxReadBytes;
+        if (skipped) offset = Math.Max(0, fileLength - PiMaxReadBytes);
         fs.Seek(offset, SeekOrigin.Begin);
         var window = (int)Math.Max(0, fileLength - offset);
         var bytes = new byte[window];
@@ -248,9 +248,8 @@ public sealed partial class SessionMonitor : BackgroundService
     {
         // Scan backward in bounded chunks for the start of the record cut by the window,
         // staying above the durable floor.
-        const int scanChunk = 65_536;
         var recordStart = floor;
-        var probe = new byte[scanChunk];
+        var probe = new byte[PiScanChunkBytes];
         // The scan walks back in 64 KiB chunks and never crosses the floor. If no newline is
         // found, the record is taken to start at the floor, which is a line boundary.
         for (var end = windowStart; end > floor;)
@@ -271,8 +270,7 @@ public sealed partial class SessionMonitor : BackgroundService
             end = start;
         }
 
-        const int headScanBytes = 4096;
-        var head = new byte[headScanBytes];
+        var head = new byte[PiRecordHeadBytes];
         fs.Seek(recordStart, SeekOrigin.Begin);
         var filledHead = 0;
         while (filledHead < head.Length)
@@ -303,9 +301,8 @@ public sealed partial class SessionMonitor : BackgroundService
     private static string? PiTailStopReason(byte[] bytes, int length)
     {
         if (length <= 0) return null;
-        const int stopBytes = 4096;
         // Only the last 4 KiB before the newline is searched. The last match wins.
-        var start = Math.Max(0, length - stopBytes);
+        var start = Math.Max(0, length - PiRecordTailBytes);
         var tail = Encoding.UTF8.GetString(bytes, start, length - start);
         var key = tail.LastIndexOf("\"stopReason\":\"", StringComparison.Ordinal);
         // The key is 14 chars long, so +13 lands on the opening quote of the value.
@@ -332,7 +329,7 @@ public sealed partial class SessionMonitor : BackgroundService
         try
         {
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            var bytes = new byte[(int)Math.Min(fs.Length, 65_536)];
+            var bytes = new byte[(int)Math.Min(fs.Length, PiHeaderBytes)];
             var filled = 0;
             while (filled < bytes.Length)
             {

@@ -18,7 +18,7 @@ internal sealed class WasapiPcmOutput : IPcmOutput, IWaveProvider
     /// <summary>
     /// Fixed 48 kHz, 16-bit stereo: 4 bytes per frame, 192000 bytes per second of audio.
     /// </summary>
-    public WaveFormat WaveFormat { get; } = new(48000, 16, 2);
+    public WaveFormat WaveFormat { get; } = new(ScrcpyAudio.SampleRate, 16, ScrcpyAudio.Channels);
     public bool Faulted => _faulted;
 
     public WasapiPcmOutput(string name, int latencyMs, PcmJitterBuffer buffer)
