@@ -11,20 +11,20 @@ namespace ZenreNo.Agent;
 /// </summary>
 public sealed partial class RuleEngine : BackgroundService
 {
- readonly ConfigStore csd;
- readonly PushStore cse;
- readonly SessionMonitor csf;
- readonly MediaMonitor csg;
- readonly SystemMonitor csh;
- readonly PrivacyMonitor csi;
- readonly CalendarMonitor csj;
- readonly ObsMonitor csk;
- readonly QuotaMonitor csl;
- readonly GitHubMonitor csm;
- readonly BatteryMonitor csn;
- readonly PingMonitor cso;
- readonly AudioControl csp;
- readonly ILogger<RuleEngine> csq;
+ readonly ConfigStore _config;
+ readonly PushStore _push;
+ readonly SessionMonitor _sessions;
+ readonly MediaMonitor _media;
+ readonly SystemMonitor _system;
+ readonly PrivacyMonitor _privacy;
+ readonly CalendarMonitor _calendar;
+ readonly ObsMonitor _obs;
+ readonly QuotaMonitor _quotas;
+ readonly GitHubMonitor _github;
+ readonly BatteryMonitor _batteries;
+ readonly PingMonitor _ping;
+ readonly AudioControl _audio;
+ readonly ILogger<RuleEngine> _log;
 
  const int CpuSustainSec=15;
  public const int ReleaseSec=4;
@@ -43,7 +43,7 @@ public sealed partial class RuleEngine : BackgroundService
 
  public RuleEngine(ConfigStore config, PushStore push, SessionMonitor sessions, MediaMonitor media, SystemMonitor system, PrivacyMonitor privacy, CalendarMonitor calendar, ObsMonitor obs, QuotaMonitor quotas, GitHubMonitor github, BatteryMonitor batteries, PingMonitor ping, AudioControl audio, ILogger<RuleEngine> log)
   {
-   csd=config;cse=push;csf=sessions;csg=media;csh=system;csi=privacy;csj=calendar;csk=obs;csl=quotas;csm=github;csn=batteries;cso=ping;csp=audio;csq=log;
+   _config=config;_push=push;_sessions=sessions;_media=media;_system=system;_privacy=privacy;_calendar=calendar;_obs=obs;_quotas=quotas;_github=github;_batteries=batteries;_ping=ping;_audio=audio;_log=log;
    _states=new Dictionary<string,RuleState>();_fired=new Dictionary<string,long>();_active=Array.Empty<string>();
    StartedAtMs=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
    // Half of long.MinValue lets the first KWin() lookup pass its 30-second gate, and the
@@ -61,7 +61,7 @@ public sealed partial class RuleEngine : BackgroundService
  /// because callers read it from other threads.
  /// </summary>
  public void Pause(int minutes){Interlocked.Exchange(ref _pausedUntil,minutes>0?DateTimeOffset.UtcNow.AddMinutes(Math.Min(minutes,1440)).ToUnixTimeMilliseconds():0);
-  if(minutes<=0)csq.LogInformation("rules resumed");else csq.LogInformation("rules paused for {Min} min",minutes);}
+  if(minutes<=0)_log.LogInformation("rules resumed");else _log.LogInformation("rules paused for {Min} min",minutes);}
 
  protected override async Task ExecuteAsync(CancellationToken ct)
   {
@@ -71,7 +71,7 @@ public sealed partial class RuleEngine : BackgroundService
     {
      // A failing pass is logged and the loop goes on. Stopping ends the loop through the cancelled
      // delay.
-     try{Evaluate();}catch(Exception e){csq.LogWarning("rules: {Msg}",e.Message);}
+     try{Evaluate();}catch(Exception e){_log.LogWarning("rules: {Msg}",e.Message);}
      await Task.Delay(1000,ct);
     }
   }
@@ -108,7 +108,7 @@ public sealed partial class RuleEngine : BackgroundService
  void Evaluate()
   {
    var now=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-   var rules=PausedUntil() is null?csd.Get().Rules.Where(r=>r.Enabled&&!string.IsNullOrWhiteSpace(r.Id)).DistinctBy(r=>r.Id).ToList():new List<RuleConfig>();
+   var rules=PausedUntil() is null?_config.Get().Rules.Where(r=>r.Enabled&&!string.IsNullOrWhiteSpace(r.Id)).DistinctBy(r=>r.Id).ToList():new List<RuleConfig>();
    // Rules removed, disabled, edited or paused are released under their old settings.
    foreach(var (id,st) in _states.ToList())
     {
@@ -157,7 +157,7 @@ public sealed partial class RuleEngine : BackgroundService
     {
      case "goto":
       // Without a page, nothing is emitted.
-      if(!string.IsNullOrWhiteSpace(r.Page))cse.Emit("goto",JsonSerializer.SerializeToElement(new{page=r.Page,rule=r.Id,hold=r.WhileActive,name=string.IsNullOrEmpty(r.Name)?null:r.Name,detail,priority=r.Priority,countdown=r.CountdownSec}));
+      if(!string.IsNullOrWhiteSpace(r.Page))_push.Emit("goto",JsonSerializer.SerializeToElement(new{page=r.Page,rule=r.Id,hold=r.WhileActive,name=string.IsNullOrEmpty(r.Name)?null:r.Name,detail,priority=r.Priority,countdown=r.CountdownSec}));
       break;
      case "notify":
       var title=string.IsNullOrEmpty(r.Name)?"ZenreNo":r.Name!;
@@ -165,23 +165,23 @@ public sealed partial class RuleEngine : BackgroundService
       // Without text, the detail alone is sent.
       var msg=string.IsNullOrWhiteSpace(r.Text)?detail:r.Text!.Replace("{detail}",detail);
       // Only warn and error levels ask the client to wake.
-      cse.Emit("notify",JsonSerializer.SerializeToElement(new{title,text=msg,level=r.Level??"info",wake=r.Level is "warn"or"error"}));
+      _push.Emit("notify",JsonSerializer.SerializeToElement(new{title,text=msg,level=r.Level??"info",wake=r.Level is "warn"or"error"}));
       break;
      case "push":
       // A missing or invalid key makes the action do nothing.
       if(string.IsNullOrWhiteSpace(r.Key)||!PushStore.ValidKey(r.Key))break;
       // With no value given, the key is set to true.
       var v=(r.PushValue??"true").Replace("{detail}",detail);
-      cse.Set(r.Key,PushStore.ParseValue(v));
+      _push.Set(r.Key,PushStore.ParseValue(v));
       break;
      case "shortcut":
       if(!string.IsNullOrWhiteSpace(r.Shortcut))
        {
-        var cfg=csd.Get();
+        var cfg=_config.Get();
         if(r.WhileActive)//a held rule does not start a toggle (or mute) that is already on
-         {var s=cfg.Shortcuts.FirstOrDefault(s=>s.Id==r.Shortcut);if(s is not null&&(s.Toggle||s.Cmd=="builtin:mute")&&Shortcuts.State(s,cse,csp)==true)break;}
-        var ruleErr=Shortcuts.Run(cfg,r.Shortcut,csq,cse,csp);
-        if(ruleErr!=null)csq.LogWarning("rule {Id}: {Error}",r.Id,ruleErr);
+         {var s=cfg.Shortcuts.FirstOrDefault(s=>s.Id==r.Shortcut);if(s is not null&&(s.Toggle||s.Cmd=="builtin:mute")&&Shortcuts.State(s,_push,_audio)==true)break;}
+        var ruleErr=Shortcuts.Run(cfg,r.Shortcut,_log,_push,_audio);
+        if(ruleErr!=null)_log.LogWarning("rule {Id}: {Error}",r.Id,ruleErr);
        }
       break;
      default: // "night" and unknown actions do nothing here
@@ -192,21 +192,21 @@ public sealed partial class RuleEngine : BackgroundService
  void Undo(RuleConfig r)
   {
    // Goto rules ask the client to go back from the overlay they raised.
-   if(r.Then=="goto")cse.Emit("back",JsonSerializer.SerializeToElement(new{rule=r.Id}));
-   else if(r.Then=="push"&&!string.IsNullOrWhiteSpace(r.Key))cse.Remove(r.Key);
+   if(r.Then=="goto")_push.Emit("back",JsonSerializer.SerializeToElement(new{rule=r.Id}));
+   else if(r.Then=="push"&&!string.IsNullOrWhiteSpace(r.Key))_push.Remove(r.Key);
    // Only a toggle (or mute) is switched back, and only when it is not
    // already off: running it again is what turns it off.
    else if(r.Then=="shortcut")
     {
-     var cfg=csd.Get();
+     var cfg=_config.Get();
      var sc=cfg.Shortcuts.FirstOrDefault(s=>s.Id==r.Shortcut);
      // An unknown state (null) still runs the shortcut. Only a known "off" skips it.
-     if(sc is null||!(sc.Toggle||sc.Cmd=="builtin:mute")||Shortcuts.State(sc,cse,csp)==false)return;
+     if(sc is null||!(sc.Toggle||sc.Cmd=="builtin:mute")||Shortcuts.State(sc,_push,_audio)==false)return;
      //another active rule on the same shortcut still holds it
      if(_states.Values.Any(o=>!ReferenceEquals(o.Rule,r)&&o.Active&&o.Rule.WhileActive
         &&o.Rule.Then=="shortcut"&&o.Rule.Shortcut==r.Shortcut))return;
-     var err=Shortcuts.Run(cfg,sc.Id,csq,cse,csp);
-     if(err!=null)csq.LogWarning("rule {Id}: could not switch {Shortcut} back off: {Error}",r.Id,sc.Id,err);
+     var err=Shortcuts.Run(cfg,sc.Id,_log,_push,_audio);
+     if(err!=null)_log.LogWarning("rule {Id}: could not switch {Shortcut} back off: {Error}",r.Id,sc.Id,err);
     }
   }
 
@@ -239,13 +239,13 @@ public sealed partial class RuleEngine : BackgroundService
    switch(r.When)
     {
      case "session-waiting":case "session-busy":
-      var s=csf.Snapshot().FirstOrDefault(s=>s.Status==(r.When=="session-waiting"?"waiting":"busy")
+      var s=_sessions.Snapshot().FirstOrDefault(s=>s.Status==(r.When=="session-waiting"?"waiting":"busy")
        &&(names.Length==0||names.Any(n=>s.Project.Contains(n,StringComparison.OrdinalIgnoreCase)||s.Tool.Equals(n,StringComparison.OrdinalIgnoreCase))));
       return s is null?(false,""):(true,r.When=="session-waiting"?s.Project+": "+(s.WaitingFor??"needs you"):s.Project+" is working");
      case "media-playing":
-      var m=csg.Snapshot();
-      var mh=m is not null&&m.Playing&&(names.Length==0||names.Any(n=>m.App.Contains(n,StringComparison.OrdinalIgnoreCase)));
-      return mh?(true,string.IsNullOrEmpty(m!.Artist)?m.Title:m.Title+" · "+m.Artist):(false,"");
+      var m=_media.Snapshot();
+      var playing=m is not null&&m.Playing&&(names.Length==0||names.Any(n=>m.App.Contains(n,StringComparison.OrdinalIgnoreCase)));
+      return playing?(true,string.IsNullOrEmpty(m!.Artist)?m.Title:m.Title+" · "+m.Artist):(false,"");
      case "process-running":
       var procs=Processes();//process names carry no ".exe" and may be clipped at 15 characters: match either way
       // "chrome.exe" is looked up as "chrome". A running name of 15 or more characters also
@@ -257,31 +257,31 @@ public sealed partial class RuleEngine : BackgroundService
       var front=FrontApp();
       return front is not null&&names.Any(n=>front.Contains(n,StringComparison.OrdinalIgnoreCase))?(true,front):(false,"");
      case "camera-in-use":case "mic-in-use":
-      var priv=csi.Snapshot();
+      var priv=_privacy.Snapshot();
       var apps=r.When=="mic-in-use"?priv?.MicApps??Array.Empty<string>():priv?.CameraApps??Array.Empty<string>();
       var hit=apps.FirstOrDefault(a=>names.Length==0||names.Any(n=>a.Contains(n,StringComparison.OrdinalIgnoreCase)));
       return hit is null?(false,""):(true,hit);
      case "obs-live":
-      var o=csk.Snapshot();
+      var o=_obs.Snapshot();
       // Liveness comes from the monitor's Live flag. The snapshot only chooses between streaming
       // and recording.
-      return !csk.Live?(false,""):(true,o.Streaming?"OBS is streaming":"OBS is recording");
+      return !_obs.Live?(false,""):(true,o.Streaming?"OBS is streaming":"OBS is recording");
      case "calendar-event":
-      var event0=csj.Current(names);
-      return event0 is null?(false,""):(true,event0.Title);
+      var current=_calendar.Current(names);
+      return current is null?(false,""):(true,current.Title);
      case "calendar-soon":
-      var soon=csj.StartingSoon(names,CalendarSoonMinutes(r.Value));
+      var soon=_calendar.StartingSoon(names,CalendarSoonMinutes(r.Value));
       if(soon.Count==0)return(false,"");
       // Source, start and title together keep repeats of one title at different times apart as
       // separate subjects.
       subjects=soon.Select(e=>($"{e.Source}|{e.Start}|{e.Title}",e.Title)).ToList();
       return(true,string.Join(" · ",soon.Select(e=>e.Title)));
      case "cpu-temp-above":
-      return CpuTempAbove(csh.Snapshot()?.CpuTemp,r.Value);
+      return CpuTempAbove(_system.Snapshot()?.CpuTemp,r.Value);
      case "phone-battery-temp-above":
       return PhoneBatteryTempAbove(ChargeGuard.LastReport,r.Value,DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
      case "cpu-above":
-      var cpu=csh.Snapshot()?.Cpu;
+      var cpu=_system.Snapshot()?.Cpu;
       return cpu is double c&&c>=(r.Value??85)?(true,$"CPU {cpu:0}%"):(false,"");
      case "idle":
       var idle=IdleSeconds();
@@ -294,39 +294,39 @@ public sealed partial class RuleEngine : BackgroundService
       var lim=r.Value??80;
       // The first matching quota wins, and within it the limit with the highest percentage is
       // reported.
-      foreach(var q in csl.Snapshot())if(names.Length==0||names.Any(n=>q.Id.Contains(n,StringComparison.OrdinalIgnoreCase)||q.Name.Contains(n,StringComparison.OrdinalIgnoreCase)))
+      foreach(var q in _quotas.Snapshot())if(names.Length==0||names.Any(n=>q.Id.Contains(n,StringComparison.OrdinalIgnoreCase)||q.Name.Contains(n,StringComparison.OrdinalIgnoreCase)))
        {var l=q.Limits.Where(l=>l.Percent>=lim).OrderByDescending(l=>l.Percent).FirstOrDefault();
         if(l is not null)return(true,$"{q.Name} {l.Label} {l.Percent:0}%");}
       return(false,"");
      case "review-requested":
       // Draft pull requests are ignored.
-      var prs=(csm.Snapshot()?.ReviewRequests??Enumerable.Empty<GhPr>()).Where(p=>!p.Draft&&(names.Length==0||names.Any(n=>p.Repo.Contains(n,StringComparison.OrdinalIgnoreCase)))).ToList();
+      var prs=(_github.Snapshot()?.ReviewRequests??Enumerable.Empty<GhPr>()).Where(p=>!p.Draft&&(names.Length==0||names.Any(n=>p.Repo.Contains(n,StringComparison.OrdinalIgnoreCase)))).ToList();
       return prs.Count==0?(false,""):(true,prs.Count>1?$"{prs.Count} reviews waiting":$"{prs[0].Repo}#{prs[0].Number}");
      case "ci-failed":
-      var mine=(csm.Snapshot()?.MyPrs??Enumerable.Empty<GhPr>())
+      var mine=(_github.Snapshot()?.MyPrs??Enumerable.Empty<GhPr>())
        .FirstOrDefault(p=>p.Ci?.ToUpperInvariant() is "FAILURE"or"ERROR"&&(names.Length==0||names.Any(n=>p.Repo.Contains(n,StringComparison.OrdinalIgnoreCase))));
       return mine is null?(false,""):(true,$"CI failed: {mine.Repo}#{mine.Number}");
      case "battery-low":
       var lvl=r.Value??20;
       // A device whose charging state is unknown counts as not charging.
-      var d=csn.Snapshot().FirstOrDefault(d=>d.Level<=lvl&&d.Charging!=true&&(names.Length==0||names.Any(n=>d.Name.Contains(n,StringComparison.OrdinalIgnoreCase))));
+      var d=_batteries.Snapshot().FirstOrDefault(d=>d.Level<=lvl&&d.Charging!=true&&(names.Length==0||names.Any(n=>d.Name.Contains(n,StringComparison.OrdinalIgnoreCase))));
       return d is null?(false,""):(true,$"{d.Name} {d.Level}%");
      case "ping-high":
       //Fires on a round trip at or above the limit, or as unreachable when
       //there is no round trip or half the packets or more are lost.
-      var pg=cso.Snapshot();var max=r.Value??150;
+      var pg=_ping.Snapshot();var max=r.Value??150;
       if(pg is null)return(false,"");
       // A missing round trip or a loss of 50% or more is reported as unreachable, whatever the
       // limit.
-      if(pg.Ms is not double gms||pg.LossPct>=50)return(true,pg.Host+" unreachable");
-      return gms>=max?(true,$"{pg.Host} {pg.Ms:0} ms"):(false,"");
+      if(pg.Ms is not double roundTripMs||pg.LossPct>=50)return(true,pg.Host+" unreachable");
+      return roundTripMs>=max?(true,$"{pg.Host} {pg.Ms:0} ms"):(false,"");
      case "always":
       return(true,"");
      case "push":
       // An empty key never matches.
       if(r.Op=="stale")return string.IsNullOrEmpty(name)?(false,""):
-        Stale(name,cse.Get(name),r.Arg,DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),StartedAtMs);
-      var snap=cse.Snapshot();
+        Stale(name,_push.Get(name),r.Arg,DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),StartedAtMs);
+      var snap=_push.Snapshot();
       if(string.IsNullOrEmpty(name)||!snap.TryGetValue(name,out var item))return(false,"");
       var data=item.Data;
       // An empty op or "on" means a plain truthiness test.
