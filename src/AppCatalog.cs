@@ -343,7 +343,7 @@ public sealed class AppCatalog(ConfigStore config, ILogger<AppCatalog> log)
         Func<string, bool>? runnable = null) {
         // XDG_CURRENT_DESKTOP is colon-separated and ordered, e.g. "ubuntu:GNOME" gives ["ubuntu",
         // "GNOME"], and ShownOn checks in that order.
-        var theme = (desktops ?? "").Split(':', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var desktopNames = (desktops ?? "").Split(':', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var result = new List<Launcher>();
         foreach (var dir in dirs) {
@@ -358,7 +358,7 @@ public sealed class AppCatalog(ConfigStore config, ILogger<AppCatalog> log)
                 // parsing, so a hidden, filtered or unreadable file in an earlier directory still
                 // hides a same-ID file in a later one.
                 if (!seen.Add(Path.GetRelativePath(dir, file).Replace(Path.DirectorySeparatorChar, '-'))) continue;
-                try { if (ReadLauncher(file, theme, language, runnable) is { } l) result.Add(l); }
+                try { if (ReadLauncher(file, desktopNames, language, runnable) is { } l) result.Add(l); }
                 catch { }
             }
         }

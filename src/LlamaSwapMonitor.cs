@@ -497,7 +497,7 @@ public sealed class LlamaSwapMonitor(ConfigStore? config, ILogger<LlamaSwapMonit
     /// Null counts mean unknown, not zero.
     /// </summary>
     private LlamaSwapSnapshot Offline() => new(false, "offline", null, Array.Empty<string>(), null, null, null, null, null, 0, Array.Empty<LlamaSwapInflight>());
-    private string Url() { string u = UrlOverride ?? _config?.Get()?.LlamaSwap.Url ?? ""; return u.Trim(); }
+    private string Url() => (UrlOverride ?? _config?.Get()?.LlamaSwap.Url ?? "").Trim();
     /// <summary>One REST read under RestCallTimeout; null for a non-success status, an oversized body
     /// or a timeout.</summary>
     private async Task<JsonElement?> GetAsync(Uri baseUri, string path, CancellationToken ct)

@@ -207,7 +207,7 @@ internal static class MacPrivacyProbe
             // 8. The count is capped by what the returned size can hold, so a 40-byte reply allows
             // at most (40 - 8) / 16 = 2 entries, whatever the header says.
             var count = Math.Min((uint)Marshal.ReadInt32(data),
-                (uint)(size >= 8 ? (size - 8) / 16 : 0));
+                size >= 8 ? (size - 8) / 16 : 0);
             uint channels = 0;
             for (var i = 0; i < count; i++)
                 channels += (uint)Marshal.ReadInt32(data, 8 + i * 16);

@@ -152,12 +152,12 @@ public static partial class OneTimeCode
     private static bool Near(string s, int aStart, int aEnd, int bStart, int bEnd)
     {
         // Overlapping ranges give (0, 0), so the gap is zero and the loop finds no break.
-        var (next, prev) = aEnd <= bStart ? (aEnd, bStart)
+        var (gapStart, gapEnd) = aEnd <= bStart ? (aEnd, bStart)
             : bEnd <= aStart ? (bEnd, aStart) : (0, 0);
         // In "your code is 48219", "code" ends at 9 and the run starts at 13, a gap of 4.
-        if (prev - next > MaxGap)
+        if (gapEnd - gapStart > MaxGap)
             return false;
-        for (var i = next; i < prev; i++)
+        for (var i = gapStart; i < gapEnd; i++)
             if (s[i] is '\n' or '\r')
                 return false;
         return true;

@@ -132,7 +132,7 @@ public partial class Program
         app.MapDelete("/api/shortcuts/{id}/picture", ClearShortcutPicture);
     }
 
-    private static T RequiredServiceProvider<T>(IServiceProvider provider)
+    private static T RequiredService<T>(IServiceProvider provider)
         where T : class, IHostedService
         => provider.GetRequiredService<T>();
 

@@ -151,8 +151,7 @@ public sealed partial class SessionMonitor : BackgroundService
             // turn, which reopens it.
             if (turnClosed && outcome == "failed")
             {
-                var typeAfter = PiLineType(line);
-                if (typeAfter is "context_edit" or "compaction")
+                if (PiLineType(line) is "context_edit" or "compaction")
                 {
                     turnOpen = true; turnClosed = false; outcome = null;
                     continue;

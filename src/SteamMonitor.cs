@@ -20,7 +20,7 @@ public sealed class SteamMonitor : BackgroundService {
     /// <summary>
     /// Redirects are off and buffered responses are capped at 2 MiB.
     /// </summary>
-    private static HttpClient CreateApiHttp() { var avatarHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) }; avatarHttp.MaxResponseContentBufferSize = ApiMaxResponseBytes; return avatarHttp; }
+    private static HttpClient CreateApiHttp() { var apiHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) }; apiHttp.MaxResponseContentBufferSize = ApiMaxResponseBytes; return apiHttp; }
     private static HttpClient CreateAvatarHttp() { var avatarHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(10) }; avatarHttp.MaxResponseContentBufferSize = AvatarMaxBytes; return avatarHttp; }
   private const int SummaryBatchSize = 100;
   internal const int MaxOnlineFriends = 100;
@@ -216,20 +216,20 @@ public sealed class SteamMonitor : BackgroundService {
         id.Length != 17 || !id.All(char.IsAsciiDigit)) return null;
     // The URL is taken from the published snapshot, never from the caller, so only ids currently
     // shown can trigger a fetch.
-    var hc = p.Value.Friends.FirstOrDefault(f => f.Id == id)?.Avatar ??
+    var avatarUrl = p.Value.Friends.FirstOrDefault(f => f.Id == id)?.Avatar ??
       p.Value.Activity.FirstOrDefault(e => e.Id == id)?.Avatar;
-    if (hc is null || !IsSafeAvatarUrl(hc)) return null;
+    if (avatarUrl is null || !IsSafeAvatarUrl(avatarUrl)) return null;
     long generation;
     lock (_avatarLock) {
       // The generation is captured before the download. If ResetAvatarCache runs meanwhile, the
       // downloaded bytes are dropped instead of being cached under the new account.
       generation = _avatarGeneration;
-      if (_avatars.TryGetValue(hc, out var cached)) return IsActive(p.SteamId, p.ApiKey) ? cached : null;
+      if (_avatars.TryGetValue(avatarUrl, out var cached)) return IsActive(p.SteamId, p.ApiKey) ? cached : null;
     }
     using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
     try {
       cts.CancelAfter(TimeSpan.FromSeconds(10));
-      using var response = await AvatarHttp.GetAsync(hc,
+      using var response = await AvatarHttp.GetAsync(avatarUrl,
         HttpCompletionOption.ResponseHeadersRead, cts.Token);
       if (!response.IsSuccessStatusCode ||
           response.Content.Headers.ContentLength is > AvatarMaxBytes) return null;
@@ -255,12 +255,12 @@ public sealed class SteamMonitor : BackgroundService {
         if (generation != _avatarGeneration || !IsActive(p.SteamId, p.ApiKey)) return null;
         // Another request for the same URL may have finished first; its entry is returned so the
         // byte count is not added twice.
-        if (_avatars.TryGetValue(hc, out var cached)) return cached;
+        if (_avatars.TryGetValue(avatarUrl, out var cached)) return cached;
         // Over the 8 MiB budget the whole cache is emptied rather than evicting single entries, so
         // _avatarBytes always equals the sum of cached lengths.
         if (_avatarBytes + bytes.Length > AvatarCacheLimit) { _avatars.Clear(); _avatarBytes = 0; }
         var item = (bytes, mediaType);
-        _avatars[hc] = item; _avatarBytes += bytes.Length;
+        _avatars[avatarUrl] = item; _avatarBytes += bytes.Length;
         return item;
       }
     } catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }

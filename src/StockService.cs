@@ -242,8 +242,8 @@ public sealed partial class StockService
             var price = ParseD(f[3]);
             var prev = ParseD(f[4]);
             if (price <= 0) return null; // wrong code / halted echo instead of quote
-            var cc = ParseD(f[31]);
-            var cp = ParseD(f[32]);
+            var change = ParseD(f[31]);
+            var changePct = ParseD(f[32]);
             // CodePattern guarantees at least seven characters, so the slice is safe. The sh, sz
             // and bj prefixes all map to "A".
             var market = c[..2] switch
@@ -254,7 +254,7 @@ public sealed partial class StockService
             };
             // Only HK/US lines are read at [46]; an empty name becomes null.
             var en = (market is "HK" or "US") && f.Length > 46 ? f[46].Trim() : "";
-            return new StockQuote(c, name, price, prev, cc, cp, market, f[30],
+            return new StockQuote(c, name, price, prev, change, changePct, market, f[30],
                 en.Length > 0 ? en : null);
         }
         catch { return null; }
