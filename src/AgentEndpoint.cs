@@ -21,11 +21,11 @@ public sealed record AgentEndpoint(int Port = 8765)
     {
         // Every --port index is collected so that a repeated flag is rejected instead of one
         // silently winning.
-        int[] idx = args.Select((arg, i) => (arg, i)).Where(x => x.arg == "--port").Select(x => x.i).ToArray();
-        if (idx.Length == 0) return new();
-        int i2 = idx[0];
+        int[] portFlags = args.Select((arg, i) => (arg, i)).Where(x => x.arg == "--port").Select(x => x.i).ToArray();
+        if (portFlags.Length == 0) return new();
+        int flagAt = portFlags[0];
         // A trailing --port with no value fails here. Both 1024 and 65535 are accepted.
-        if (idx.Length != 1 || i2 + 1 >= args.Length || !int.TryParse(args[i2 + 1], out int port) || port < 1024 || port > 65535)
+        if (portFlags.Length != 1 || flagAt + 1 >= args.Length || !int.TryParse(args[flagAt + 1], out int port) || port < 1024 || port > 65535)
             throw new ArgumentException("--port requires one integer between 1024 and 65535");
         return new(port);
     }

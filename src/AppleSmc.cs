@@ -120,8 +120,8 @@ internal sealed class AppleSmc : IDisposable
     {
         // `#KEY` holds its count big-endian, unlike the little-endian struct fields. An unreadable
         // count leaves 0, so no key is found and Open returns null.
-        var count = (uint)(ReadRaw(FourCc("#KEY"), out var b) && b.Length == 4
-            ? BinaryPrimitives.ReadUInt32BigEndian(b) : 0);
+        var count = ReadRaw(FourCc("#KEY"), out var b) && b.Length == 4
+            ? BinaryPrimitives.ReadUInt32BigEndian(b) : 0;
         for (uint i = 0; i < Math.Min(count, MaxKeys); i++)
         {
             var input = new byte[StructSize];

@@ -102,8 +102,8 @@ internal static class CodexBar
         // With no measured row, the window stays at the full 30 days.
         var anchor = windowDays ?? 30;
         var usable = new List<QuotaSubscriptionCost>();
-        var merged = new Dictionary<(string Id, string Name, string Currency),
-            (string Id, string Name, string Currency, double Cost, long Tokens,
+        var merged = new Dictionary<(string ProviderId, string Model, string Currency),
+            (string Model, string ProviderId, string ProviderName, double Cost, long Tokens,
             string CurrencyCode)>();
         foreach (var (entry, raw, id) in candidates)
         {
@@ -118,18 +118,17 @@ internal static class CodexBar
                 foreach (var day in daily.EnumerateArray())
                 {
                     // Days with a missing or unparsable date are dropped.
-                    var raw_ = Str(day, "date");
-                    if (raw_ is not null && DateOnly.TryParse(raw_,
+                    var dateText = Str(day, "date");
+                    if (dateText is not null && DateOnly.TryParse(dateText,
                         CultureInfo.InvariantCulture, DateTimeStyles.None,
                         out var parsed))
                         days.Add((parsed, Num(day, "totalCost") ?? 0,
                             (long)(Num(day, "totalTokens") ?? 0),
                             Prop(day, "modelBreakdowns")));
                 }
-            var explicitDate = referenceDate;
             // The window's last day comes from referenceDate if given, then the row's updatedAt as
             // a UTC date, then its latest daily date, then today in UTC.
-            var last = explicitDate is { } reference ? reference
+            var last = referenceDate is { } reference ? reference
                 : Date(Str(entry, "updatedAt")) is { } updated
                     ? DateOnly.FromDateTime(
                         DateTimeOffset.FromUnixTimeMilliseconds(updated).UtcDateTime)
@@ -151,9 +150,9 @@ internal static class CodexBar
                     {
                         // Unnamed models are dropped. Negative model cost and tokens are clamped
                         // to zero.
-                        var name_ = Str(model, "modelName")?.Trim();
-                        if (!string.IsNullOrEmpty(name_))
-                            measuredModels.Add((name_,
+                        var modelName = Str(model, "modelName")?.Trim();
+                        if (!string.IsNullOrEmpty(modelName))
+                            measuredModels.Add((modelName,
                                 Math.Max(0,
                                     Num(model, "cost") ?? 0),
                                 Math.Max(0, (long)(Num(model, "totalTokens") ?? 0))));
@@ -214,8 +213,8 @@ internal static class CodexBar
             {
                 var key = (id, model.Model.ToLowerInvariant(), currency);
                 merged.TryGetValue(key, out var accumulated);
-                merged[key] = (accumulated.Id ?? model.Model, accumulated.Name
-                    ?? id, accumulated.Currency ?? name,
+                merged[key] = (accumulated.Model ?? model.Model, accumulated.ProviderId
+                    ?? id, accumulated.ProviderName ?? name,
                     accumulated.Cost + model.Cost,
                     accumulated.Tokens + model.Tokens, currency);
             }
@@ -251,7 +250,7 @@ internal static class CodexBar
             == overviewCurrency).OrderByDescending(m => m.Cost)
             .ThenByDescending(m => m.Tokens).Take(6)
             .Select(m => new QuotaTopModelCost(
-                m.Id, m.Name, m.Currency, m.Cost, m.Tokens, m.CurrencyCode)).ToList();
+                m.Model, m.ProviderId, m.ProviderName, m.Cost, m.Tokens, m.CurrencyCode)).ToList();
         // The provider count includes every currency. The timestamp is the parse time, not the
         // report's.
         return new QuotaOverview(totalTokens, totalCost, overviewCurrency,

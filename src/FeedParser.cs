@@ -258,8 +258,7 @@ internal static partial class FeedParser {
             int sec = m.Groups[6].Success ? int.Parse(m.Groups[6].Value, CultureInfo.InvariantCulture) : 0;
             // A leap second of 60 is clamped to 59. An impossible day, hour or minute throws here
             // and reads as 0.
-            var localT = new DateTimeOffset(year, month + 1, int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture), int.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture), Math.Min(sec, 59), off);
-            return localT.ToUnixTimeMilliseconds();
+            return new DateTimeOffset(year, month + 1, int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture), int.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture), Math.Min(sec, 59), off).ToUnixTimeMilliseconds();
         }
         catch (ArgumentOutOfRangeException) { return bad; }
     }

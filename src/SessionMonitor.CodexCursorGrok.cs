@@ -715,19 +715,18 @@ public sealed partial class SessionMonitor
             _grokParsed.TryRemove(stale, out _);
         foreach (var row in shown)
         {
-            // path here holds the session id from the tuple, not a filesystem path.
-            var (dir, path, _) = row;
+            var (dir, id, _) = row;
             AgentSession s = null;
             try
             {
-                live.TryGetValue(path, out var liveInfo);
+                live.TryGetValue(id, out var liveInfo);
                 bool pidAlive = liveInfo.Pid > 0
                     && alive(liveInfo.Pid, liveInfo.PidStart);
                 var tail = ReadGrokTail(
                     Path.Combine(dir, "events.jsonl"));
                 var parsed = ParsedGrok(dir);
                 // A pid is passed only when it is positive and the process check accepts it.
-                s = GrokSession(parsed, tail, path,
+                s = GrokSession(parsed, tail, id,
                     pidAlive ? liveInfo.Pid : null, row.newest);
             }
             catch { }

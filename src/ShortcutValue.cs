@@ -316,8 +316,8 @@ public static partial class ShortcutValues
             // refuses the shortcut.
             if (requested.Length > 0 && !windowsExtensions.Contains(requested)) return null;
             // With no extension given, .exe is tried before .com, and the first that exists wins.
-            var suffixes = requested.Length > 0 ? new[] { cmdText } : windowsExtensions.Select(e => cmdText + e).ToArray();
-            foreach (var name in suffixes)
+            var candidates = requested.Length > 0 ? new[] { cmdText } : windowsExtensions.Select(e => cmdText + e).ToArray();
+            foreach (var name in candidates)
             {
                 if (explicitPath || Path.IsPathRooted(name))
                 {
