@@ -108,7 +108,7 @@ public sealed class ChargeGuard : BackgroundService
     {
         // A report older than ten minutes is treated as gone: the phone has been off,
         // dead, or the agent restarted, so there is no battery state to act on.
-        if (r is null || now - r.At is var age && (age < 0 || age > RetryMs))
+        if (r is null || now - r.At is var age && (age < 0 || age > SilentMs))
             // Never strand the phone on an unknown supply. The OFF owner is kept
             // separately and can still be recovered without a phone report.
             return last == "off" ? "on" : null;

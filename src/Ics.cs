@@ -68,7 +68,7 @@ public static class Ics
             else if (r.FirstOrDefault(p => p.Name == "DURATION") is {} du && TryDuration(du.Value, out var dur)
                      && dur.Ticks >= -start.Ticks && dur.Ticks <= DateTime.MaxValue.Ticks - start.Ticks) end = start + dur;
             else end = allDay ? start.AddTicks(Math.Min(864_000_000_000L, DateTime.MaxValue.Ticks - start.Ticks)) : start;
-            var dur0 = end - start; // the event's own length, carried onto every instance
+            var eventLength = end - start; // the event's own length, carried onto every instance
 
             var title = Unescape(r.FirstOrDefault(p => p.Name == "SUMMARY")?.Value ?? "(no title)");
             var loc = r.FirstOrDefault(p => p.Name == "LOCATION")?.Value is {Length: >0} l ? Unescape(l) : null;
@@ -95,11 +95,11 @@ public static class Ics
                 // overlaps it). Clamp the back-walk to one event duration before the
                 // requested start — an instance starting earlier than that has already
                 // ended, so it cannot overlap the window.
-                var wallStart = fromUtc.AddTicks(-Math.Min(fromUtc.Ticks, Math.Max(0L, dur0.Ticks)));
+                var expandFrom = fromUtc.AddTicks(-Math.Min(fromUtc.Ticks, Math.Max(0L, eventLength.Ticks)));
                 // a UTC start expands without a zone; otherwise in its TZID, else the local zone
                 var zone = ds.Value.Trim().EndsWith('Z') ? null
                     : (ds.Params.TryGetValue("TZID", out var tz) ? FindZone(tz) : null) ?? local;
-                occurrences = Expand(start, rrule, zone, allDay, wallStart, toUtc, local)
+                occurrences = Expand(start, rrule, zone, allDay, expandFrom, toUtc, local)
                     .Where(s => !exdates.Contains(s.Ticks) && !overrides.Contains((uid, s.Ticks)));
             }
 
@@ -110,11 +110,11 @@ public static class Ics
             {
                 foreach (var s in occurrences)
                 {
-                    var e = s + dur0;
+                    var e = s + eventLength;
                     // An instance is kept when it ends after the window start. A zero-length
                     // instance starting exactly at fromUtc is kept as well, even though its end
                     // equals fromUtc.
-                    if (e <= fromUtc && !(dur0 == TimeSpan.Zero && s >= fromUtc)) continue;
+                    if (e <= fromUtc && !(eventLength == TimeSpan.Zero && s >= fromUtc)) continue;
                     // This break depends on occurrences arriving in ascending order.
                     if (s >= toUtc) break;
                     list.Add(new CalendarEvent(title, Ms(s), Ms(e), allDay, loc, "", ""));

@@ -42,16 +42,16 @@ public sealed partial class SessionMonitor : BackgroundService
         var use = usage?.RootElement ?? default;
         var sig = signals?.RootElement ?? default;
         var cumulative = use.ValueKind == JsonValueKind.Object && use.TryGetProperty("session", out var c) && c.ValueKind == JsonValueKind.Object ? c : default;
-        var info = sum.ValueKind == JsonValueKind.Object && sum.TryGetProperty("info", out var si) ? Str(si, "cwd") : null;
-        if (string.IsNullOrEmpty(info))
+        var cwd = sum.ValueKind == JsonValueKind.Object && sum.TryGetProperty("info", out var si) ? Str(si, "cwd") : null;
+        if (string.IsNullOrEmpty(cwd))
         {
             // Fallback: the URL-unescaped name of the parent folder of dir. For example,
             // "%2Fhome%2Fme%2Fapp" becomes "/home/me/app", and GrokProject then yields "app".
-            try { info = Uri.UnescapeDataString(Path.GetFileName(Path.GetDirectoryName(dir) ?? "")); }
-            catch (UriFormatException) { info = null; }
+            try { cwd = Uri.UnescapeDataString(Path.GetFileName(Path.GetDirectoryName(dir) ?? "")); }
+            catch (UriFormatException) { cwd = null; }
         }
         var last = LastGrokTurn(use);
-        var project = GrokProject(info);
+        var project = GrokProject(cwd);
         // 0 stands for unknown and is replaced by the newest write time in GrokSession.
         var since = IsoMs(Str(sum, "last_active_at")) ?? IsoMs(Str(use, "updatedAt")) ?? 0;
         var started = IsoMs(Str(sum, "created_at")) ?? 0;
