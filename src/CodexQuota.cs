@@ -157,8 +157,7 @@ internal static class CodexQuota
             await Send(new { method = "initialized" });
             await Send(new { id = 2, method = "account/rateLimits/read", @params = new {
                 excludeResetCreditDetails = true, supportsLunaReserve = false } });
-            var quota = Parse(await ReadResponse(2), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-            return quota;
+            return Parse(await ReadResponse(2), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -218,9 +217,9 @@ internal static class CodexQuota
                 ? (long?)(seconds * 1000) : null;
             // The window is stored in seconds (300 becomes 18000) and only for durations up to
             // 525600 minutes.
-            var window_ = mins is > 0 and <= 525600 ? (long?)(mins.Value * 60) : null;
+            var windowSeconds = mins is > 0 and <= 525600 ? (long?)(mins.Value * 60) : null;
             var severity = used >= 95 ? "critical" : used >= 80 ? "warning" : "normal";
-            limits.Add(new(label, used, reset, window_, severity));
+            limits.Add(new(label, used, reset, windowSeconds, severity));
         }
         if (limits.Count == 0) throw new JsonException("Codex returned no measured quota limits");
         var credits = Prop(limitSet, "credits");
@@ -240,12 +239,12 @@ internal static class CodexQuota
             || Prop(result, "ordinaryUsageAllowed").ValueKind == JsonValueKind.False;
         if (reached) summary = summary is null ? "Limit reached" : "Limit reached · " + summary;
         var plan = Text(limitSet, "planType")?.Replace('_', ' ').Trim();
-        string plan_ = "codex";
+        string id = "codex";
         string tool = "Codex";
         // Underscores become spaces and only the first letter is uppercased, so "a_b" becomes "A
         // b".
         string displayPlan = string.IsNullOrEmpty(plan) ? "Codex" : char.ToUpperInvariant(plan[0]) + plan[1..];
-        return new(plan_, tool, displayPlan, limits, summary, now, null, null, "codex-app-server");
+        return new(id, tool, displayPlan, limits, summary, now, null, null, "codex-app-server");
     }
 
     /// <summary>

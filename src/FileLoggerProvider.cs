@@ -13,9 +13,9 @@ public sealed class FileLoggerProvider : ILoggerProvider {
         Directory.CreateDirectory(Path.GetDirectoryName(logPath)!);
         // The file is appended to while it is missing or at most 2 MiB, and truncated once it is
         // larger.
-        var oversized = new FileInfo(logPath) is {Exists: false} or {Length: <= 2 * 1024 * 1024};
+        var append = new FileInfo(logPath) is {Exists: false} or {Length: <= 2 * 1024 * 1024};
         _writer = new(new FileStream(logPath,
-            oversized ? FileMode.Append : FileMode.Create,
+            append ? FileMode.Append : FileMode.Create,
             FileAccess.Write, FileShare.ReadWrite)) {AutoFlush = true};
     }
 

@@ -103,10 +103,10 @@ public sealed class HomeAssistant
                 if (!sid.Contains('.') || !seen.Add(sid)) continue;
                 // A control value that is not a JSON boolean, such as the string "true", falls
                 // back to the widget default.
-                bool item = el.TryGetProperty("control", out var ctrl)
+                bool control = el.TryGetProperty("control", out var ctrl)
                     ? (ctrl.ValueKind is JsonValueKind.True or JsonValueKind.False ? ctrl.GetBoolean() : widgetControl)
                     : widgetControl;
-                yield return (sid, item);
+                yield return (sid, control);
             }
             yield break;
         }

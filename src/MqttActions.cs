@@ -57,10 +57,10 @@ public static class MqttActions
         if (a.Kind == MqttAction.Slider)
         {
             if (value is null) return (null, NeedsValue);
-            var v = ShortcutValues.Clamp(a.Range, value, out var clamped);
+            var problem = ShortcutValues.Clamp(a.Range, value, out var clamped);
             // A non-null result from Clamp is the refusal text. Otherwise the clamped number
             // replaces every {value}.
-            return v is not null ? (null, new Refusal(400, "value", v))
+            return problem is not null ? (null, new Refusal(400, "value", problem))
                 : (a.Payload.Replace("{value}", clamped, StringComparison.Ordinal), null);
         }
         // Only null means no value, so an empty string is refused too.

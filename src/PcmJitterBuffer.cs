@@ -81,7 +81,7 @@ public sealed class PcmJitterBuffer
             pcm = pcm[..Align(pcm.Length)];
             int overflow;
             // A write longer than the ring keeps only its newest ring-length bytes.
-            if (pcm.Length > _ring.Length) { var skip = _ring.Length; pcm = pcm[(pcm.Length - skip)..]; }
+            if (pcm.Length > _ring.Length) pcm = pcm[(pcm.Length - _ring.Length)..];
             overflow = _count + pcm.Length - _ring.Length;
             if (overflow > 0) Drop(overflow);
             var writeAt = (_start + _count) % _ring.Length;

@@ -235,16 +235,16 @@ public sealed class PlexControl : IDisposable
             // cached id avoids an extra request on every poll.
             var machine = await Identity(s, fresh: !active, ct);
             var playing = state == "playing";
-            var pointer = (string?)timeline?.Attribute("playQueueID");
+            var playQueueId = (string?)timeline?.Attribute("playQueueID");
             if (timeline is null || state is not ("playing" or "paused" or "buffering"))
                 value = Idle(false);
             else if ((string?)timeline.Attribute("machineIdentifier") != machine)
                 value = Idle(playing, "The player is playing from another Plex server");
-            else if (!Digits(pointer))
+            else if (!Digits(playQueueId))
                 value = Idle(playing);
             else
             {
-                var (_, body) = await Send(HttpMethod.Get, $"{s.Url}/playQueues/{pointer}", true, s.Token, ct);
+                var (_, body) = await Send(HttpMethod.Get, $"{s.Url}/playQueues/{playQueueId}", true, s.Token, ct);
                 var container = Container(body);
                 var all = new List<Item>();
                 foreach (var entry in Items(container))
@@ -412,19 +412,19 @@ public sealed class PlexControl : IDisposable
                     $"{s.Url}/playQueues?type=audio&playlistID={configured.Target}&shuffle=0&continuous=0&repeat=0",
                     true, s.Token, ct);
                 var container = Container(body);
-                var pointer = Text(container["playQueueID"]);
+                var playQueueId = Text(container["playQueueID"]);
                 var selected = Text(container["playQueueSelectedMetadataItemID"]);
                 // The server's selected item is preferred, and the first listed item's key is the
                 // fallback.
                 var first = Digits(selected) ? "/library/metadata/" + selected : Text(Items(container).FirstOrDefault()?["key"]);
-                if (!Digits(pointer) || first is null || !MetadataKey.IsMatch(first)) throw new PlexError(Unreadable);
+                if (!Digits(playQueueId) || first is null || !MetadataKey.IsMatch(first)) throw new PlexError(Unreadable);
                 if (Current() != s) return new(false, SettingsChanged);
                 // The player is told where the server is. Uri.Port yields 80 or 443 when no port
                 // is written.
                 var server = new Uri(s.Url);
                 return await Command(s, $"playMedia?type=music&machineIdentifier={Uri.EscapeDataString(machine)}"
                     + $"&protocol={server.Scheme}&address={Uri.EscapeDataString(server.Host)}&port={server.Port}"
-                    + $"&key={Uri.EscapeDataString(first)}&containerKey={Uri.EscapeDataString($"/playQueues/{pointer}?own=1")}&offset=0", ct);
+                    + $"&key={Uri.EscapeDataString(first)}&containerKey={Uri.EscapeDataString($"/playQueues/{playQueueId}?own=1")}&offset=0", ct);
             }
             return new(false, "Unknown Plex control");
         }

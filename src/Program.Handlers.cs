@@ -238,12 +238,12 @@ public partial class Program {
             long v;
             // A missing or unparseable version is passed on as null rather than rejected.
             // Favourite toggles, by contrast, require a version.
-            long? edit = long.TryParse(version, out v) ? v : (long?)null;
+            long? expectedVersion = long.TryParse(version, out v) ? v : (long?)null;
             ZenreNo.Agent.NoteEdit.Result r;
             // The scope is held across Apply so this read-modify-write of the config cannot
             // interleave with other edits taken under the same scope.
             using (Program.IconCommit.EnterScope())
-                r = ZenreNo.Agent.NoteEdit.Apply(cfg, pageId, widgetId, text, edit);
+                r = ZenreNo.Agent.NoteEdit.Apply(cfg, pageId, widgetId, text, expectedVersion);
             // Any status other than 200, 404 or 409 becomes a 400.
             switch (r.Status) {
             case 200: return Microsoft.AspNetCore.Http.Results.Ok(new { version = r.Version });
@@ -291,11 +291,11 @@ public partial class Program {
             // Minute data is served only when some stocks widget is in chart mode. A null code is
             // passed on as "".
             if (!cfg.Get().Widgets(true).Any(w => w.Type == "stocks" && w.Str("mode") == "chart")) return Microsoft.AspNetCore.Http.Results.NotFound();
-            var (minutes, close, name, at, error) = await stocks.MinutesAsync(code ?? "");
+            var (minutes, close, date, at, error) = await stocks.MinutesAsync(code ?? "");
             // A null series gives a 404. With data present, an error can still be returned
             // alongside it.
             return minutes == null ? Microsoft.AspNetCore.Http.Results.Json(new { error = error ?? "no data" }, statusCode: 404)
-                                   : Microsoft.AspNetCore.Http.Results.Json(new { points = minutes, prevClose = close, date = name, updated = at, error });
+                                   : Microsoft.AspNetCore.Http.Results.Json(new { points = minutes, prevClose = close, date, updated = at, error });
         }
         internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> ForumPostsAsync(ZenreNo.Agent.ConfigStore cfg, string code, int? count) {
             // The code must equal the trimmed code of a configured guba widget. A widget without a

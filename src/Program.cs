@@ -669,7 +669,7 @@ public partial class Program
                         await ctx.Response.Body.FlushAsync(ct);
                         lastState = now;
                     }
-                    long fast;
+                    long waitMs;
                     if (tickDue)
                     {
                         // The work feed is built on every other tick, so about every 2 s. It is
@@ -699,17 +699,17 @@ public partial class Program
                     }
                     // The wait runs until the next tick, shortened below by a pending state change
                     // or an active spectrum.
-                    fast = next - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    waitMs = next - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     // A state change sends again once 100 ms have passed since the last state frame.
-                    if (Volatile.Read(ref poked) == 1) fast = Math.Min(fast, lastState + 100 - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                    if (Volatile.Read(ref poked) == 1) waitMs = Math.Min(waitMs, lastState + 100 - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                     // The wait targets 33 ms after the last spectrum frame while the send check
                     // above uses 30 ms. The loop therefore wakes just past the threshold and
                     // sends, which gives roughly 30 frames a second.
-                    if (specActive) fast = Math.Min(fast, lastSpec + 33 - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                    if (specActive) waitMs = Math.Min(waitMs, lastSpec + 33 - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                     // The floor of 5 ms keeps the wait positive. A due tick or spectrum frame can
-                    // leave fast at zero or below, and WaitAsync rejects negative timeouts other
+                    // leave waitMs at zero or below, and WaitAsync rejects negative timeouts other
                     // than -1.
-                    await wake.WaitAsync(TimeSpan.FromMilliseconds(Math.Max(5, fast)), ct);
+                    await wake.WaitAsync(TimeSpan.FromMilliseconds(Math.Max(5, waitMs)), ct);
                 }
             }
             catch (OperationCanceledException) { }
