@@ -293,17 +293,17 @@ public sealed partial class AudioControl
         {
             var before = KnownReading();
             // The seam replaces the system toggle when it is set.
-            var hw = _toggleMute?.Invoke() ?? ToggleOnThisSystem();
+            var toggled = _toggleMute?.Invoke() ?? ToggleOnThisSystem();
             lock (_lock)
             {
                 // The cached reading is flipped only while it is still the one taken before
                 // the toggle; otherwise it is dropped and the next read fetches the real state.
-                if (hw && before is not null && _at != 0 && ReferenceEquals(_cached, before))
+                if (toggled && before is not null && _at != 0 && ReferenceEquals(_cached, before))
                     Remember(before with { Muted = !before.Muted });
                 else
                     Invalidate();
             }
-            return hw;
+            return toggled;
         }
     }
 
@@ -338,15 +338,15 @@ public sealed partial class AudioControl
                 return new AudioSnapshot(current, isMuted, true);
 
             // Expected output is "volume,muted", for example "50,false".
-            var array = Sh.Run("osascript", "-e",
+            var reply = Sh.Run("osascript", "-e",
                 """
                 set v to get volume settings
                 return ((output volume of v) as string) & "," & ((output muted of v) as string)
                 """)?.Trim();
-            var parts = array?.Split(',');
+            var parts = reply?.Split(',');
             if (parts is { Length: 2 } && int.TryParse(parts[0], out var volume)
-                && bool.TryParse(parts[1], out var arrayMuted))
-                return new AudioSnapshot(volume, arrayMuted,
+                && bool.TryParse(parts[1], out var replyMuted))
+                return new AudioSnapshot(volume, replyMuted,
                     selected is { } hardware && MacAudioProbe.CanControl(hardware.Id));
 
             // Last resort: the selected device's own level, or the display's volume, reported
@@ -354,8 +354,8 @@ public sealed partial class AudioControl
             if (selected is not { } blind) return null;
             // A missing mute flag is reported as not muted.
             var level = blind.Volume ?? MacAudioProbe.DisplayVolume(blind.Id, blind.Name);
-            return level is { } unity
-                ? new AudioSnapshot(unity, blind.Muted.GetValueOrDefault(), false)
+            return level is { } deviceVolume
+                ? new AudioSnapshot(deviceVolume, blind.Muted.GetValueOrDefault(), false)
                 : null;
         }
 

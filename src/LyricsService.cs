@@ -195,8 +195,8 @@ public sealed partial class LyricsService : IDisposable
             if (first.IsSuccessStatusCode)
             {
                 var body = await first.Content.ReadAsStringAsync(cts.Token);
-                using var doc0 = JsonDocument.Parse(body);
-                var entry = FromEntry(doc0.RootElement);
+                using var getDoc = JsonDocument.Parse(body);
+                var entry = FromEntry(getDoc.RootElement);
                 if (entry != null) return entry;
             }
 
@@ -205,8 +205,8 @@ public sealed partial class LyricsService : IDisposable
                 throw Refused(search);
             // A failed search ends the lookup without trying the remaining query variants.
             if (!search.IsSuccessStatusCode) return new LyricsResult("error");
-            var body2 = await search.Content.ReadAsStringAsync(cts.Token);
-            using var doc = JsonDocument.Parse(body2);
+            var searchBody = await search.Content.ReadAsStringAsync(cts.Token);
+            using var doc = JsonDocument.Parse(searchBody);
             if (Best(doc.RootElement, seconds, t, a) is { } found) return found;
         }
         return new LyricsResult("not_found");
@@ -220,18 +220,18 @@ public sealed partial class LyricsService : IDisposable
         // Order: full tags, first credited artist, title without trailing groups, both reduced,
         // then title alone. E.g. "Song (Live)" by "A & B" gives (Song (Live), A & B), (Song
         // (Live), A), (Song, A & B), (Song, A), (Song, "").
-        var legs = new List<(string Title, string Artist)>
+        var variants = new List<(string Title, string Artist)>
         {
             (title, artist),
         };
-        if (first != artist) legs.Add((title, first));
+        if (first != artist) variants.Add((title, first));
         if (noSuffix != title)
         {
-            legs.Add((noSuffix, artist));
-            if (first != artist) legs.Add((noSuffix, first));
+            variants.Add((noSuffix, artist));
+            if (first != artist) variants.Add((noSuffix, first));
         }
-        legs.Add((noSuffix, ""));
-        return legs.Distinct();
+        variants.Add((noSuffix, ""));
+        return variants.Distinct();
     }
 
     /// <summary>"Two Steps From Hell — Archangel" typed as one artist field = the real artist —

@@ -826,7 +826,7 @@ public partial class Program
                 req.Headers["X-ZenreNo-Device"].ToString(),
                 s => icons.Revision(s.Id) is { } r
                     ? ((long?)r, true)
-                    : ((long?)ShortcutIcons.Revision(s), false),
+                    : (ShortcutIcons.Revision(s), false),
                     wallpaper.Revision(), standbyForPhone: onDevice)
             });
         });
