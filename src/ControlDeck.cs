@@ -31,7 +31,7 @@ public sealed partial class ControlDeck:BackgroundService
     // Every input device a panic mute silenced while it was open, so the unmute can find it
  private readonly HashSet<string> _micsToReopen=[];
  private readonly PowerConfirmations _power=new(()=>Environment.TickCount64);
- private readonly SemaphoreSlim _profiles=new(1,1);
+ private readonly SemaphoreSlim _profileGate=new(1,1);
  private readonly SemaphoreSlim _listeners=new(2,2);
  /// <summary>
  /// Guards the snapshot cache, _duck, _sleep, _fades, _monitors and _plans.
@@ -310,8 +310,8 @@ public sealed partial class ControlDeck:BackgroundService
     done=true;break;
    case "sleep":
     // A time of 0 cancels the timer.
-    var restoreMedia=value is >0;
-    if(restoreMedia&&(await _native.Media(ct)).All(p=>p.Id!=id))return new(false,"Select an active media player");
+    var settingTimer=value is >0;
+    if(settingTimer&&(await _native.Media(ct)).All(p=>p.Id!=id))return new(false,"Select an active media player");
     // Minutes are clamped to 1..360, so 90 gives a deadline of now+5,400,000 ms. Any running fade
     // for the player is restored first, whether the timer is reset or cancelled.
     using(_state.EnterScope()){RestoreFade(id);if(value is not >0)_sleep.Remove(id);else _sleep[id]=_now()+Math.Clamp(value.Value,1,360)*60000L;}
@@ -433,8 +433,8 @@ public sealed partial class ControlDeck:BackgroundService
  /// is decided there alone, and counts as open when its value is false. Any other id counts as open
  /// when the fresh read shows it unmuted.
  /// </summary>
- private static bool OpenAtRest(string id,IReadOnlyDictionary<string,bool> held,IReadOnlyDictionary<string,bool> atRest)
-  =>held.TryGetValue(id,out var h)?!h:(atRest.TryGetValue(id,out var o)&&!o);
+ private static bool OpenAtRest(string id,IReadOnlyDictionary<string,bool> atRest,IReadOnlyDictionary<string,bool> mutes)
+  =>atRest.TryGetValue(id,out var h)?!h:(mutes.TryGetValue(id,out var o)&&!o);
  private Dictionary<string,bool> MicMutes()
  {
   // DistinctBy keeps ToDictionary from throwing on a repeated id. A failed read gives an empty
@@ -485,7 +485,7 @@ public sealed partial class ControlDeck:BackgroundService
  {
   var profile=_config.Get().Controls.Profiles.FirstOrDefault(p=>p.Id==id);
   if(profile==null)return new(false,"No such profile");
-  await _profiles.WaitAsync(ct);
+  await _profileGate.WaitAsync(ct);
   try
   {
    var audio=Audio();
@@ -516,10 +516,10 @@ public sealed partial class ControlDeck:BackgroundService
        if(!_native.Session(session.Id,level.Volume,level.Muted))return new(false,"An application level could not be restored");
       continue;
      }
-     var normal=level.Kind=="device"
+     var applied=level.Kind=="device"
       ?_native.Device(level.Id,level.Volume,level.Muted)
       :_native.Session(level.Id,level.Volume,level.Muted);
-    if(!normal)return new(false,"Profile could not be applied completely");
+    if(!applied)return new(false,"Profile could not be applied completely");
    }
    // Roles first, then the selected output and microphone.
    foreach(var pair in profile.Defaults)
@@ -545,7 +545,7 @@ public sealed partial class ControlDeck:BackgroundService
    Invalidate();
      return new(true);
   }
-  finally{_profiles.Release();}
+  finally{_profileGate.Release();}
  }
  // Stops anything a now-disabled action started.
  public void StopDisabledControls()

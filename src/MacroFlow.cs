@@ -109,8 +109,8 @@ internal static class MacroFlow
     static bool Running(string program)
     {
         // Read once so a test clearing it between the check and the call can't leave a null.
-        var hit = TestRunning;
-        if (hit is not null) return hit(program);
+        var test = TestRunning;
+        if (test is not null) return test(program);
         // GetProcessesByName matches names without ".exe", hence ProgramName.
         var found = Process.GetProcessesByName(ProgramName(program));
         try { return found.Length > 0; }

@@ -78,7 +78,7 @@ public partial class Program
         {
             bool capturing = spectrum.Want();
             // Want() is read once, so shown and b always agree; b is null while not capturing.
-            return Results.Json(new { shown = capturing, active = spectrum.Active, fps = 30,
+            return Results.Json(new { shown = capturing, active = spectrum.Active, fps = SpectrumAnalyzer.Fps,
                 b = capturing ? spectrum.Frame() : null });
         });
 
@@ -102,12 +102,12 @@ public partial class Program
     {
         var c = cfg.Get();
         var requested = c.Widgets(true).ToArray();
-        bool src = requested.Any(w => w.Type == "steam");
+        bool friends = requested.Any(w => w.Type == "steam");
         // Offline mode is on only when some steam widget has offline set to true; a missing
         // value counts as off.
         bool off = requested.Any(w => w.Type == "steam" && w.Bool("offline") == true);
         bool act = requested.Any(w => w.Type == "steam-activity");
-        return Results.Json(new { enabled = c.Steam.Enabled, snapshot = steam.Snapshot(src, off, act) });
+        return Results.Json(new { enabled = c.Steam.Enabled, snapshot = steam.Snapshot(friends, off, act) });
     }
 
     private static async Task<IResult> SteamAvatar(string id, SteamMonitor steam, CancellationToken ct)

@@ -207,10 +207,10 @@ public partial class Program
     {
         var updates = sp.GetRequiredService<UpdateService>();
         var events = sp.GetRequiredService<PushStore>();
-        var pushed = updates.Status(includeAndroid);
-        var updateToPush = pushed is null || (!pushed.AppUpdate && !pushed.AgentUpdate)
+        var status = updates.Status(includeAndroid);
+        var updateToPush = status is null || (!status.AppUpdate && !status.AgentUpdate)
             ? null
-            : new { latest = pushed.Latest, app = pushed.AppUpdate, agent = pushed.AgentUpdate };
+            : new { latest = status.Latest, app = status.AppUpdate, agent = status.AgentUpdate };
         var pushedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var pcName = Environment.MachineName;
         var systemOs = AppPaths.Os;

@@ -331,25 +331,25 @@ public static class Shortcuts
 
                 // `if:` / `else` / `endif` nest; a step runs only when every enclosing
                 // condition holds.
-                var stack = new Stack<(bool Outer, bool Else)>();
+                var stack = new Stack<(bool Outer, bool Taken)>();
                 var run = true;
                 foreach (var raw in steps)
                 {
-                    switch (MacroFlow.Classify(raw, out var word))
+                    switch (MacroFlow.Classify(raw, out var condition))
                     {
                         case MacroFlow.Word.If:
                             var outer = run;
                             // Inside a branch that is not running, the condition is not evaluated
                             // at all, and the branch stays off.
-                            var cond = outer && MacroFlow.Evaluate(word, cfg, push, audio);
+                            var cond = outer && MacroFlow.Evaluate(condition, cfg, push, audio);
                             stack.Push((outer, cond));
                             run = cond;
                             break;
                         case MacroFlow.Word.Else:
-                            var (outerE, elsed) = stack.Peek();
+                            var (outerE, taken) = stack.Peek();
                             // The else part runs only when the enclosing code runs and the if's
                             // condition was false.
-                            run = outerE && !elsed;
+                            run = outerE && !taken;
                             break;
                         case MacroFlow.Word.EndIf:
                             // endif gives back whatever was running before its if.
