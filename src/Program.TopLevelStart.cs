@@ -19,6 +19,8 @@ builder.Services.AddSingleton<IosUsbBridge>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<IosUsbBridge>());
 builder.Services.AddSingleton<ControlDeck>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<ControlDeck>());
+builder.Services.AddSingleton(new ConfigStore(Path.GetFullPath(configFlagValue ?? AppPaths.ConfigPath)));
+builder.Services.AddSingleton<BridgeStream>();
 builder.Services.AddSingleton<ITextPasteboard>(sp => new LazyPasteboard(() => new MacPasteboard(null), sp.GetRequiredService<ILogger<LazyPasteboard>>()));
 builder.Services.AddSingleton<ClipboardBridge>(sp => new ClipboardBridge(sp.GetRequiredService<ITextPasteboard>(), sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<BridgeStream>(), sp.GetRequiredService<ILogger<ClipboardBridge>>()));
 builder.Services.AddHostedService(sp => sp.GetRequiredService<ClipboardBridge>());
